@@ -1,0 +1,38 @@
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Mimera.GatewayCore.Api.Component
+{
+    [DataContract]
+    [System.Serializable]
+    public class ConfigItem
+    {
+        private ICollection<ConfigItemKeyValue> mAttributes;
+
+        private ICollection<ConfigItem> mSubNodes;
+
+        public ConfigItem()
+        {
+            IsRoot = false;
+            NodeName = "";
+        }
+
+        [DataMember]
+        public ICollection<ConfigItem> SubNodes
+        {
+            get { return mSubNodes ?? (mSubNodes = new List<ConfigItem>()); }
+        }
+
+        [DataMember]
+        public ICollection<ConfigItemKeyValue> Attributes
+        {
+            get { return mAttributes ?? (mAttributes = new List<ConfigItemKeyValue>()); }
+        }
+
+        [DataMember]
+        public bool IsRoot { get; set; }
+
+        [DataMember]
+        public string NodeName { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using Newtonsoft.Json;
+
+namespace CADashboard.Models
+{
+  public class CurveDataItemCoordinate
+  {
+    [JsonProperty(PropertyName = "x")]
+    public float XCoordinate { get; set; }
+    [JsonProperty(PropertyName = "y")]
+    public float YCoordinate { get; set; }
+  }
+}

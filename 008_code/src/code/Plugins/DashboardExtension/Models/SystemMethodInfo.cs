@@ -1,0 +1,19 @@
+using Newtonsoft.Json;
+
+namespace DashboardExtension.Models
+{
+    public class SystemMethodInfo
+    {
+        [JsonProperty(PropertyName = "key")]
+        public string Key { get; set; }
+
+        [JsonProperty(PropertyName = "value")]
+        public string Value { get; set; }
+
+        public SystemMethodInfo(string key, string value)
+        {
+            Key = key;
+            Value = value;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Mimera.ExecutableHelper.Configuration
+{
+    internal enum EmbeddedXmlSchemas
+    {
+        ControlUnitManifest,
+    }
+}

@@ -1,0 +1,11 @@
+namespace Mimera.GatewayCore.PDC.Configuration
+{
+    public interface IConfigurationHandler
+    {
+        #region Operations (PDC)
+
+        string EntireAppConfiguration { get; }
+
+        #endregion
+    }
+}

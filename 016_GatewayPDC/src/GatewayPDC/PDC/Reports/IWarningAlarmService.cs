@@ -1,0 +1,11 @@
+using System;
+using Mimera.GatewayCore.Api.Diagnostic;
+using Mimera.GatewayCore.Api.Gateway;
+
+namespace Mimera.GatewayCore.PDC.Reports
+{
+    public interface IReportService : IReports, INotifications, IService, System.IDisposable
+    {        
+        string GetInformation { get; }
+    }
+}

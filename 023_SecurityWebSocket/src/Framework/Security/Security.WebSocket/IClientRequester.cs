@@ -1,0 +1,7 @@
+namespace Mimera.UNICORN.Security.WebSocket
+{
+    public interface IClientRequester
+    {
+        IMessage Request(IMessage theRequest);
+    }
+}

@@ -1,0 +1,11 @@
+namespace Mimera.UNICORN.Security.WebSocket
+{
+    public interface IWsClientSupport
+    {
+        void Connect();
+
+        void Disconnect();
+
+        string GetSessionId();
+    }
+}
