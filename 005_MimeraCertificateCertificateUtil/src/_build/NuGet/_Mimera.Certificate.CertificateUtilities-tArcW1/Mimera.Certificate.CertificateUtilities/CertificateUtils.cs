@@ -191,7 +191,7 @@ namespace Mimera.Certificate.CertificateUtilities
             var subjectKeyPair = GenerateKeyPair(random, aCertificateInput.Strength);
             var issuerKeyPair = DotNetUtilities.GetKeyPair(aIssuerCertificate.PrivateKey);
             var subjectSerialNumber = GenerateSerialNumber(random);
-            var issuerSerialNumber = new BigInteger(aIssuerCertificate.GetSerialNumber());
+            var issuerSerialNumber = new BigInteger(aIssuerCertificate.GetSerialNumber().Reverse().ToArray());
             string issuerName = Regex.Match(aIssuerCertificate.Subject, @"\bCN[^,]*")?.ToString() ?? "";
 
             var certificate = GenerateCertificate(random, 
