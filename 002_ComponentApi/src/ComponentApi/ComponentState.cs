@@ -73,6 +73,27 @@ namespace Mimera.GatewayCore.Api.Component
         /// The warning may be resolved automatically.
         /// </summary>
         [EnumMember]
-        Warning
+        Warning,
+
+        [EnumMember]
+        Paused,
+
+        [EnumMember]
+        Interrupted,
+
+        [EnumMember]
+        Exited,
+
+        /// <summary>ComponentManager: the component is loaded and idle.</summary>
+        Idle = Ready,
+
+        /// <summary>ComponentManager: the component runs.</summary>
+        Running = Activated,
+
+        /// <summary>ComponentManager: the component stopped.</summary>
+        Stopped = Deactivated,
+
+        /// <summary>ComponentManager: the component failed; the gateway stops.</summary>
+        Failed = FatalError
     }
 }

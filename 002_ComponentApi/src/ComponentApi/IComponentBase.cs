@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Mimera.GatewayCore.Api.Adapter;
 using Mimera.GatewayCore.GatewayCoreAbstractApi;
 
 namespace Mimera.GatewayCore.Api.Component

@@ -19,7 +19,59 @@ namespace Mimera.GatewayCore.Api.Adapter
         [EnumMember] Deactivated,
         [EnumMember] FatalError,
         [EnumMember] Error,
-        [EnumMember] Warning
+        [EnumMember] Warning,
+        [EnumMember] Aborted,
+        [EnumMember] Undeployable,
+        [EnumMember] CleanedUp,
+        [EnumMember] Reclaimed,
+
+        /// <summary>DataLinkAdapter's created state.</summary>
+        NONE = Undefined,
+
+        /// <summary>CADashboard's created state.</summary>
+        ServiceCreated = Undefined,
+
+        /// <summary>DataLinkAdapter initialized its services.</summary>
+        INITIALIZING = Init,
+
+        /// <summary>CADashboard initialized its services.</summary>
+        ServiceInitialized = Init,
+
+        /// <summary>DataLinkAdapter loaded its dependencies.</summary>
+        SERVICES_CONNECTED = Loaded,
+
+        /// <summary>CADashboard loaded its dependencies.</summary>
+        ServicesLoaded = Loaded,
+
+        /// <summary>DataLinkAdapter is ready.</summary>
+        READY = Ready,
+
+        /// <summary>CADashboard is ready.</summary>
+        ServiceReady = Ready,
+
+        /// <summary>AdapterManager: the adapter runs (deployment item Active).</summary>
+        Started = Activated,
+
+        /// <summary>DataLinkAdapter runs.</summary>
+        RUNNING = Activated,
+
+        /// <summary>CADashboard runs.</summary>
+        Active = Activated,
+
+        /// <summary>AdapterManager: the adapter stopped (deployment item Inactive).</summary>
+        Stopped = Deactivated,
+
+        /// <summary>AdapterManager: the adapter failed; the gateway stops.</summary>
+        Failed = FatalError,
+
+        /// <summary>DataLinkAdapter failed.</summary>
+        FATAL_ERROR_OCCURED = FatalError,
+
+        /// <summary>DataLinkAdapter failed to initialize.</summary>
+        INITIALIZING_FAILED = Error,
+
+        /// <summary>CADashboard failed to initialize.</summary>
+        ServiceInitializeFailed = Error
     } ;
 
     /*!

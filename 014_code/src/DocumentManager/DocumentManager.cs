@@ -1,5 +1,5 @@
 using Mimera.GatewayCore.Api.Configuration;
-using Mimera.GatewayCoreConfiguration.Exceptions;
+using Mimera.GatewayCore.PDC.Exceptions;
 using Mimera.GatewayCoreConfiguration.Deployment;
 using Microsoft.Extensions.Logging;
 using System;

@@ -5,7 +5,8 @@ using System.IO;
 using System.Linq;
 using Microsoft.Extensions.Logging;
 using Mimera.GatewayCore.Api.Configuration;
-using Mimera.GatewayCoreConfiguration.Exceptions;
+using Mimera.GatewayCore.PDC.Exceptions;
+using GatewayDeploymentException = Mimera.GatewayCore.PDC.Exceptions.GatewayConfigurationException; // the deployment exception joined to the PDC configuration exception
 using Mimera.GatewayCoreConfiguration.DocumentManager;
 using Mimera.GatewayCoreConfiguration.Validate.Signing;
 

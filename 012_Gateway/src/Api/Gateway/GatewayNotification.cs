@@ -12,6 +12,12 @@ namespace Mimera.GatewayCore.Api.Gateway
         [EnumMember]
         Warning,
         [EnumMember]
-        Termination
+        Termination,
+        /// <summary>A critical notification is an alarm.</summary>
+        Critical = Alarm,
+        /// <summary>Raised when the gateway stops.</summary>
+        RequestStopOfGateway = Termination,
+        [EnumMember]
+        Status
     }
 }

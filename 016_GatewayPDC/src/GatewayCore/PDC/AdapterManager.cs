@@ -8,7 +8,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Mimera.GatewayCore.PDC.Configuration;
-using Mimera.GatewayCore.PDC.Extensions;
 using Mimera.GatewayCore.Api.Adapter;
 using Mimera.GatewayCore.Api.Gateway;
 using Mimera.GatewayCore.PDC.Exceptions;

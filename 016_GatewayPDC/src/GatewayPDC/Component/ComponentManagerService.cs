@@ -55,14 +55,14 @@ namespace Mimera.GatewayCore.PDC.Component
                 mComponentManager = new ComponentManager<Api.Component.IManagedComponent>(mCoreLog, mRunLog, serviceHandler);
                 if (mComponentManager == null)
                 {
-                    throw new Exceptions.GatewayServiceException($"Failed to create {nameof(ComponentManager<Api.Component.IManagedComponent>)} in method {nameof(Initialize)}.", mCoreLog);
+                    throw new Exceptions.GatewayServiceException($"Failed to create {nameof(ComponentManager<Api.Component.IManagedComponent>)} in method {nameof(Initialize)}.", mCoreLog, LogLevel.Critical);
                 }
                 mComponentManager.LoadComponents(Api.Configuration.GatewayItem.Library, factory);
             }
             catch (Exception e)
             {
                 mServicesHandler?.TerminationInfo.Add($"Fatal error occurred loading {Api.Configuration.GatewayItem.Library} in {nameof(ComponentManagerService)}: {e.Message}");
-                throw new Exceptions.GatewayServiceException($"{nameof(Exception)} occurred in method {nameof(Initialize)}.", mCoreLog, ex: e);
+                throw new Exceptions.GatewayServiceException($"{nameof(Exception)} occurred in method {nameof(Initialize)}.", mCoreLog, LogLevel.Critical, e);
             }
         }
 
@@ -78,7 +78,7 @@ namespace Mimera.GatewayCore.PDC.Component
             catch (Exception ex)
             {
                 mCoreLog?.LogCritical(ex, $"{nameof(Exception)} occurred in method {nameof(CreateAndRegisterfactory)}.");
-                throw new Exceptions.GatewayServiceException($"{nameof(Exception)} occurred in method {nameof(CreateAndRegisterfactory)}.", mCoreLog, ex: ex);
+                throw new Exceptions.GatewayServiceException($"{nameof(Exception)} occurred in method {nameof(CreateAndRegisterfactory)}.", mCoreLog, LogLevel.Critical, ex);
             }
         }
 
@@ -160,7 +160,7 @@ namespace Mimera.GatewayCore.PDC.Component
             catch (Exception ex)
             {
                 mCoreLog?.LogCritical(ex, $"{nameof(Exception)} occurred in method {nameof(GetComponentInformation)}.");
-                throw new Exceptions.GatewayServiceException($"{nameof(Exception)} occurred in method {nameof(GetComponentInformation)}.", mCoreLog, ex: ex);
+                throw new Exceptions.GatewayServiceException($"{nameof(Exception)} occurred in method {nameof(GetComponentInformation)}.", mCoreLog, LogLevel.Critical, ex);
             }
         }
 
@@ -184,7 +184,7 @@ namespace Mimera.GatewayCore.PDC.Component
             catch (Exception ex)
             {
                 mCoreLog?.LogCritical(ex, $"{nameof(Exception)} occurred in method {nameof(RegisterComponent)}.");
-                throw new Exceptions.GatewayServiceException($"{nameof(Exception)} occurred in method {nameof(RegisterComponent)}.", mCoreLog, ex: ex);
+                throw new Exceptions.GatewayServiceException($"{nameof(Exception)} occurred in method {nameof(RegisterComponent)}.", mCoreLog, LogLevel.Critical, ex);
             }
         }               
 
@@ -210,7 +210,7 @@ namespace Mimera.GatewayCore.PDC.Component
             catch (Exception ex)
             {
                 mCoreLog?.LogCritical(ex, $"{nameof(Exception)} occurred in method {nameof(RegisterComponentData)}.");
-                throw new Exceptions.GatewayServiceException($"{nameof(Exception)} occurred in method {nameof(RegisterComponentData)}.", mCoreLog, ex: ex);
+                throw new Exceptions.GatewayServiceException($"{nameof(Exception)} occurred in method {nameof(RegisterComponentData)}.", mCoreLog, LogLevel.Critical, ex);
             }                     
         }
 
@@ -237,7 +237,7 @@ namespace Mimera.GatewayCore.PDC.Component
             catch (Exception ex)
             {
                 mCoreLog?.LogCritical(ex, $"{nameof(Exception)} occurred in method {nameof(GetComponent)}.");
-                throw new Exceptions.GatewayServiceException($"{nameof(Exception)} occurred in method {nameof(GetComponent)}.", mCoreLog, ex: ex);
+                throw new Exceptions.GatewayServiceException($"{nameof(Exception)} occurred in method {nameof(GetComponent)}.", mCoreLog, LogLevel.Critical, ex);
             }                      
         }
 
@@ -262,7 +262,7 @@ namespace Mimera.GatewayCore.PDC.Component
             catch (Exception ex)
             {
                 mCoreLog?.LogCritical(ex, $"{nameof(Exception)} occurred in method {nameof(GetComponents)}.");
-                throw new Exceptions.GatewayServiceException($"{nameof(Exception)} occurred in method {nameof(GetComponents)}.", mCoreLog, ex: ex);
+                throw new Exceptions.GatewayServiceException($"{nameof(Exception)} occurred in method {nameof(GetComponents)}.", mCoreLog, LogLevel.Critical, ex);
             }                      
         }
         #endregion Public methods

@@ -11,14 +11,12 @@ using System.Text;
 using System.Threading.Tasks;
 using Mimera.GatewayCore.Api.Adapter;
 using Mimera.GatewayCore.Api.Configuration;
-using Mimera.GatewayCore.Exceptions;
 using Mimera.GatewayCore.GatewayLogger;
 using Mimera.GatewayCore.PDC.Admin;
 using Mimera.GatewayCore.PDC.Client;
 using Mimera.GatewayCore.PDC.Component;
 using Mimera.GatewayCore.PDC.DataSource;
 using Mimera.GatewayCore.PDC.Exceptions;
-using Mimera.GatewayCore.PDC.Event;
 using Mimera.GatewayCoreConfiguration;
 using Mimera.GatewayCoreConfiguration.Deployment;
 using Microsoft.Extensions.Logging;
@@ -32,8 +30,8 @@ namespace Mimera.GatewayCore.PDC.Configuration
     {
         #region Private
 
-        private static readonly ILogger mRunLog = Logger.CreateRunLogger(typeof(ConfigurationManagerService));
-        private static readonly ILogger mCoreLog = Logger.CreateCoreLogger(typeof(ConfigurationManagerService));
+        private static readonly ILogger mRunLog = GatewayLogger.Logger.CreateRunLogger(typeof(ConfigurationManagerService));
+        private static readonly ILogger mCoreLog = GatewayLogger.Logger.CreateCoreLogger(typeof(ConfigurationManagerService));
 
         /// <summary>
         /// Dictionary containing state transition timer default values. Default values are used if they are not set in app.config.
@@ -301,7 +299,7 @@ namespace Mimera.GatewayCore.PDC.Configuration
             catch (Exception ex)
             {
                 throw new GatewayConfigurationException(
-                    $"{nameof(CreateConfigurator)}(): An exception was thrown.", mCoreLog, coreLogLevel: LogLevel.Critical, ex);
+                    $"{nameof(CreateConfigurator)}(): An exception was thrown.", mCoreLog, logLevel: LogLevel.Critical, ex);
             }
         }
 
@@ -334,7 +332,7 @@ namespace Mimera.GatewayCore.PDC.Configuration
             catch (Exception ex)
             {
                 throw new GatewayConfigurationException(
-                    $"{nameof(Initialize)}(): An exception was thrown.", mCoreLog, coreLogLevel: LogLevel.Critical, ex);
+                    $"{nameof(Initialize)}(): An exception was thrown.", mCoreLog, logLevel: LogLevel.Critical, ex);
             }
         }
 
@@ -518,14 +516,14 @@ namespace Mimera.GatewayCore.PDC.Configuration
                 {
                     throw new GatewayConfigurationException(
                         $"{nameof(GetDeploymentInformation)}(): failed to retrieve information from deploy items. Cause: A task spawned threw an exception.",
-                        mCoreLog, coreLogLevel: LogLevel.Critical);
+                        mCoreLog, logLevel: LogLevel.Critical);
                 }
             }
             catch (Exception ex)
             {
                 mRunLog.LogError($"{nameof(GetDeploymentInformation)}(): An exception was thrown retrieving information from deploy items. Cause: {ex.Message}");
                 throw new GatewayConfigurationException(
-                    $"{nameof(GetDeploymentInformation)}(): An exception was thrown retrieving information from deploy items.", mCoreLog, coreLogLevel: LogLevel.Critical, ex);
+                    $"{nameof(GetDeploymentInformation)}(): An exception was thrown retrieving information from deploy items.", mCoreLog, logLevel: LogLevel.Critical, ex);
             }
         }
 
@@ -735,7 +733,7 @@ namespace Mimera.GatewayCore.PDC.Configuration
             catch (Exception ex)
             {
                 throw new GatewayConfigurationException(
-                       $"{nameof(Exception)} occurred in method {nameof(GetDeploymentStructure)}.", mCoreLog, coreLogLevel: LogLevel.Critical, ex);
+                       $"{nameof(Exception)} occurred in method {nameof(GetDeploymentStructure)}.", mCoreLog, logLevel: LogLevel.Critical, ex);
             }
         }
 
@@ -784,7 +782,7 @@ namespace Mimera.GatewayCore.PDC.Configuration
             catch (Exception ex)
             {
                 throw new GatewayConfigurationException(
-                        $"{nameof(HasConfiguration)}(): An exception was thrown.", mCoreLog, coreLogLevel: LogLevel.Critical, ex);
+                        $"{nameof(HasConfiguration)}(): An exception was thrown.", mCoreLog, logLevel: LogLevel.Critical, ex);
             }
         }
 

@@ -1,7 +1,7 @@
 using Mimera.GatewayCore.Api.Configuration;
 using Mimera.GatewayCore.Api.Queue;
 using Mimera.GatewayCoreConfiguration.DocumentManager;
-using Mimera.GatewayCoreConfiguration.Exceptions;
+using Mimera.GatewayCore.PDC.Exceptions;
 using Mimera.GatewayCoreConfiguration.Validate;
 using Microsoft.Extensions.Logging;
 using System;

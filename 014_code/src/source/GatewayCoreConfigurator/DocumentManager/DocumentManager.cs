@@ -1,7 +1,8 @@
 using Mimera.GatewayCore.Api.Configuration;
 using Mimera.GatewayCoreConfiguration.Deployment;
 using Mimera.GatewayCoreConfiguration.Deserialized;
-using Mimera.GatewayCoreConfiguration.Exceptions;
+using Mimera.GatewayCore.PDC.Exceptions;
+using GatewayDeploymentException = Mimera.GatewayCore.PDC.Exceptions.GatewayConfigurationException; // the deployment exception joined to the PDC configuration exception
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;

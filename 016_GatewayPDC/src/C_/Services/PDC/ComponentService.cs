@@ -93,7 +93,7 @@ namespace Mimera.GatewayCore.PDC
             catch (Exception exception)
             {
                 mCoreLog?.LogCritical(exception: exception, message: FormattableString.Invariant($"{nameof(Exception)} occurred in method {nameof(AddComponent)}."));
-                throw new GatewayServiceException(message: FormattableString.Invariant($"{nameof(Exception)} occurred in method {nameof(AddComponent)}."), coreLog: mCoreLog, logLevel: LogLevel.Critical, innerException: exception);
+                throw new GatewayServiceException(logMessage: FormattableString.Invariant($"{nameof(Exception)} occurred in method {nameof(AddComponent)}."), logger: mCoreLog, logLevel: LogLevel.Critical, innerException: exception);
             }
         }
 
@@ -125,7 +125,7 @@ namespace Mimera.GatewayCore.PDC
             catch (Exception exception)
             {
                 mCoreLog?.LogCritical(exception: exception, message: FormattableString.Invariant($"{nameof(Exception)} occurred in method {nameof(RemoveComponent)}."));
-                throw new GatewayServiceException(message: FormattableString.Invariant($"{nameof(Exception)} occurred in method {nameof(RemoveComponent)}."), coreLog: mCoreLog, logLevel: LogLevel.Critical, innerException: exception);
+                throw new GatewayServiceException(logMessage: FormattableString.Invariant($"{nameof(Exception)} occurred in method {nameof(RemoveComponent)}."), logger: mCoreLog, logLevel: LogLevel.Critical, innerException: exception);
             }
         }
 
@@ -174,7 +174,7 @@ namespace Mimera.GatewayCore.PDC
             catch (Exception exception)
             {
                 mCoreLog?.LogCritical(exception: exception, message: FormattableString.Invariant($"{nameof(Exception)} occurred in method {nameof(AddComponentData)}."));
-                throw new GatewayServiceException(message: FormattableString.Invariant($"{nameof(Exception)} occurred in method {nameof(AddComponentData)}."), coreLog: mCoreLog, logLevel: LogLevel.Critical, innerException: exception);
+                throw new GatewayServiceException(logMessage: FormattableString.Invariant($"{nameof(Exception)} occurred in method {nameof(AddComponentData)}."), logger: mCoreLog, logLevel: LogLevel.Critical, innerException: exception);
             }
         }
 

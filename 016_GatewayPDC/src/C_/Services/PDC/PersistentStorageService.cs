@@ -51,7 +51,7 @@ namespace Mimera.GatewayCore.PDC
             catch (GatewayStorageException e)
             {
                 throw new GatewayServiceException(
-                    message: $"{nameof(Initialize)}: Failed to initialize service. Cause: {e.Message}", coreLog: mCoreLog, logLevel: LogLevel.Critical, innerException: e);
+                    logMessage: $"{nameof(Initialize)}: Failed to initialize service. Cause: {e.Message}", logger: mCoreLog, logLevel: LogLevel.Critical, innerException: e);
             }
         }
 

@@ -89,7 +89,7 @@ namespace Mimera.GatewayCore.PDC
                     throw new GatewayFatalErrorException(message);
                 }
 
-                var result = ValidatorPattern[currentState][(int)requestedState].Equals('1') ? StateValidatorResult.Granted : StateValidatorResult.RequestDenied;
+                var result = ValidatorPattern[currentState][(int)requestedState].Equals('1') ? StateValidatorResult.RequestGranted : StateValidatorResult.RequestRejected;
 
                 return result;
             }
@@ -111,20 +111,20 @@ namespace Mimera.GatewayCore.PDC
             {
                 ValidatorPattern = new Dictionary<GatewayState, string>()
                 {
-                    { GatewayState.Configuring, "01000000000010" },
-                    { GatewayState.Configured, "00100000000010" },
-                    { GatewayState.ConfigureReject, "00010000000010" },
-                    { GatewayState.CheckInstall, "00001000000010" },
-                    { GatewayState.CheckInstallRolback, "00000100000010" },
-                    { GatewayState.Installing, "00000010000110" },
-                    { GatewayState.Installed, "00000001011110" },
-                    { GatewayState.Paused, "00000000110010" },
-                    { GatewayState.PauseFault, "00000000010010" },
-                    { GatewayState.Running, "00000000001111" },
-                    { GatewayState.Resuming, "00000000000111" },
-                    { GatewayState.Pausing, "00000000000011" },
-                    { GatewayState.Idle, "00000000000001" },
-                    { GatewayState.Faulted, "00000000000000" },
+                    { GatewayState.Undefined, "01000000000010" },
+                    { GatewayState.CreateServices, "00100000000010" },
+                    { GatewayState.ServicesReady, "00010000000010" },
+                    { GatewayState.Initializing, "00001000000010" },
+                    { GatewayState.InitConfiguration, "00000100000010" },
+                    { GatewayState.Initialized, "00000010000110" },
+                    { GatewayState.DeployConfiguration, "00000001011110" },
+                    { GatewayState.InitQueues, "00000000110010" },
+                    { GatewayState.InitRouting, "00000000010010" },
+                    { GatewayState.Loading, "00000000001111" },
+                    { GatewayState.Loaded, "00000000000111" },
+                    { GatewayState.Started, "00000000000011" },
+                    { GatewayState.Terminating, "00000000000001" },
+                    { GatewayState.Terminate, "00000000000000" },
                 };
             }
             catch (Exception e)

@@ -1,5 +1,4 @@
 using System;
-using Mimera.GatewayCore.Api.Diagnostic;
 using Mimera.GatewayCore.Api.Gateway;
 
 namespace Mimera.GatewayCore.PDC.Reports

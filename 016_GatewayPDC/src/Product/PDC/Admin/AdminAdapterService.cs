@@ -181,7 +181,7 @@ namespace Mimera.GatewayCore.PDC.Admin
 
 			try
 			{
-				AddAdapter<IAdminAdapter>(adapter);
+				AddAdapter(adapter);
 			}
 			catch (Exception e)
 			{

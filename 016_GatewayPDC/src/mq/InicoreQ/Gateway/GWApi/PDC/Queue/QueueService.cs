@@ -10,7 +10,6 @@ using Mimera.GatewayCore.PDC.Configuration;
 using Mimera.GatewayCore.Api.Configuration;
 using Mimera.GatewayCore.Api.Queue;
 using Mimera.GatewayCore.PDC.Reports;
-using Mimera.GatewayCore.PDC.Loader;
 using Microsoft.Extensions.Logging;
 using Mimera.GatewayCore.Api.Gateway;
 using System.Threading.Tasks;

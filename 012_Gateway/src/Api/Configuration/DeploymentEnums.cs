@@ -1,0 +1,83 @@
+namespace Mimera.GatewayCore.Api.Configuration
+{
+    /// <summary>
+    /// The deployment state of a deployment item.
+    /// </summary>
+    public enum DeployItemState
+    {
+        None,
+        Undefined,
+        UnDeployed,
+        Idle,
+        Configured,
+        Loaded,
+        Dispatched,
+        Deployed,
+        Ready,
+        Go,
+        Started,
+        Running,
+        Active,
+        Inactive,
+        Paused,
+        PausedAndResumed,
+        Suspend,
+        Suspended,
+        Interrupted,
+        Stopped,
+        Exited,
+        Aborted,
+        Failed,
+        Undeployable,
+        Reclaimed,
+        Cleaned,
+        Terminate,
+        ConfigurationSuccess,
+        ConfigurationFailure,
+        ComponentSuccess,
+        ComponentFailure,
+        FetchQueueFailure,
+        DepositQueueFailure
+    }
+
+    /// <summary>
+    /// The configurations the gateway can hold.
+    /// </summary>
+    public enum ConfigurationType
+    {
+        /// <summary>The deployment documents (DeployItems and MessageRouting).</summary>
+        ConfigXml,
+        /// <summary>Joins the gateway's name for its deployment configuration with <see cref="ConfigXml"/>.</summary>
+        Gateway = ConfigXml,
+        /// <summary>Joins the loaders' name for the deployment configuration with <see cref="ConfigXml"/>.</summary>
+        Deployment = ConfigXml
+    }
+
+    /// <summary>
+    /// The settings the control unit hands to the gateway core.
+    /// </summary>
+    public enum DeploymentSetting
+    {
+        ControlUnitId,
+        /// <summary>Joins the gateway's name of the executing program with the control unit's <see cref="ControlUnitId"/>.</summary>
+        ExecutingAssembly = ControlUnitId,
+        ControlUnitDeployItemsDocument,
+        /// <summary>Joins the control unit's mandatory document (the DeployItems) with <see cref="ControlUnitDeployItemsDocument"/>.</summary>
+        MandatoryConfiguration = ControlUnitDeployItemsDocument,
+        ControlUnitMessageRoutingDocument,
+        /// <summary>Joins the control unit's optional document (the MessageRouting) with <see cref="ControlUnitMessageRoutingDocument"/>.</summary>
+        OptionalConfiguration = ControlUnitMessageRoutingDocument,
+        DataDirectory,
+        /// <summary>Joins the control unit's data folder with the gateway's <see cref="DataDirectory"/>.</summary>
+        DataDirectoryPath = DataDirectory,
+        TraceLog
+    }
+
+    /// <summary>
+    /// The documents whose versions are compared for compatibility.
+    /// </summary>
+    public enum DeploymentDocument
+    {
+        GatewayServiceFile
+    }
+}
