@@ -256,7 +256,7 @@ namespace Mimera.GatewayCoreConfiguration.DocumentManager
                             {
                                 Owner = route.Owner,
                                 Type = @"Supplier",
-                                Channel = sink.Channel ?? string.Empty,
+                                Channel = sink.Channel ?? "Any",
                                 Routing = true,
                                 Name = sink.Name,
                                 GUID = sink.Name,

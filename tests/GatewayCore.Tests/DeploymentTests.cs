@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Mimera.GatewayCore.Api.Configuration;
+using Mimera.GatewayCoreConfiguration;
+using Xunit;
+
+namespace GatewayCore.Tests
+{
+    /// <summary>G3: deployment documents become deployment items, queues and subscriptions.</summary>
+    public class DeploymentTests
+    {
+        internal const string DeployItems = @"<ControlUnitDeployItems><Format version=""2.0.0.0""/><DeploymentItems>
+  <DeployItem><ItemType>Supplier</ItemType><ItemName>Producer</ItemName><ItemApiFactory>ProducerFactory</ItemApiFactory></DeployItem>
+  <DeployItem><ItemType>Consumer</ItemType><ItemName>Receiver</ItemName></DeployItem>
+</DeploymentItems></ControlUnitDeployItems>";
+
+        internal const string MessageRouting = @"<ControlUnitMessageRouting><Format version=""3.0.0.0""/><MessageRouting><MessageRoutes>
+  <MessageRoute Owner=""Receiver""><RouteSink Name=""ReceiverQueue"" Capacity=""1000"" WarningLevel=""500"" ErrorLevel=""800"" Monitoring=""true"">
+    <MessageSubscriptions><MessageSubscription Name=""Measurement""><AcceptedPublishers><AcceptedPublisher Name=""Producer""/></AcceptedPublishers></MessageSubscription></MessageSubscriptions>
+  </RouteSink></MessageRoute>
+</MessageRoutes></MessageRouting></ControlUnitMessageRouting>";
+
+        internal static IDictionary<DeploymentSetting, string> Write(string deployItems, string messageRouting)
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "gw-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "DeployItems.xml"), deployItems);
+            File.WriteAllText(Path.Combine(folder, "MessageRouting.xml"), messageRouting);
+            return new Dictionary<DeploymentSetting, string>
+            {
+                { DeploymentSetting.ControlUnitDeployItemsDocument, Path.Combine(folder, "DeployItems.xml") },
+                { DeploymentSetting.ControlUnitMessageRoutingDocument, Path.Combine(folder, "MessageRouting.xml") },
+                { DeploymentSetting.DataDirectory, folder }
+            };
+        }
+
+        [Fact]
+        public void DeployedDocumentsGiveItemsQueuesAndSubscriptions()
+        {
+            using (var configurator = new GatewayCoreConfigurator(false))
+            {
+                configurator.Initialize();
+                configurator.Deploy(Write(DeployItems, MessageRouting));
+                var deployment = configurator.GatewayDeploymentUtility;
+
+                Assert.Equal(new[] { "Producer", "Receiver" }, deployment.GetValidDeploymentItems().Select(x => x.Name));
+                Assert.Equal("ProducerFactory", deployment.GetPublishedApiFactory(GatewayItem.Supplier, "Producer"));
+
+                var supplier = Assert.Single(deployment.GetSupplierQueues());
+                Assert.Equal(("Receiver", "ReceiverQueue", "1000"), (supplier.Owner, supplier.GUID, supplier.Capacity));
+                Assert.Equal(new[] { "Producer" }, supplier.Subscriptions["Measurement"]);
+
+                var deposit = Assert.Single(deployment.GetDepositQueues());
+                Assert.Equal(("Producer", "ReceiverQueue", supplier.Channel), (deposit.Owner, deposit.GUID, deposit.Channel));
+            }
+        }
+
+        [Fact]
+        public void DocumentWithWrongFormatVersionIsRefused()
+        {
+            using (var configurator = new GatewayCoreConfigurator(false))
+            {
+                configurator.Initialize();
+                var settings = Write(DeployItems.Replace("2.0.0.0", "1.0.0.0"), MessageRouting);
+                Assert.ThrowsAny<Exception>(() => configurator.Deploy(settings));
+                Assert.False(configurator.GatewayDeploymentUtility.HasDeploymentItems);
+            }
+        }
+    }
+}
