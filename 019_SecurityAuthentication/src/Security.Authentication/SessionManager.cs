@@ -15,8 +15,7 @@ namespace Mimera.UNICORN.Security.Authentication
         /// <returns>
         /// retrieves the number of milliseconds that have elapsed since the system was started.
         /// </returns>
-        [DllImport("kernel32.dll")]
-        public static extern ulong GetTickCount64();
+        public static ulong GetTickCount64() => (ulong)(System.Diagnostics.Stopwatch.GetTimestamp() * 1000.0 / System.Diagnostics.Stopwatch.Frequency); // managed monotonic clock in place of kernel32
 
         #endregion
 
