@@ -9,13 +9,13 @@ namespace Mimera.UNICORN.Security.AuditLogging
     {
         public void Log(string prefix, string message)
         {
-            Console.Write($"[{prefix}] {message}");
+            Console.WriteLine($"[{prefix}] {message}");
         }
 
 
         public void Trace(string prefix, string message)
         {
-            Console.Write($"[{prefix}-TRACE] {message}");
+            Console.WriteLine($"[{prefix}-TRACE] {message}");
         }
     }
 }

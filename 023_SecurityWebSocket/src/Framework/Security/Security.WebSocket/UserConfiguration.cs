@@ -60,7 +60,7 @@ namespace Mimera.UNICORN.Security.WebSocket
                 {
                     throw new WsException("Bad user configuration: contains empty elements,  content: " + user);
                 }
-                accessControl.AddUser(userId, password, realm);
+                accessControl.AddUser(userId, realm, password);
 
                 string[] roles = properties[3].Split(',');
                 if(roles.Length < 1)
