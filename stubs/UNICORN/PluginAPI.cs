@@ -1,0 +1,156 @@
+// Stands in for UNICORN's plug-in API assemblies (GE.Healthcare.UNICORN.PluginAPI and .GeneralPurposeAPI): the plug-in
+// contracts the host composes, the API factory registry (AbstractAPIFactory.UniqueInstance) with UNICORN's default
+// factory, and the UNICORN log messages that factory hands to plug-ins. Only the members the plug-ins call.
+using System;
+using System.Collections.Generic;
+using GE.Healthcare.UNICORN.PluginAPI;
+using InstrumentSimulation;
+
+namespace GE.Healthcare.UNICORN.GeneralPurposeAPI
+{
+    /// <summary>Marks an API handed out by an API factory.</summary>
+    public interface IGeneralAPI
+    {
+    }
+
+    /// <summary>A factory of APIs.</summary>
+    public interface IAPIFactory
+    {
+        TAPIType GetAPIImplementation<TAPIType>() where TAPIType : class, IGeneralAPI;
+    }
+
+    /// <summary>The registry of API factories: UNICORN's default factory and the factories plug-ins register by name.</summary>
+    public abstract class AbstractAPIFactory
+    {
+        private readonly Dictionary<string, IAPIFactory> mFactories = new Dictionary<string, IAPIFactory>();
+
+        /// <summary>The one registry of the process.</summary>
+        public static AbstractAPIFactory UniqueInstance { get; } = new Registry();
+
+        /// <summary>UNICORN's own factory; set when the instrument server is published.</summary>
+        internal IAPIFactory DefaultFactory { get; set; }
+
+        public IAPIFactory GetAPIFactory()
+        {
+            return DefaultFactory;
+        }
+
+        public IAPIFactory GetAPIFactory(string factoryName)
+        {
+            lock (mFactories)
+            {
+                return mFactories.TryGetValue(factoryName, out IAPIFactory factory) ? factory : null;
+            }
+        }
+
+        public void RegisterAPIFactory(string factoryName, IAPIFactory factory)
+        {
+            lock (mFactories)
+            {
+                mFactories[factoryName] = factory;
+            }
+        }
+
+        private sealed class Registry : AbstractAPIFactory
+        {
+        }
+    }
+}
+
+namespace GE.Healthcare.UNICORN.PluginAPI
+{
+    using GE.Healthcare.UNICORN.GeneralPurposeAPI;
+
+    /// <summary>A plug-in UNICORN composes by contract name, initializes at start and disposes at exit.</summary>
+    public interface IUNICORNPlugin : IDisposable
+    {
+        string ContractName { get; }
+        string PluginName { get; }
+        void Initialize();
+    }
+
+    /// <summary>A plug-in of the PDC layer.</summary>
+    public interface IPDCPlugin : IUNICORNPlugin
+    {
+        TPluginType GetTypedPlugin<TPluginType>() where TPluginType : class, IPDCPlugin;
+    }
+
+    /// <summary>A plug-in that creates custom GUI items by identifier.</summary>
+    public interface IPluginWithCustomItem<T> : IUNICORNPlugin
+    {
+        T CreateCustomItem(string identifier);
+    }
+
+    /// <summary>Marks an API handed out to a given plug-in.</summary>
+    public interface IPluginAPI
+    {
+    }
+
+    /// <summary>A factory of per-plug-in APIs.</summary>
+    public interface IPluginAPIFactory : IAPIFactory
+    {
+        TAPIType GetAPIImplementation<TAPIType>(IUNICORNPlugin thePlugin) where TAPIType : class, IPluginAPI;
+    }
+
+    /// <summary>Writes to the UNICORN log.</summary>
+    public interface ILogTextMessageAPI : IPluginAPI
+    {
+        void LogErrorToUNICORNLog(string message);
+        void LogErrorToUNICORNLog(string message, Exception exception);
+        void LogWarningToUNICORNLog(string message);
+    }
+
+    /// <summary>UNICORN's default factory: the APIs UNICORN itself gives each plug-in.</summary>
+    internal class PDCAPIFactory : IPluginAPIFactory
+    {
+        private readonly InstrumentServer mServer;
+
+        internal PDCAPIFactory(InstrumentServer server)
+        {
+            mServer = server;
+        }
+
+        public TAPIType GetAPIImplementation<TAPIType>() where TAPIType : class, IGeneralAPI
+        {
+            return null;
+        }
+
+        public TAPIType GetAPIImplementation<TAPIType>(IUNICORNPlugin thePlugin) where TAPIType : class, IPluginAPI
+        {
+            if (typeof(TAPIType) == typeof(ILogTextMessageAPI))
+            {
+                return new LogTextMessage(mServer, thePlugin?.PluginName) as TAPIType;
+            }
+
+            return null;
+        }
+    }
+
+    /// <summary>The UNICORN log as one plug-in writes to it.</summary>
+    internal class LogTextMessage : ILogTextMessageAPI
+    {
+        private readonly InstrumentServer mServer;
+        private readonly string mSource;
+
+        internal LogTextMessage(InstrumentServer server, string source)
+        {
+            mServer = server;
+            mSource = source;
+        }
+
+        public void LogErrorToUNICORNLog(string message)
+        {
+            mServer.Log("Error", mSource, message, null);
+        }
+
+        public void LogErrorToUNICORNLog(string message, Exception exception)
+        {
+            mServer.Log("Error", mSource, message, exception);
+        }
+
+        public void LogWarningToUNICORNLog(string message)
+        {
+            mServer.Log("Warning", mSource, message, null);
+        }
+    }
+}
