@@ -39,7 +39,11 @@ namespace UNICORNExtendedAPI
         /// <summary>
         /// Evaluation2 application
         /// </summary>
-        Evaluation2
+        Evaluation2,
+        /// <summary>
+        /// Instrument server
+        /// </summary>
+        InstrumentServer
     }
 
     /// <summary>
@@ -66,7 +70,17 @@ namespace UNICORNExtendedAPI
         /// <summary>
         /// Custom type
         /// </summary>
-        Custom
+        Custom,
+        /// <summary>
+        /// Daily type, by day
+        /// </summary>
+        Day = Daily,
+        AggregateByDay = Daily,
+        /// <summary>
+        /// Monthly type, by month
+        /// </summary>
+        Month = Monthly,
+        AggregateByMonth = Monthly
     }
 
     public interface IUNICORNExtendedAPI: IPluginAPI, IGeneralAPI

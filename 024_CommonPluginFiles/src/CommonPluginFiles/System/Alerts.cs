@@ -18,7 +18,11 @@ namespace UNICORNExtendedAPI
         /// <summary>
         /// Error alert
         /// </summary>
-        Error = 2
+        Error = 2,
+        /// <summary>
+        /// Message alert
+        /// </summary>
+        Message = 3
     }
 
     /// <summary>
