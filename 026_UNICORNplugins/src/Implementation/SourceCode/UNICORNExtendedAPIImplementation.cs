@@ -591,7 +591,7 @@ namespace UNICORNExtended
 
         public object GetUserSettingValue(string settingIdentifier, string userName, UNICORNExtendedAPI.ApplicationTypeName applicationTypeName)
         {
-            GE.Healthcare.UNICORN.Common.Data.ApplicationTypeName appTypeName = applicationTypeName;
+            GE.Healthcare.UNICORN.Common.Data.ApplicationTypeName appTypeName = (GE.Healthcare.UNICORN.Common.Data.ApplicationTypeName)Enum.Parse(typeof(GE.Healthcare.UNICORN.Common.Data.ApplicationTypeName), applicationTypeName.ToString());
             var userSettingCollection = this.Session.GetUserService().GetUserSettings(settingIdentifier, userName, appTypeName);
             var userSetting = userSettingCollection.GetUserSettings(userName);
             return userSetting.UserSettingsValue;

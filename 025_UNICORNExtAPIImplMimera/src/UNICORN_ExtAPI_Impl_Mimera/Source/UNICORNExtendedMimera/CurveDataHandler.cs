@@ -111,7 +111,7 @@ namespace UNICORNExtended
         public void NewRunStarted(DateTimeOffset runStarted)
         {
             mRunStarted = runStarted;
-            mAccumulatedRunTime = (DateTimeOffset.UtcNow - runStarted).Seconds;
+            mAccumulatedRunTime = (DateTimeOffset.UtcNow - runStarted).TotalSeconds;
 
             ResetScanFrequencyMapping();
         }
