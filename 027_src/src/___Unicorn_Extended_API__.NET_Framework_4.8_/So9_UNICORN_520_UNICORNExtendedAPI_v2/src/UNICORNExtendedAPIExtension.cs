@@ -50,7 +50,7 @@ namespace Mimera.UNICORN.Extensions.UNICORNExtendedAPIExtension
 
         private static Boolean IsMimeraVersion()
         {
-            String strISPath = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).FullName + "\\" + UNICORN_IS_NAME;
+            String strISPath = Path.Combine(new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).FullName, UNICORN_IS_NAME);
             if (!File.Exists(strISPath))
             {
                 throw new FileNotFoundException("UNICORN instrument server not found");
