@@ -268,10 +268,14 @@ namespace UNICORNHost
             }
             else if (value is IEnumerable list && !(value is string))
             {
+                bool empty = true;
                 foreach (object item in list)
                 {
                     Print(item, indent + "- ");
+                    empty = false;
                 }
+
+                Console.Write(empty ? indent + "(none)" + Environment.NewLine : string.Empty);
             }
             else if (value == null || value is string || value.GetType().IsValueType)
             {
