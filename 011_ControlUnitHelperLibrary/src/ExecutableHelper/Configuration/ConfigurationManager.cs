@@ -166,7 +166,7 @@ namespace Mimera.ExecutableHelper.Configuration
             catch (Exception exception)
             {
                 Utilities.RunLog?.LogError(
-                    FormattableString.Invariant($"{nameof(GetAppConfigFile)} - Could not read the app.config file." +
+                    string.Concat($"{nameof(GetAppConfigFile)} - Could not read the app.config file." +
                     $" Attempted assembly location: {exeConfigPath}." +
                     $" Exception: {exception}."));
                 return string.Empty;

@@ -6,17 +6,22 @@ namespace Mimera.GatewayCore.Api.Configuration
     public enum DeployItemState
     {
         None,
-        Undefined,
         UnDeployed,
+        /// <summary>Deployed and ready: DocumentManager leaves every item so.</summary>
         Idle,
-        Configured,
-        Loaded,
+        /// <summary>The adapter loader's state before loading: joined with <see cref="Idle"/>.</summary>
+        Undefined = Idle,
+        /// <summary>The component loader's state before loading: joined with <see cref="Idle"/>.</summary>
+        Configured = Idle,
+        /// <summary>A loaded plug-in; joined with <see cref="Idle"/> so that items without a library (queue owners) count as loaded.</summary>
+        Loaded = Idle,
+        /// <summary>StartPdc starts when every item is loaded: joined with <see cref="Loaded"/>.</summary>
+        Running = Idle,
         Dispatched,
         Deployed,
         Ready,
         Go,
         Started,
-        Running,
         Active,
         Inactive,
         Paused,

@@ -257,10 +257,10 @@ namespace Mimera.GatewayCore
                 mCoreLog.LogError("Gateway Core failed to initialize.");
 
                 mServiceHandler.TerminationInfo.Add($"Fatal error occurred at during initialize of Gateway Core: { e.Message }");
-                mServiceHandler.State = GatewayState.Initialized;
+                InitializedWithError = true;
                 IsInitialized = true;
                 IsInitializing = false;
-                InitializedWithError = true;
+                mServiceHandler.State = GatewayState.Initialized;
             }
         }
 
