@@ -1,33 +1,72 @@
+using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Xml;
 using Mimera.GatewayCore;
 using Mimera.GatewayCore.Api.Gateway;
+using Mimera.GatewayCore.Api.PersistentStorage;
+using Mimera.GatewayCore.DMC;
+using Mimera.GatewayCore.GatewayCoreAbstractApi;
 using Xunit;
 
 namespace GatewayCore.Tests
 {
-    /// <summary>G1 and G2: the control unit and the gateway core's life cycle.</summary>
-    public class LifeCycleTests
+    /// <summary>Runs the control unit once, as a user does: start, wait for the deployment, Enter.</summary>
+    public sealed class ControlUnitRun
     {
-        [Fact]
-        public void ControlUnitStartsFromItsManifestAndStopsOnEnter()
+        public readonly string Output;
+        public readonly int ExitCode;
+        public readonly string DataFolder = "/tmp/Mimera/Mimera.ControlUnit";
+
+        public ControlUnitRun()
         {
-            var exe = Path.Combine(Path.GetDirectoryName(typeof(LifeCycleTests).Assembly.Location), "Mimera.ControlUnit.exe");
+            if (Directory.Exists(DataFolder)) Directory.Delete(DataFolder, true);
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Mimera.ControlUnit.exe");
             var start = new ProcessStartInfo("mono", $"\"{exe}\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
             using (var process = Process.Start(start))
             {
-                string line, output = "";
+                string line;
                 while ((line = process.StandardOutput.ReadLine()) != null && !line.Contains("Gateway Core deployed."))
                 {
-                    output += line + "\n";
+                    Output += line + "\n";
                 }
-                Assert.True(line != null, output);
+                Output += line + "\n";
                 process.StandardInput.WriteLine();
-                var rest = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(30000));
-                Assert.Equal(0, process.ExitCode);
-                Assert.Contains("Gateway Core termination.", rest);
+                Output += process.StandardOutput.ReadToEnd();
+                process.WaitForExit(30000);
+                ExitCode = process.ExitCode;
             }
+        }
+    }
+
+    /// <summary>G1, G2, G11, G12: the control unit, the gateway core's life cycle, logging and storage.</summary>
+    public class LifeCycleTests : IClassFixture<ControlUnitRun>
+    {
+        private readonly ControlUnitRun mRun;
+
+        public LifeCycleTests(ControlUnitRun run)
+        {
+            mRun = run;
+        }
+
+        [Fact]
+        public void ControlUnitStartsFromItsManifestAndStopsOnEnter()
+        {
+            Assert.Contains("Gateway Core initialized.", mRun.Output);
+            Assert.Contains("Gateway Core deployed.", mRun.Output);
+            Assert.Contains("Gateway Core termination.", mRun.Output);
+            Assert.Equal(0, mRun.ExitCode);
+        }
+
+        [Fact]
+        public void RunLogReachesItsAppenderAndCategoryFiltersApply()
+        {
+            var runLog = File.ReadAllText(Path.Combine(mRun.DataFolder, "Logs", "RunLog.txt"));
+            var coreLog = File.ReadAllLines(Path.Combine(mRun.DataFolder, "Logs", "CoreLog.txt"));
+            Assert.Contains("INFO  ControlUnit: \"Mimera.ControlUnit\" - Gateway Core deployed.", runLog);
+            Assert.Contains(coreLog, line => line.Contains("DEBUG ServicesHandler:"));
+            Assert.DoesNotContain(coreLog, line => line.Contains("DEBUG") && !line.Contains("DEBUG ServicesHandler:"));
         }
 
         [Fact]
@@ -45,8 +84,34 @@ namespace GatewayCore.Tests
 
                 gateway.Core.Stop();
                 Assert.True(gateway.Core.IsStopped);
-                Assert.Contains(GatewayState.TerminationPendingTransitionToStopped, gateway.States);
+                Assert.True(Gateway.WaitFor(() => { lock (gateway.States) return gateway.States.Contains(GatewayState.TerminationPendingTransitionToStopped); }));
             }
+        }
+
+        [Fact]
+        public void ModuleDataSavedTwiceReadsBackAsCurrentAndLastWorking()
+        {
+            string dataFolder;
+            using (var gateway = Gateway.Start(DeploymentTests.DeployItems, DeploymentTests.MessageRouting))
+            {
+                dataFolder = gateway.ConfigurationSettings[Mimera.GatewayCore.Api.Configuration.DeploymentSetting.DataDirectory];
+                var storage = GatewayCoreAbstractApiFactory.UniqueInstance.GetApiFactory("GatewayDataSourceAPIFactory").GetApiImplementation<IPersistentStorage>();
+                Assert.True(storage.SaveModuleData("Producer", Node("<Settings run=\"1\" />").CreateNavigator()));
+                Assert.True(storage.SaveModuleData("Producer", Node("<Settings run=\"2\" />").CreateNavigator()));
+            }
+
+            GatewayStorage.DataDirectoryPath = dataFolder;
+            var module = new GatewayStorage("db.xml").FindModuleByName("Producer");
+            Assert.Equal("<Settings run=\"2\" />", module.CurrentData);
+            Assert.Equal("<Settings run=\"1\" />", module.LastWorkingData);
+            Assert.True(File.Exists(Path.Combine(dataFolder, "DB", "db.xml")));
+        }
+
+        private static XmlNode Node(string xml)
+        {
+            var document = new XmlDocument();
+            document.LoadXml(xml);
+            return document.DocumentElement;
         }
     }
 }
