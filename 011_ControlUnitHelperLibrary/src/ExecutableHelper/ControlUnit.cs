@@ -37,6 +37,20 @@ namespace Mimera.ExecutableHelper
         /// </summary>
         public static int Main()
         {
+            try
+            {
+                return Run();
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine($"{AssemblyName} stopped: {e.GetType().Name}: {e.Message}");
+                ProcessLoggerInstance?.Dispose();
+                return 1;
+            }
+        }
+
+        private static int Run()
+        {
             InitializeAssembly();
             GetLoggerInstance();
             RunLog = Logger.CreateRunLogger(typeof(ControlUnit));
@@ -48,7 +62,7 @@ namespace Mimera.ExecutableHelper
             using (var gatewayManager = new GatewayManager(controlUnit.RunningServiceName))
             {
                 Console.CancelKeyPress += (sender, e) => { e.Cancel = true; controlUnit.mStopEvent.Set(); };
-                new Thread(() => { Console.ReadLine(); controlUnit.mStopEvent.Set(); }) { IsBackground = true }.Start();
+                new Thread(() => { if (Console.ReadLine() != null) controlUnit.mStopEvent.Set(); }) { IsBackground = true }.Start();
 
                 gatewayManager.StartGatewayCoreSession(controlUnit);
                 Console.WriteLine($"{controlUnit.RunningServiceName} started. Press 'Enter' or Ctrl-C to stop.");

@@ -75,27 +75,27 @@ namespace Mimera.GatewayCore.Api.Gateway
         Failing = Terminating,
         /// <summary>The component manager's name for a terminating gateway.</summary>
         Quit = Terminating,
-        /// <summary>The gateway stops now.</summary>
+        /// <summary>The gateway stops now (every state may start the stop transition, only the later ones may stop at once).</summary>
         TerminationPendingTransitionToStopped = Terminate,
         /// <summary>The control unit's name for the stop.</summary>
         ShutDown = Terminate,
-        /// <summary>GatewayCore.Stop and Shutdown stop the gateway now.</summary>
-        UnexpectedError = Terminate,
-        /// <summary>A fatal error stops the gateway now.</summary>
-        FatalErrorOccurred = Terminate,
-        /// <summary>A queue overload stops the gateway now.</summary>
-        ErrorTerminate = Terminate,
-        /// <summary>A component failed: the gateway stops now.</summary>
-        Failed = Terminate,
-        /// <summary>A data-source adapter's terminate request.</summary>
-        HALT = Terminate,
-        /// <summary>A component's configuration failed.</summary>
-        ConfigurationFailure = Terminate,
-        /// <summary>A component failed.</summary>
-        ComponentFailure = Terminate,
-        /// <summary>An admin adapter's fetch queues failed.</summary>
-        FetchSequenceFailure = Terminate,
-        /// <summary>An admin adapter's deposit queues failed.</summary>
-        DepositSequenceFailure = Terminate
+        /// <summary>GatewayCore.Stop and Shutdown, and a failed start: the stop transition starts.</summary>
+        UnexpectedError = Terminating,
+        /// <summary>A fatal error: the stop transition starts.</summary>
+        FatalErrorOccurred = Terminating,
+        /// <summary>A lasting queue overload: the stop transition starts.</summary>
+        ErrorTerminate = Terminating,
+        /// <summary>A component failed: the stop transition starts.</summary>
+        Failed = Terminating,
+        /// <summary>A data-source adapter's terminate request: the stop transition starts.</summary>
+        HALT = Terminating,
+        /// <summary>A component's configuration failed: the stop transition starts.</summary>
+        ConfigurationFailure = Terminating,
+        /// <summary>A component failed: the stop transition starts.</summary>
+        ComponentFailure = Terminating,
+        /// <summary>An admin adapter's fetch queues failed: the stop transition starts.</summary>
+        FetchSequenceFailure = Terminating,
+        /// <summary>An admin adapter's deposit queues failed: the stop transition starts.</summary>
+        DepositSequenceFailure = Terminating
     }
 }

@@ -793,12 +793,13 @@ namespace Mimera.GatewayCore.PDC.Queue
                         /////////////////////////////////////////////////////////
                         // dispose of managed objects
 
+                        if (this.mQueueList != null) // never initialized when the gateway failed to initialize
                         foreach (QueueList queues in mQueueList.Values)
                         {
                             queues.Dispose();
                         }
 
-                        this.mQueueList.Clear();
+                        this.mQueueList?.Clear();
 
                     }
 
