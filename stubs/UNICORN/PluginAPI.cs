@@ -1,6 +1,7 @@
 // Stands in for UNICORN's plug-in API assemblies (GE.Healthcare.UNICORN.PluginAPI and .GeneralPurposeAPI): the plug-in
 // contracts the host composes, the API factory registry (AbstractAPIFactory.UniqueInstance) with UNICORN's default
-// factory, and the UNICORN log messages that factory hands to plug-ins. Only the members the plug-ins call.
+// factory, and what that factory hands to plug-ins: the UNICORN log, the GUI integration (menu overrides, the composed
+// plug-ins by name) and, in a private field, UNICORN's own client session. Only the members the plug-ins call.
 using System;
 using System.Collections.Generic;
 using GE.Healthcare.UNICORN.PluginAPI;
@@ -100,14 +101,30 @@ namespace GE.Healthcare.UNICORN.PluginAPI
         void LogWarningToUNICORNLog(string message);
     }
 
+    /// <summary>Lets a plug-in override UNICORN's GUI configuration (menus) with its XML.</summary>
+    public interface IGUIIntegrationAPI : IPluginAPI
+    {
+        void SetOverrideXml(string overrideXml, string pluginName);
+    }
+
+    /// <summary>The plug-ins UNICORN has composed, by name.</summary>
+    public interface IHICPluginAPI : IPluginAPI
+    {
+        IUNICORNPlugin GetPlugin(string pluginName);
+    }
+
     /// <summary>UNICORN's default factory: the APIs UNICORN itself gives each plug-in.</summary>
     internal class PDCAPIFactory : IPluginAPIFactory
     {
         private readonly InstrumentServer mServer;
 
+        /// <summary>UNICORN's client session; plug-ins read it by reflection, by this name.</summary>
+        private readonly Mimera.UNICORN.UPDC.Session.ISession updcSession;
+
         internal PDCAPIFactory(InstrumentServer server)
         {
             mServer = server;
+            updcSession = new Mimera.UNICORN.UPDC.Context.SimulatedClientSession(server);
         }
 
         public TAPIType GetAPIImplementation<TAPIType>() where TAPIType : class, IGeneralAPI
@@ -120,6 +137,11 @@ namespace GE.Healthcare.UNICORN.PluginAPI
             if (typeof(TAPIType) == typeof(ILogTextMessageAPI))
             {
                 return new LogTextMessage(mServer, thePlugin?.PluginName) as TAPIType;
+            }
+
+            if (typeof(TAPIType) == typeof(IGUIIntegrationAPI) || typeof(TAPIType) == typeof(IHICPluginAPI))
+            {
+                return new GUIIntegration(mServer) as TAPIType;
             }
 
             return null;
@@ -151,6 +173,27 @@ namespace GE.Healthcare.UNICORN.PluginAPI
         public void LogWarningToUNICORNLog(string message)
         {
             mServer.Log("Warning", mSource, message, null);
+        }
+    }
+
+    /// <summary>The GUI integration: menu overrides by plug-in, and the composed plug-ins.</summary>
+    internal class GUIIntegration : IGUIIntegrationAPI, IHICPluginAPI
+    {
+        private readonly InstrumentServer mServer;
+
+        internal GUIIntegration(InstrumentServer server)
+        {
+            mServer = server;
+        }
+
+        public void SetOverrideXml(string overrideXml, string pluginName)
+        {
+            lock (mServer.GuiOverrides) mServer.GuiOverrides[pluginName] = overrideXml;
+        }
+
+        public IUNICORNPlugin GetPlugin(string pluginName)
+        {
+            lock (mServer.Plugins) return mServer.Plugins.Find(p => p.PluginName == pluginName);
         }
     }
 }

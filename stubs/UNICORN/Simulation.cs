@@ -1,7 +1,7 @@
 // Stands in for the UNICORN instrument server and the instruments (systems) it controls: an in-memory simulation whose
 // state - system state, runs with their accumulated curves, run and picture data, alerts, connections, audit trail,
-// the database link, user settings and the UNICORN log - changes only when a host program or a test drives it. The
-// session and services in Family/ read it; PluginAPI.cs hands out its log.
+// the database link, user settings, the UNICORN log, the composed plug-ins and their menu overrides - changes only when
+// a host program or a test drives it. The session and services in Family/ read it; PluginAPI.cs hands out its log.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -39,6 +39,10 @@ namespace InstrumentSimulation
 
         public string DatabaseName { get; set; } = "UNICORN";
         public bool DatabaseAvailable { get; private set; } = true;
+
+        /// <summary>The plug-ins UNICORN has composed, and the GUI override XML each has set, by plug-in name.</summary>
+        public List<IUNICORNPlugin> Plugins { get; } = new List<IUNICORNPlugin>();
+        public Dictionary<string, string> GuiOverrides { get; } = new Dictionary<string, string>();
 
         /// <summary>Folder of the UNICORN log file; null keeps the log in memory only.</summary>
         public string LogPath { get; set; }

@@ -1,7 +1,8 @@
 // Stands in for "UNICORN Instrument Server.exe", the UNICORN process that hosts the plug-ins: it runs a simulated
 // instrument server with one system (UNICORN.HostApi), composes the IUNICORNPlugin exports of the plug-in folders by
 // contract name (MEF), calls Initialize and, at exit, Dispose. Its file version is the UNICORN version it stands for.
-// Commands on stdin drive the simulated instrument and ask the Extended API a plug-in registered ("help" lists them).
+// Commands on stdin drive the simulated instrument, ask the Extended API a plug-in registered, and show and click the
+// Administration menu that the plug-ins' GUI overrides make ("help" lists them).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,6 +14,8 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Windows.Forms;
+using System.Xml.Linq;
 using GE.Healthcare.UNICORN.Common.Data;
 using GE.Healthcare.UNICORN.GeneralPurposeAPI;
 using GE.Healthcare.UNICORN.PluginAPI;
@@ -35,7 +38,8 @@ namespace UNICORNHost
   connect <user> [computer] [status] | disconnect <user>
   db on|off | available on|off    database link, instrument availability
   audit <groupname> <time>        add an audit trail entry (time: ISO, now, today, today-3, now-0.5 ...)
-  setting <identifier> <user> <value>
+  setting <identifier> <user> <value> | setting <identifier> <user>   set or show a user setting
+  menu | click <item>             show the Administration menu, click one of its items (opens its dialog)
   ask <Extended API method> [args...]   e.g. ask GetUtilizationData today-3 now Daily
   sleep <seconds> | log | help | quit
 -c ""<command>"" runs a command before the plug-ins start (e.g. audit entries of earlier days).";
@@ -46,7 +50,9 @@ namespace UNICORNHost
         private static SimulatedInstrument sInstrument;
         private static object sExtendedAPI;
         private static Type sExtendedAPIType;
+        private static ToolStripMenuItem sAdministrationMenu;
 
+        [STAThread]
         private static int Main(string[] args)
         {
             var commands = new List<string>();
@@ -82,6 +88,7 @@ namespace UNICORNHost
             using (var container = new CompositionContainer(catalog))
             {
                 List<IUNICORNPlugin> plugins = sContracts.SelectMany(c => container.GetExportedValues<IUNICORNPlugin>(c)).ToList();
+                sServer.Plugins.AddRange(plugins);
                 foreach (IUNICORNPlugin plugin in plugins)
                 {
                     try
@@ -194,8 +201,17 @@ namespace UNICORNHost
                     case "audit":
                         sInstrument.Audit(words[1], ParseTime(words[2]), Environment.UserName);
                         break;
+                    case "setting" when words.Length == 3:
+                        Console.WriteLine(sServer.GetUserSetting(words[1], words[2]) ?? "(none)");
+                        break;
                     case "setting":
                         sServer.SetUserSetting(words[1], words[2], Text(3));
+                        break;
+                    case "menu":
+                        Console.WriteLine(AdministrationMenu().Text + ": " + string.Join(", ", AdministrationMenu().DropDownItems.Cast<ToolStripItem>().Select(i => $"{i.Name} \"{i.Text}\"")));
+                        break;
+                    case "click":
+                        AdministrationMenu().DropDownItems.Cast<ToolStripItem>().First(i => i.Name == Text(1) || i.Text == Text(1)).PerformClick();
                         break;
                     case "ask":
                         Ask(words[1], words.Skip(2).ToArray());
@@ -217,6 +233,30 @@ namespace UNICORNHost
             {
                 Console.WriteLine("error: " + (exception.InnerException ?? exception).Message);
             }
+        }
+
+        /// <summary>UNICORN's Administration menu with the custom items the plug-ins' GUI overrides name, created by those plug-ins.</summary>
+        private static ToolStripMenuItem AdministrationMenu()
+        {
+            if (sAdministrationMenu == null)
+            {
+                sAdministrationMenu = new ToolStripMenuItem("Administration");
+                foreach (KeyValuePair<string, string> guiOverride in sServer.GuiOverrides)
+                {
+                    var plugin = sServer.Plugins.OfType<IPluginWithCustomItem<ToolStripMenuItem>>().FirstOrDefault(p => p.PluginName == guiOverride.Key);
+                    foreach (XElement item in XDocument.Parse(guiOverride.Value).Descendants("Menu").Where(m => (string)m.Attribute("Name") == "Administration").Elements("CustomItem"))
+                    {
+                        ToolStripMenuItem menuItem = plugin?.CreateCustomItem((string)item.Attribute("Identifier"));
+                        if (menuItem != null)
+                        {
+                            menuItem.Text = string.IsNullOrEmpty(menuItem.Text) ? (string)item.Attribute("Text") : menuItem.Text;
+                            sAdministrationMenu.DropDownItems.Add(menuItem);
+                        }
+                    }
+                }
+            }
+
+            return sAdministrationMenu;
         }
 
         /// <summary>A time: ISO 8601, or now/today with an optional offset in days (today-3, now-0.5).</summary>

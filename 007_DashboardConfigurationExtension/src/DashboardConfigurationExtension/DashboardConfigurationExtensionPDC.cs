@@ -1,6 +1,6 @@
 using DashboardConfigurationExtendedAPI;
-using CydaTra.UNICORN.GeneralPurposeAPI;
-using CydaTra.UNICORN.PluginAPI;
+using GE.Healthcare.UNICORN.GeneralPurposeAPI;
+using GE.Healthcare.UNICORN.PluginAPI;
 using System;
 using System.ComponentModel.Composition;
 

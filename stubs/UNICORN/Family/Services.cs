@@ -75,20 +75,31 @@ namespace GE.Healthcare.UNICORN
 
     namespace Common.DataContainers.Instrument
     {
+        using System.Collections.Generic;
         using InstrumentSimulation;
 
         public class SystemIterator : ISystemIterator
         {
-            private readonly SimulatedInstrument mSystem;
+            private readonly List<SimulatedInstrument> mSystems;
+            private int mIndex;
 
-            internal SystemIterator(SimulatedInstrument system)
+            internal SystemIterator(List<SimulatedInstrument> systems, int index)
             {
-                mSystem = system;
+                mSystems = systems;
+                mIndex = index;
             }
 
-            public string SystemName => mSystem.SystemName;
-            public string ComputerName => mSystem.ComputerName;
-            public string ICUSerialNumber => mSystem.SerialNumber;
+            private SimulatedInstrument System => mSystems[mIndex];
+            public string SystemName => System.SystemName;
+            public string ComputerName => System.ComputerName;
+            public string ICUSerialNumber => System.SerialNumber;
+
+            /// <summary>Instrument configurations are numbered from 1 by the first system that has them.</summary>
+            public int InstrumentConfigurationID => mSystems.FindIndex(s => s.ConfigurationName == System.ConfigurationName) + 1;
+
+            public bool HasCurrent() => mIndex < mSystems.Count;
+            public bool HasNext() => mIndex + 1 < mSystems.Count;
+            public void Next() => mIndex++;
         }
     }
 
@@ -131,8 +142,8 @@ namespace GE.Healthcare.UNICORN
             }
         }
 
-        /// <summary>The server's session on one system; it is also the session's database (DMC) session.</summary>
-        public class SimulatedSession : MarshalByRefObject, SPDC.Session.ISession, DMC.Session.ISession
+        /// <summary>The server's session on one system.</summary>
+        public class SimulatedSession : MarshalByRefObject, SPDC.Session.ISession
         {
             private readonly InstrumentServer mServer;
             private readonly SimulatedInstrument mSystem;
@@ -146,7 +157,7 @@ namespace GE.Healthcare.UNICORN
             }
 
             public bool ProperlyInitialized => mServer.Systems.Contains(mSystem);
-            public DMC.Session.ISession DmcSession => this;
+            public DMC.Session.ISession DmcSession => new DMC.Context.SimulatedDatabaseSession(mServer);
             public string SystemName => mSystem.SystemName;
             public string UserName => mServer.ServiceUser;
             public string SessionId => mServer.SessionId;
@@ -179,19 +190,6 @@ namespace GE.Healthcare.UNICORN
             public IStrategyService GetStrategyService() => new SimulatedStrategyService(mSystem);
             public IEventService GetEventService() => mEventService;
             public IUserService GetUserService() => new PDC.User.SimulatedUserService(mServer);
-
-            public bool CheckDatabaseConnection(int timeout)
-            {
-                return mServer.DatabaseAvailable;
-            }
-
-            public AuditTrailRecord[] GetAuditTrailRecords(string systemName, DateTimeOffset from, DateTimeOffset to)
-            {
-                return mServer.Systems.First(s => s.SystemName == systemName).AuditTrail
-                    .Where(r => r.Time >= from && r.Time <= to)
-                    .Select(r => new AuditTrailRecord { GroupName = r.GroupName, OccurredAtServer = r.Time, ComputerName = r.ComputerName, PerformedByName = r.UserName })
-                    .ToArray();
-            }
         }
 
         public class SimulatedStrategyService : IStrategyService
@@ -364,7 +362,7 @@ namespace GE.Healthcare.UNICORN
             public bool IsControlledShutDown => mSystem.ControlledShutDown;
             public string InstrumentConfigurationName => mSystem.ConfigurationName;
             public bool HasVID => mSystem.HasVID;
-            public ISystemIterator GetSystemInformation() => new SystemIterator(mSystem);
+            public ISystemIterator GetSystemInformation() => new SystemIterator(mServer.Systems, mServer.Systems.IndexOf(mSystem));
 
             public Common.Instrument.InstrumentConfiguration GetInstrumentConfiguration(string systemName)
             {
@@ -514,6 +512,31 @@ namespace GE.Healthcare.UNICORN
             {
                 object value = mServer.GetUserSetting(settingIdentifier, userName);
                 return value == null ? new SettingsHandlerRecordSetIterator() : new SettingsHandlerRecordSetIterator(new UserSettingInfo(userName, value));
+            }
+
+            /// <summary>The setting's row of the user as a container to change and save; read from the database.</summary>
+            public UserSettingContainer GetUserSettings(ApplicationTypeName applicationTypeName, string settingIdentifier, string userName)
+            {
+                CheckDatabase();
+                object value = mServer.GetUserSetting(settingIdentifier, userName);
+                return new UserSettingContainer(settingIdentifier, value == null ? null : new UserSettingInfo(userName, value));
+            }
+
+            public void SaveUserSettings(UserSettingContainer userSettings, bool global)
+            {
+                CheckDatabase();
+                foreach (var row in userSettings.Rows)
+                {
+                    mServer.SetUserSetting(row.Key.Substring(0, row.Key.LastIndexOf('|')), row.Value.UserName, row.Value.UserSettingsValue);
+                }
+            }
+
+            private void CheckDatabase()
+            {
+                if (!mServer.DatabaseAvailable)
+                {
+                    throw new Common.DMC.Exceptions.DatabaseException("The database is not available.");
+                }
             }
         }
     }

@@ -145,6 +145,10 @@ namespace GE.Healthcare.UNICORN
             string SystemName { get; }
             string ComputerName { get; }
             string ICUSerialNumber { get; }
+            int InstrumentConfigurationID { get; }
+            bool HasCurrent();
+            bool HasNext();
+            void Next();
         }
     }
 
@@ -342,12 +346,17 @@ namespace GE.Healthcare.UNICORN
     namespace DMC.Session
     {
         using System;
+        using DMC.Entity;
         using DMC.Record;
 
         public interface ISession
         {
             bool CheckDatabaseConnection(int timeout);
             AuditTrailRecord[] GetAuditTrailRecords(string systemName, DateTimeOffset from, DateTimeOffset to);
+            ICurveDataInfoDataAccessor GetCurveDataInfoDataAccessor();
+            IRunDataInfoDataAccessor GetRunDataInfoDataAccessor();
+            IPictureDataInfoDataAccessor GetPictureDataInfoDataAccessor();
+            ITransaction GetTransaction();
         }
     }
 
@@ -369,11 +378,14 @@ namespace GE.Healthcare.UNICORN
     namespace PDC.User
     {
         using Common.Data;
+        using Common.DataContainers.User;
         using DMC.Data.KeyValue.Settingshandler;
 
         public interface IUserService
         {
             SettingsHandlerRecordSetIterator GetUserSettings(string settingIdentifier, string userName, ApplicationTypeName applicationTypeName);
+            UserSettingContainer GetUserSettings(ApplicationTypeName applicationTypeName, string settingIdentifier, string userName);
+            void SaveUserSettings(UserSettingContainer userSettings, bool global);
         }
     }
 

@@ -1,6 +1,6 @@
 using System.Windows.Forms;
 using DashboardConfigurationExtendedAPI;
-using CydaTra.UNICORN.PluginAPI;
+using GE.Healthcare.UNICORN.PluginAPI;
 using DashboardConfigurationExtension.Models;
 using System;
 using Newtonsoft.Json;
