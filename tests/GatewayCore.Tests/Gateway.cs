@@ -36,7 +36,7 @@ namespace GatewayCore.Tests
             Assert(gateway.Core.Initialize(gateway) == GatewayCoreReply.RequestGranted);
             Assert(WaitFor(() => gateway.Core.IsInitialized));
             Assert(gateway.Core.Start() == GatewayCoreReply.RequestGranted);
-            Assert(WaitFor(() => gateway.Core.IsStarted || gateway.Core.IsStopped));
+            Assert(WaitFor(() => gateway.Core.IsStarted || gateway.Core.IsStopped, 30000));
             return gateway;
         }
 

@@ -55,7 +55,7 @@ namespace GatewayCore.Tests
         {
             Assert.Contains("Gateway Core initialized.", mRun.Output);
             Assert.Contains("Gateway Core deployed.", mRun.Output);
-            Assert.Contains("Gateway Core termination.", mRun.Output);
+            Assert.Contains("Gateway Core terminating.", mRun.Output);
             Assert.Equal(0, mRun.ExitCode);
         }
 
@@ -85,6 +85,17 @@ namespace GatewayCore.Tests
                 gateway.Core.Stop();
                 Assert.True(gateway.Core.IsStopped);
                 Assert.True(Gateway.WaitFor(() => { lock (gateway.States) return gateway.States.Contains(GatewayState.TerminationPendingTransitionToStopped); }));
+            }
+        }
+
+        [Fact]
+        public void FailedInitializationStopsTheGatewayItself()
+        {
+            using (var gateway = Gateway.Start(DeploymentTests.DeployItems.Replace("2.0.0.0", "1.0.0.0"), DeploymentTests.MessageRouting))
+            {
+                Assert.True(gateway.StopRequested.WaitOne(30000));
+                Assert.True(Gateway.WaitFor(() => gateway.Core.IsStopped));
+                Assert.False(gateway.Core.IsStarted);
             }
         }
 
