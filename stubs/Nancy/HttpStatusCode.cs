@@ -1,4 +1,4 @@
-// Stand-in for Nancy 1.x (Nancy.HttpStatusCode): only the codes the repository's files return.
+// Stand-in for Nancy 1.x (Nancy.HttpStatusCode): only the codes the repository's files and the host return.
 namespace Nancy
 {
     /// <summary>
@@ -6,7 +6,11 @@ namespace Nancy
     /// </summary>
     public enum HttpStatusCode
     {
+        OK = 200,
         BadRequest = 400,
         Unauthorized = 401,
+        NotFound = 404,
+        TooManyRequests = 429,
+        InternalServerError = 500,
     }
 }
