@@ -84,7 +84,7 @@ namespace Mimera.GatewayCore.Api.Component
         [EnumMember]
         Exited,
 
-        /// <summary>ComponentManager: the component is loaded and idle.</summary>
+        /// <summary>ComponentManager: the component took READY and idles until GO.</summary>
         Idle = Ready,
 
         /// <summary>ComponentManager: the component runs.</summary>

@@ -17,11 +17,11 @@ namespace Mimera.GatewayCore.Api.Configuration
         Loaded = Idle,
         /// <summary>StartPdc starts when every item is loaded: joined with <see cref="Loaded"/>.</summary>
         Running = Idle,
+        /// <summary>The plug-in took LOADED (AdapterManager, ComponentManager); all items so: READY is broadcast.</summary>
         Dispatched,
+        /// <summary>The plug-in took READY; all items so: GO is broadcast.</summary>
         Deployed,
-        Ready,
-        Go,
-        Started,
+        /// <summary>The plug-in runs; all items so: the gateway is started.</summary>
         Active,
         Inactive,
         Paused,
@@ -37,12 +37,20 @@ namespace Mimera.GatewayCore.Api.Configuration
         Reclaimed,
         Cleaned,
         Terminate,
-        ConfigurationSuccess,
         ConfigurationFailure,
-        ComponentSuccess,
         ComponentFailure,
         FetchQueueFailure,
-        DepositQueueFailure
+        DepositQueueFailure,
+        /// <summary>The admin API's READY trigger: joined with <see cref="Dispatched"/>.</summary>
+        Ready = Dispatched,
+        /// <summary>The component API's READY trigger: joined with <see cref="Dispatched"/>.</summary>
+        ConfigurationSuccess = Dispatched,
+        /// <summary>The admin API's GO trigger: joined with <see cref="Deployed"/>.</summary>
+        Go = Deployed,
+        /// <summary>The client API's GO trigger: joined with <see cref="Deployed"/>.</summary>
+        Started = Deployed,
+        /// <summary>The component API's GO trigger: joined with <see cref="Deployed"/>.</summary>
+        ComponentSuccess = Deployed
     }
 
     /// <summary>

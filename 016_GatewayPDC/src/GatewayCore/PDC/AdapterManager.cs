@@ -28,6 +28,9 @@ namespace Mimera.GatewayCore.PDC
         // Dictionary of adapter list indexed with the contract name therefore a contract can have multiple adapter implementations.
         private readonly Dictionary<string, List<IAdapter>> _adapterListDictionary = new Dictionary<string, List<IAdapter>>();
         private readonly IServicesHandler _serviceHandler;
+        // Parts that the tests hand to this loader where its code continues after a passed check (tests/GatewayCore.Tests/PlugIn.cs sets it by reflection).
+        // Nothing in the program sets it: every library a deployment names goes through the check and is composed only if it passes.
+        private static ComposablePartCatalog _partsBehindTheCheck = null;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="AdapterManager{TAdapterType}"/> class.
@@ -293,6 +296,11 @@ namespace Mimera.GatewayCore.PDC
                 }
             }
 
+            if (_partsBehindTheCheck != null)
+            {
+                aggregateCatalog.Catalogs.Add(_partsBehindTheCheck);
+            }
+
             // Instantiate the MEF container from the aggregate catalog.
             var container = new CompositionContainer(aggregateCatalog);
 
@@ -414,13 +422,36 @@ namespace Mimera.GatewayCore.PDC
 
                 switch (e.NewState)
                 {
+                    case AdapterState.Loaded: // the adapter took LOADED
+                        {
+                            if (!deploymentItem.IsTerminating)
+                            {
+                                deploymentItem.State = DeployItemState.Dispatched;
+                            }
+                            _adapterServiceAPI.DeploymentSuccess(DeployItemState.Dispatched);
+
+                            break;
+                        }
+                    case AdapterState.Ready: // the adapter took READY
+                        {
+                            if (!deploymentItem.IsTerminating)
+                            {
+                                deploymentItem.State = DeployItemState.Deployed;
+                            }
+                            _adapterServiceAPI.DeploymentSuccess(DeployItemState.Deployed);
+
+                            break;
+                        }
                     case AdapterState.Started:
                         {
                             if (!deploymentItem.IsTerminating)
                             {
                                 deploymentItem.State = DeployItemState.Active;
                             }
-                            _adapterServiceAPI.DeploymentSuccess(DeployItemState.Active);
+                            if (_adapterServiceAPI.DeploymentSuccess(DeployItemState.Active))
+                            {
+                                _serviceHandler.State = GatewayState.Running;
+                            }
 
                             break;
                         }

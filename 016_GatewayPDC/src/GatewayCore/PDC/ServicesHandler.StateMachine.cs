@@ -60,6 +60,16 @@ namespace Mimera.GatewayCore.PDC
         {
           var message = Invariant($" - Broadcasting LOADED-event to adapters and components [{invocationList.Count()} subscribers].");
           mCoreLog.LogInformation($"{nameof(OnServicesLoaded)} {message}");
+          // the timer runs before the broadcast: a quick reply must find it and stop it
+          if (GetService<IConfigurationManagerService>().StateTransitionTimeouts.ContainsKey(StateTransitionTimeoutType.BroadcastSuccessTimeout))
+          {            
+            SelectedReason = GatewayReasonSelection.BroadcastTimeout;
+            CreateStateChangeTimer(GatewayState.GatewayStopTransitionStarted,
+              GetService<IConfigurationManagerService>().StateTransitionTimeouts[StateTransitionTimeoutType.BroadcastSuccessTimeout],
+              StateChangeTimerCallback);
+            SelectedReason = GatewayReasonSelection.StateTransition;
+          }
+
           foreach (var invocationItem in invocationList)
           {
             var invocation = (EventHandler<EventArgs>)invocationItem;
@@ -85,15 +95,6 @@ namespace Mimera.GatewayCore.PDC
               mCoreLog.LogDebug($"{nameof(OnServicesLoaded)}" + message);
             }, System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
 
-          }
-
-          if (GetService<IConfigurationManagerService>().StateTransitionTimeouts.ContainsKey(StateTransitionTimeoutType.BroadcastSuccessTimeout))
-          {            
-            SelectedReason = GatewayReasonSelection.BroadcastTimeout;
-            CreateStateChangeTimer(GatewayState.GatewayStopTransitionStarted,
-              GetService<IConfigurationManagerService>().StateTransitionTimeouts[StateTransitionTimeoutType.BroadcastSuccessTimeout],
-              StateChangeTimerCallback);
-            SelectedReason = GatewayReasonSelection.StateTransition;
           }
         }
       }
@@ -141,6 +142,16 @@ namespace Mimera.GatewayCore.PDC
         {
           var message = Invariant($" - Broadcasting READY-event to adapters and components [{invocationList.Count()} subscribers].");
           mCoreLog.LogInformation($"{nameof(OnReady)}" + message);
+          // the timer runs before the broadcast: a quick reply must find it and stop it
+          if (GetService<IConfigurationManagerService>().StateTransitionTimeouts.ContainsKey(StateTransitionTimeoutType.BroadcastSuccessTimeout))
+          {
+            SelectedReason = GatewayReasonSelection.ReadyBroadcastTimeout;
+            CreateStateChangeTimer(GatewayState.GatewayStopTransitionStarted,
+              GetService<IConfigurationManagerService>().StateTransitionTimeouts[StateTransitionTimeoutType.BroadcastSuccessTimeout],
+              StateChangeTimerCallback);
+            SelectedReason = GatewayReasonSelection.StateTransition;
+          }
+
           foreach (var invocationItem in invocationList)
           {
             var invocation = (EventHandler<EventArgs>)invocationItem;
@@ -165,15 +176,6 @@ namespace Mimera.GatewayCore.PDC
               message = Invariant($" - READY-event completed [task id# {readyTask.Id}].");
               mCoreLog.LogDebug($"{nameof(OnReady)}" + message);
             }, System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
-          }
-
-          if (GetService<IConfigurationManagerService>().StateTransitionTimeouts.ContainsKey(StateTransitionTimeoutType.BroadcastSuccessTimeout))
-          {
-            SelectedReason = GatewayReasonSelection.ReadyBroadcastTimeout;
-            CreateStateChangeTimer(GatewayState.GatewayStopTransitionStarted,
-              GetService<IConfigurationManagerService>().StateTransitionTimeouts[StateTransitionTimeoutType.BroadcastSuccessTimeout],
-              StateChangeTimerCallback);
-            SelectedReason = GatewayReasonSelection.StateTransition;
           }
         }
       }
@@ -221,6 +223,16 @@ namespace Mimera.GatewayCore.PDC
         {
           var message = Invariant($" - Broadcasting GO-event to adapters and components [{invocationList.Count()} subscribers].");
           mCoreLog.LogInformation($"{nameof(OnGo)} {message}");
+          // the timer runs before the broadcast: a quick reply must find it and stop it
+          if (GetService<IConfigurationManagerService>().StateTransitionTimeouts.ContainsKey(StateTransitionTimeoutType.BroadcastSuccessTimeout))
+          {
+            SelectedReason = GatewayReasonSelection.GoBroadcastTimeout;
+            CreateStateChangeTimer(GatewayState.GatewayStopTransitionStarted,
+              GetService<IConfigurationManagerService>().StateTransitionTimeouts[StateTransitionTimeoutType.BroadcastSuccessTimeout],
+              StateChangeTimerCallback);
+            SelectedReason = GatewayReasonSelection.StateTransition;
+          }
+
           foreach (var invocationItem in invocationList)
           {
             var invocation = (EventHandler<EventArgs>)invocationItem;
@@ -245,15 +257,6 @@ namespace Mimera.GatewayCore.PDC
               message = Invariant($" - GO-event completed [task id# {goTask.Id}].");
               mCoreLog.LogDebug($"{nameof(OnGo)}" + message);
             }, System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
-          }
-
-          if (GetService<IConfigurationManagerService>().StateTransitionTimeouts.ContainsKey(StateTransitionTimeoutType.BroadcastSuccessTimeout))
-          {
-            SelectedReason = GatewayReasonSelection.GoBroadcastTimeout;
-            CreateStateChangeTimer(GatewayState.GatewayStopTransitionStarted,
-              GetService<IConfigurationManagerService>().StateTransitionTimeouts[StateTransitionTimeoutType.BroadcastSuccessTimeout],
-              StateChangeTimerCallback);
-            SelectedReason = GatewayReasonSelection.StateTransition;
           }
         }
       }

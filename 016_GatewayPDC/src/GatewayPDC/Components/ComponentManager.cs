@@ -31,6 +31,10 @@ namespace Mimera.GatewayCore.PDC
         private IGatewayComponentManager mComponentServiceAPI;
         private readonly IServicesHandler mServiceHandler;
 
+        // Parts that the tests hand to this loader where its code continues after a passed check (tests/GatewayCore.Tests/PlugIn.cs sets it by reflection).
+        // Nothing in the program sets it: every library a deployment names goes through the check and is composed only if it passes.
+        private static ComposablePartCatalog mPartsBehindTheCheck = null;
+
         private readonly Dictionary<string, IComponentBase> mComponentDictionary = new Dictionary<string, IComponentBase>();
         private readonly Dictionary<string, List<IComponentBase>> mComponentListDictionary = new Dictionary<string, List<IComponentBase>>();
 
@@ -255,6 +259,11 @@ namespace Mimera.GatewayCore.PDC
                 }
             }
 
+            if (mPartsBehindTheCheck != null)
+            {
+                catalog.Catalogs.Add(mPartsBehindTheCheck);
+            }
+
             var container = new CompositionContainer(catalog);
 
             IEnumerable<TComponentType> components;
@@ -353,21 +362,32 @@ namespace Mimera.GatewayCore.PDC
 
                 switch (e.NewState)
                 {
-                    case ComponentState.Idle:
+                    case ComponentState.Loaded: // the component took LOADED
                         if (!deploymentItem.IsTerminating)
                         {
-                            deploymentItem.State = DeployItemState.Idle;
+                            deploymentItem.State = DeployItemState.Dispatched;
                         }
 
-                        mComponentServiceAPI.DeploymentSuccess(DeployItemState.Idle);
+                        mComponentServiceAPI.DeploymentSuccess(DeployItemState.Dispatched);
+                        break;
+                    case ComponentState.Idle: // the component took READY
+                        if (!deploymentItem.IsTerminating)
+                        {
+                            deploymentItem.State = DeployItemState.Deployed;
+                        }
+
+                        mComponentServiceAPI.DeploymentSuccess(DeployItemState.Deployed);
                         break;
                     case ComponentState.Running:
                         if (!deploymentItem.IsTerminating)
                         {
-                            deploymentItem.State = DeployItemState.Running;
+                            deploymentItem.State = DeployItemState.Active;
                         }
 
-                        mComponentServiceAPI.DeploymentSuccess(DeployItemState.Running);
+                        if (mComponentServiceAPI.DeploymentSuccess(DeployItemState.Active))
+                        {
+                            mServiceHandler.State = GatewayState.Running;
+                        }
                         break;
                     case ComponentState.Paused:
                         if (!deploymentItem.IsTerminating)

@@ -291,7 +291,7 @@ namespace Mimera.GatewayCore.PDC.DataSource
         /// <returns>Requested Configuration data if configured, null otherwise</returns>
         public ConfigItem GetAdapterConfiguration(string adapterName)
         {
-            return this.ServicesHandler.GetService<IConfigurationManagerService>().GetAdminAdapterConfiguration(adapterName);
+            return this.ServicesHandler.GetService<IConfigurationManagerService>().GetDataSourceAdapterConfiguration(adapterName);
         }
 
         /// <summary>

@@ -315,7 +315,7 @@ namespace Mimera.GatewayCore.PDC.DataSource
 
             try
             {
-                return GetAdaptersByCapabilities(capabilities).Select(adapter => adapter as IDataSourceAdapter).ToList();
+                return mAdapterManager.GetAdapters(capabilities).Select(adapter => adapter as IDataSourceAdapter).ToList();
             }
             catch (Exception ex)
             {

@@ -261,7 +261,7 @@ namespace Mimera.GatewayCore.PDC.Client
                 {
                     switch (state)
                     {
-                        case DeployItemState.Deployed:
+                        case DeployItemState.Dispatched:
                             this.ServicesHandler.OnReady();
                             break;
                         case DeployItemState.Started:
@@ -296,7 +296,7 @@ namespace Mimera.GatewayCore.PDC.Client
         /// </summary>
         /// <param name="adapterName">Adapter name</param>
         /// <returns>If successful, the adapter's configuration; otherwise, 'null'.</returns>
-        public ConfigItem GetAdapterConfiguration(string adapterName) => this.ServicesHandler.GetService<IConfigurationManagerService>().GetAdminAdapterConfiguration(adapterName);
+        public ConfigItem GetAdapterConfiguration(string adapterName) => this.ServicesHandler.GetService<IConfigurationManagerService>().GetClientAdapterConfiguration(adapterName);
 
         /// <summary>
         ///     Indicates if performance run should be enabled in a performance test environment; otherwise, false.
