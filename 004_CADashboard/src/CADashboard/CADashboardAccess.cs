@@ -185,6 +185,7 @@ namespace CADashboard
                             mLogger.LogTrace("Adding instrument with id:" + instrumentElevated.Id + " name:" + instrumentElevated.Name);
                             instrumentElevated.LastUpdateTime = DateTime.Now;
                             instrumentView.LastUpdateTime = instrumentElevated.LastUpdateTime;
+                            instrumentView.RemoteControl = "";
                             InstrumentsElevated.Add(instrumentElevated.Id, instrumentElevated);
                             InstrumentsView.Add(instrumentView.Id, instrumentView);
                         }
@@ -235,7 +236,7 @@ namespace CADashboard
             }
             catch (Exception ex)
             {
-                mLogger.LogError("Failed to handle update request of instrument", ex);
+                mLogger.LogError(ex, "Failed to handle update request of instrument");
                 throw;
             }
         }

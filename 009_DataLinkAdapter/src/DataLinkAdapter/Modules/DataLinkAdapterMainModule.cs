@@ -54,12 +54,13 @@ namespace DataLinkAdapter.Modules
                 return HttpStatusCode.Unauthorized;
             }
 
+            var ccOutput = request.Body.AsString();
+
             foreach (var adapter in Adapters)
             {
                 foreach (var api in adapter.GetPublishedApi())
                 {
                     var gatewayApi = (IGatewayAccess)api;
-                    var ccOutput = request.Body.AsString();
                     gatewayApi.Post(ccOutput, REQUEST_UPDATE_INSTRUMENT_USAGE_DATA);
                 }
             }
@@ -74,12 +75,13 @@ namespace DataLinkAdapter.Modules
                 return HttpStatusCode.Unauthorized;
             }
 
+            var ccOutput = request.Body.AsString();
+
             foreach (var adapter in Adapters)
             {
                 foreach (var api in adapter.GetPublishedApi())
                 {
                     var gatewayApi = (IGatewayAccess)api;
-                    var ccOutput = request.Body.AsString();
                     gatewayApi.Post(ccOutput, REQUEST_UPDATE_INSTRUMENT_CURVE_DATA);
                 }
             }
@@ -94,12 +96,13 @@ namespace DataLinkAdapter.Modules
                 return HttpStatusCode.Unauthorized;
             }
 
+            var ccOutput = request.Body.AsString();
+
             foreach (var adapter in Adapters)
             {
                 foreach (var api in adapter.GetPublishedApi())
                 {
                     var gatewayApi = (IGatewayAccess)api;
-                    var ccOutput = request.Body.AsString();
                     gatewayApi.Post(ccOutput, REQUEST_UPDATE_INSTRUMENT);
                 }
             }

@@ -258,8 +258,8 @@ namespace DataLinkAdapter
             get
             {
                 // as this class is loaded by plug we have to gain reference to configuration file via relative path
-                var sConfigFile = AssemblyDirectory +
-                                  "\\DataLinkAdapter.dll.config";
+                var sConfigFile = Path.Combine(AssemblyDirectory,
+                                  "DataLinkAdapter.dll.config");
                 var fileMap = new ExeConfigurationFileMap { ExeConfigFilename = sConfigFile };
 
                 return ConfigurationManager.OpenMappedExeConfiguration(fileMap,
@@ -522,7 +522,7 @@ namespace DataLinkAdapter
             var ac = new DefaultAccessControl(new AuditLogger(), SessionLifeTime);
 
             var sDataLinkAdapterConfigFile =
-                AssemblyDirectory + "\\DataLinkAdapter.dll.config";
+                Path.Combine(AssemblyDirectory, "DataLinkAdapter.dll.config");
 
             UserConfiguration.CreateUsers(ac, sDataLinkAdapterConfigFile);
 
@@ -736,7 +736,7 @@ namespace DataLinkAdapter
             }
             catch (Exception exception)
             {
-                LoggerInstance?.LogTrace("UnregisterAPIFactory", exception);
+                LoggerInstance?.LogTrace(exception, "UnregisterAPIFactory");
                 throw;
             }
         }

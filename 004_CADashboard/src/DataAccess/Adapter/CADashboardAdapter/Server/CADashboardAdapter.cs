@@ -353,7 +353,7 @@ namespace CADashboard
         private static IAccessControl CreateAccessControl()
         {
             var access = new Mimera.UNICORN.Security.AccessControl.DefaultAccessControl(new AuditLogger(), SessionLifeTime);
-            var path = AssemblyDirectory + "\\CADashboard.dll.config";
+            var path = Path.Combine(AssemblyDirectory, "CADashboard.dll.config");
             UserConfiguration.CreateUsers(access, path);
             return access;
         }
@@ -379,7 +379,7 @@ namespace CADashboard
             }
             catch (Exception ex)
             {
-                this.LoggerInstance?.LogWarning("Failed to perform cleanup", ex);
+                this.LoggerInstance?.LogWarning(ex, "Failed to perform cleanup");
             }
         }
 
@@ -392,7 +392,7 @@ namespace CADashboard
             }
             catch (Exception ex)
             {
-                this.LoggerInstance?.LogWarning("Failed to perform cleanup", ex);
+                this.LoggerInstance?.LogWarning(ex, "Failed to perform cleanup");
             }
         }
 
@@ -419,12 +419,12 @@ namespace CADashboard
             {
                 try
                 {
-                    return AssemblyDirectory + "\\" + Configuration.AppSettings.Settings["RootPath"].Value;
+                    return Path.Combine(AssemblyDirectory, Configuration.AppSettings.Settings["RootPath"].Value);
                 }
                 catch (Exception)
                 {
                 }
-                return AssemblyDirectory + "\\CADashboardView";
+                return Path.Combine(AssemblyDirectory, "CADashboardView");
             }
         }
 
@@ -538,7 +538,7 @@ namespace CADashboard
             get
             {
                 ExeConfigurationFileMap fileMap = new ExeConfigurationFileMap();
-                var path = AssemblyDirectory + "\\CADashboard.dll.config";
+                var path = Path.Combine(AssemblyDirectory, "CADashboard.dll.config");
                 fileMap.ExeConfigFilename = path;
                 return ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
             }
@@ -578,7 +578,7 @@ namespace CADashboard
             }
             catch (Exception ex)
             {
-                this.LoggerInstance?.LogTrace(nameof(this.UnregisterAPIFactory), ex);
+                this.LoggerInstance?.LogTrace(ex, nameof(this.UnregisterAPIFactory));
                 throw;
             }
         }
@@ -815,7 +815,7 @@ namespace CADashboard
         private void CreateRootCertificateFile()
         {
             string currentDir = Directory.GetCurrentDirectory();
-            string filePath = Path.Combine(currentDir, "CADashboardView", RootCertificateFileName);
+            string filePath = Path.Combine(RootPath, RootCertificateFileName);
 
             var rootCertificateInformation = new RootCertificateInformation
             {
