@@ -229,7 +229,7 @@ namespace Mimera.GatewayCore.PDC.Queue
                 {
                     object arg;
                     this.mQueue.TryDequeue(out arg);
-                    this.mConsumerSemaphore.Release();
+                    this.mConsumerSemaphore.WaitOne(0);
                 }
 
                 this.PeekCount = 0;

@@ -267,7 +267,7 @@ namespace Mimera.GatewayCore.PDC.Queue
                     }
                 }
             }
-            catch (ConfigurationErrorsException exception)
+            catch (Exception exception)
             {
                 string msg = FormattableString.Invariant($"Reading gateway application settings \"MonitorQueues\" failed.");
 
@@ -390,8 +390,8 @@ namespace Mimera.GatewayCore.PDC.Queue
                                         if (monitor.FatalErrorTimeout <= 0)
                                         {
                                             mMonitorRunning = false;
-                                            mRunLog.LogCritical(FormattableString.Invariant($"Queue Monitor: Unable to recover from high load at \"{monitor.GUID}\". Current load: {monitor.Supplier.PeekCount}. Error limit: {monitor.ErrorLevel}"));
-                                            mServicesHandler.TerminationInfo.Add(FormattableString.Invariant($"Queue Monitor: Unable to recover from high load at \"{monitor.GUID}\". Current load: {monitor.Supplier.PeekCount}. Error limit: {monitor.ErrorLevel}"));
+                                            mRunLog.LogCritical(FormattableString.Invariant($"Queue Monitor: Unable to recover from high load at \"{monitor.GUID}\". Current load: {monitor.Supplier.Count()}. Error limit: {monitor.ErrorLevel}"));
+                                            mServicesHandler.TerminationInfo.Add(FormattableString.Invariant($"Queue Monitor: Unable to recover from high load at \"{monitor.GUID}\". Current load: {monitor.Supplier.Count()}. Error limit: {monitor.ErrorLevel}"));
 
                                             mServicesHandler.State = GatewayState.ErrorTerminate;
                                         } 
