@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 
 using Mimera.GatewayCore.Api.Gateway;
@@ -85,7 +86,7 @@ namespace Mimera.GatewayCore.PDC.Router
 		        return RoutingType.NotSupportedRoute;
 		    }
 
-		    if (MessageMap[identifier].Contains(channel))
+		    if (!MessageMap[identifier].Contains(channel))
 		    {
 		        return RoutingType.NotSupportedRoute;
             }
@@ -95,7 +96,7 @@ namespace Mimera.GatewayCore.PDC.Router
 		    returnType = DepositMap.ContainsKey(channel) ? returnType.Equals(RoutingType.LoopbackRoute) ?
                                                                RoutingType.BothRoutes : 
                                                                RoutingType.ForwardRoute :
-                                                               RoutingType.NotSupportedRoute;
+                                                               returnType;
             return returnType;
 		}
 
@@ -113,7 +114,9 @@ namespace Mimera.GatewayCore.PDC.Router
 				}
 
                 if (MessageMap == null || 
-                    !MessageMap.ContainsKey(messageType.GatewayCoreMessageIdentifier))
+                    !MessageMap.ContainsKey(messageType.GatewayCoreMessageIdentifier) ||
+                    DepositMap == null ||
+                    !MessageMap[messageType.GatewayCoreMessageIdentifier].Any(DepositMap.ContainsKey))
                 {
                     return GatewayCoreRetCode.MapUnknownMessageIdentifier;
                 }
@@ -125,7 +128,7 @@ namespace Mimera.GatewayCore.PDC.Router
 					if (DepositMap == null || 
                         !DepositMap.ContainsKey(channel))
 					{
-						return GatewayCoreRetCode.MapUnknownMessageIdentifier;
+						continue;
 					}
 
 					foreach (var deposit in DepositMap[channel])

@@ -148,7 +148,7 @@ namespace Mimera.GatewayCore.PDC.Router
                             mMonitoredQueue.TimestampPeekValue = mMonitoredQueue.TimestampValue;
                         }
 
-                        var position = mMappedOffset;
+                        var position = 0L;
                         ++index;
 
                         if (index % NumberOfPerformanceRunPoints == 0)
