@@ -25,7 +25,7 @@ namespace Mimera.GatewayCoreConfiguration.DocumentManager
         private IXPathNavigable CoreItemsDocument { get; set; }
         private bool HasGatewayCoreItems => DeployItems != null && DeployItems.Items.Count != 0;
         private IXPathNavigable CoreMessageQueuesDocument { get; set; }
-        public bool HasGatewayCoreQueues => CoreMessageRouting != null && CoreMessageRouting.Routes.Items.Count != 0;
+        public bool HasGatewayCoreQueues => CoreMessageRouting?.Routes?.Items != null && CoreMessageRouting.Routes.Items.Count != 0;
         public DeploymentItems DeployItems { get; private set; }
         public MessageRouting CoreMessageRouting { get; private set; }
 
@@ -143,7 +143,7 @@ namespace Mimera.GatewayCoreConfiguration.DocumentManager
                 ValidateCompatibility(DeploymentSetting.ControlUnitMessageRoutingDocument, "3.0.*.*");
                 mCoreLog.LogDebug(FormattableString.Invariant($"{nameof(Deploy)} - successfully loaded and validated core message queues configuration document."));
                 DeserializeCoreMessageRouting();
-                mCoreLog.LogDebug(FormattableString.Invariant($"{nameof(Deploy)} - successfully deserialized configuration of {CoreMessageRouting.Routes.Items.Count} Core message queues."));
+                mCoreLog.LogDebug(FormattableString.Invariant($"{nameof(Deploy)} - successfully deserialized configuration of {CoreMessageRouting.Routes?.Items.Count ?? 0} Core message queues."));
             }
             catch (Exception ex)
             {
@@ -298,7 +298,7 @@ namespace Mimera.GatewayCoreConfiguration.DocumentManager
 
                             queue.RoutedMessages = new List<string>();
                             queue.Subscriptions = new Dictionary<string, IList<string>>();
-                            foreach (var subscription in sink.Subscriptions.Items)
+                            foreach (var subscription in sink.Subscriptions?.Items ?? new List<MessageSubscription>())
                             {
                                 queue.RoutedMessages.Add(subscription.Name);
                                 var publishers = subscription.AcceptedPublishers?.Items?.Select(x => x.Name).ToList();
@@ -387,9 +387,9 @@ namespace Mimera.GatewayCoreConfiguration.DocumentManager
                 {
                     foreach (var sink in route.RouteSinks)
                     {
-                        foreach (var subscription in sink.Subscriptions.Items)
+                        foreach (var subscription in sink.Subscriptions?.Items ?? new List<MessageSubscription>())
                         {
-                            foreach (var publisher in subscription.AcceptedPublishers.Items)
+                            foreach (var publisher in subscription.AcceptedPublishers?.Items ?? new List<AcceptedPublisher>())
                             {
                                 if (MessageSubscription.ContainsKey(subscription.Name))
                                 {
@@ -668,7 +668,7 @@ namespace Mimera.GatewayCoreConfiguration.DocumentManager
                     if (disposing)
                     {
                         DeployItems?.Items.Clear();
-                        CoreMessageRouting?.Routes.Items.Clear();
+                        CoreMessageRouting?.Routes?.Items.Clear();
                     }
 
                     // indicate that the instance has been disposed.
