@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using GE.Healthcare.UNICORN.GeneralPurposeAPI;
 using GE.Healthcare.UNICORN.PluginAPI;
 
@@ -77,15 +78,36 @@ namespace InstrumentSimulation
             }
         }
 
+        /// <summary>File the user settings are kept in as UNICORN's database keeps them across starts; null keeps them in memory only.</summary>
+        public string SettingsFile { get; set; }
+
         /// <summary>A user setting; settings are kept per identifier and user.</summary>
         public object GetUserSetting(string identifier, string userName)
         {
-            lock (mSettings) return mSettings.TryGetValue(identifier + "|" + userName, out object value) ? value : null;
+            lock (mSettings)
+            {
+                if (SettingsFile != null && File.Exists(SettingsFile))
+                {
+                    mSettings.Clear();
+                    XElement.Load(SettingsFile).Elements().ToList().ForEach(e => mSettings[(string)e.Attribute("Key")] = e.Value);
+                }
+
+                return mSettings.TryGetValue(identifier + "|" + userName, out object value) ? value : null;
+            }
         }
 
         public void SetUserSetting(string identifier, string userName, object value)
         {
-            lock (mSettings) mSettings[identifier + "|" + userName] = value;
+            lock (mSettings)
+            {
+                GetUserSetting(identifier, userName);
+                mSettings[identifier + "|" + userName] = value;
+                if (SettingsFile != null)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile));
+                    new XElement("UserSettings", mSettings.Select(s => new XElement("Setting", new XAttribute("Key", s.Key), s.Value))).Save(SettingsFile);
+                }
+            }
         }
 
         public void Log(string level, string source, string message, Exception exception)

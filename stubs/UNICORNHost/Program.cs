@@ -38,7 +38,7 @@ namespace UNICORNHost
   connect <user> [computer] [status] | disconnect <user>
   db on|off | available on|off    database link, instrument availability
   audit <groupname> <time>        add an audit trail entry (time: ISO, now, today, today-3, now-0.5 ...)
-  setting <identifier> <user> <value> | setting <identifier> <user>   set or show a user setting
+  setting <identifier> <user> [<value>]   set (the rest of the line, as it is) or show a user setting
   menu | click <item>             show the Administration menu, click one of its items (opens its dialog)
   ask <Extended API method> [args...]   e.g. ask GetUtilizationData today-3 now Daily
   sleep <seconds> | log | help | quit
@@ -76,13 +76,17 @@ namespace UNICORNHost
 
             var version = new Version(FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).FileVersion);
             sInstrument = CreateInstrument();
-            sServer = new InstrumentServer(version, sInstrument) { LogPath = Path.Combine(Path.GetTempPath(), "UNICORN", "Log") };
+            sServer = new InstrumentServer(version, sInstrument)
+            {
+                LogPath = Path.Combine(Path.GetTempPath(), "UNICORN", "Log"),
+                SettingsFile = Path.Combine(Path.GetTempPath(), "UNICORN", "UserSettings.xml")
+            };
             sServer.Logged += line => Console.WriteLine("UNICORN log: " + line);
             commands.ForEach(Execute);
             sInstrument.StartSession();
             sServer.Publish();
             AppDomain.CurrentDomain.AssemblyResolve += ResolvePluginAssembly;
-            Console.WriteLine($"UNICORN {version} instrument server stand-in, system {sInstrument.SystemName}; log in {sServer.LogPath}");
+            Console.WriteLine($"UNICORN {version} instrument server stand-in, system {sInstrument.SystemName}; log in {sServer.LogPath}, user settings in {sServer.SettingsFile}");
 
             using (var catalog = new AggregateCatalog(sFolders.Select(f => new DirectoryCatalog(f))))
             using (var container = new CompositionContainer(catalog))
@@ -140,7 +144,8 @@ namespace UNICORNHost
 
         private static void Execute(string line)
         {
-            string[] words = Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Cast<Match>().Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Value).ToArray();
+            Match[] matches = Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Cast<Match>().ToArray();
+            string[] words = matches.Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Value).ToArray();
             if (words.Length == 0)
             {
                 return;
@@ -205,7 +210,7 @@ namespace UNICORNHost
                         Console.WriteLine(sServer.GetUserSetting(words[1], words[2]) ?? "(none)");
                         break;
                     case "setting":
-                        sServer.SetUserSetting(words[1], words[2], Text(3));
+                        sServer.SetUserSetting(words[1], words[2], line.Substring(matches[3].Index).Trim());
                         break;
                     case "menu":
                         Console.WriteLine(AdministrationMenu().Text + ": " + string.Join(", ", AdministrationMenu().DropDownItems.Cast<ToolStripItem>().Select(i => $"{i.Name} \"{i.Text}\"")));

@@ -31,10 +31,12 @@ namespace DashboardExtension.Code
             mInstrumentId = instrumentId;
             mListOfCurves = listOfCurves;
             mIsCurveTimeUnit = isCurveTimeUnit;
-            mCurveDataTimer = new Timer(DoBeat, this, TimeSpan.Zero, Timeout.InfiniteTimeSpan);
-            mNewRunTimer = new Timer(DetectNewRun, this, TimeSpan.Zero, Timeout.InfiniteTimeSpan);
             mCurveDataItems = new List<CurveDataItem>();
             mMaxCoordinates = maxCoordinates;
+            mCurveDataTimer = new Timer(DoBeat, this, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+            mCurveDataTimer.Change(TimeSpan.Zero, Timeout.InfiniteTimeSpan);
+            mNewRunTimer = new Timer(DetectNewRun, this, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+            mNewRunTimer.Change(TimeSpan.Zero, Timeout.InfiniteTimeSpan);
         }
 
         public int BeatInterval { get; set; }
@@ -48,11 +50,14 @@ namespace DashboardExtension.Code
                 {
                     mGatewayPublisher.PublishData(mCurveDataItems);
                 }
-                mCurveDataTimer.Change(BeatInterval * 1000, -1);
             }
             catch (Exception exp)
             {
                 mLogger.LogErrorToUNICORNLog("Failed to generate or send curve data to My Instruments dashboard", exp);
+            }
+            finally
+            {
+                mCurveDataTimer?.Change(BeatInterval * 1000, -1);
             }
         }
         private void DetectNewRun(object state)
@@ -71,11 +76,14 @@ namespace DashboardExtension.Code
                 {
                     mLastState = currentState;
                 }
-                mNewRunTimer.Change(2000, -1);
             }
             catch (Exception exp)
             {
                 mLogger.LogErrorToUNICORNLog("Failed to generate or send curve data to My Instruments dashboard", exp);
+            }
+            finally
+            {
+                mNewRunTimer?.Change(2000, -1);
             }
         }
         private SystemRunState mLastState;

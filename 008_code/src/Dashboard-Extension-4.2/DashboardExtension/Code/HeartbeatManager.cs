@@ -27,7 +27,6 @@ namespace DashboardExtension.Code
             mLogger = logger;
             BeatInterval = beatInterval;
             mInstrument = instrument;
-            mHeartbeatTimer = new Timer(DoBeat, this, TimeSpan.Zero, Timeout.InfiniteTimeSpan);
             try
             {
                 mRunDatafilter = string.IsNullOrEmpty(rundatafilter) ? new List<int>() : rundatafilter.Split(',').Select(int.Parse).ToList(); 
@@ -37,6 +36,8 @@ namespace DashboardExtension.Code
                 string  txt = mInstrument.Name + " can not send run data to My Instruments dashboard due to missing run data configuration. Please, use the My Instruments dashboard configuration tool [Administration] to configure run data for " + mInstrument.Name + ".";
                 mLogger?.LogWarningToUNICORNLog(txt);
             }
+            mHeartbeatTimer = new Timer(DoBeat, this, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+            mHeartbeatTimer.Change(TimeSpan.Zero, Timeout.InfiniteTimeSpan);
         }
 
         public int BeatInterval { get; set; }
@@ -48,11 +49,14 @@ namespace DashboardExtension.Code
                 mHeartbeatTimer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
                 UpdateHeartBeat();
                 mGatewayPublisher.PublishData(mInstrument);
-                mHeartbeatTimer.Change(BeatInterval * 1000, -1);
             }
             catch (Exception exp)
             {
                 mLogger.LogErrorToUNICORNLog("Failed to generate or send heartbeat to My Instruments dashboard", exp);
+            }
+            finally
+            {
+                mHeartbeatTimer?.Change(BeatInterval * 1000, -1);
             }
         }
 

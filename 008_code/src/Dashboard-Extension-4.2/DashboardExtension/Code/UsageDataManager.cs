@@ -28,7 +28,8 @@ namespace DashboardExtension.Code
             BeatInterval = beatInterval;
             mInstrumentId = instrumentId;
             mUsageData = usageData;
-            mUsageDataTimer = new Timer(DoBeat, this, TimeSpan.Zero, Timeout.InfiniteTimeSpan);
+            mUsageDataTimer = new Timer(DoBeat, this, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+            mUsageDataTimer.Change(TimeSpan.Zero, Timeout.InfiniteTimeSpan);
         }
 
         public int BeatInterval { get; set; }
@@ -42,11 +43,14 @@ namespace DashboardExtension.Code
                 {
                     mGatewayPublisher.PublishData(mUsageData);
                 }
-                mUsageDataTimer.Change(BeatInterval * 1000, -1);
             }
             catch (Exception exp)
             {
                 mLogger.LogErrorToUNICORNLog("Failed to generate or send usage data to My Instruments dashboard", exp);
+            }
+            finally
+            {
+                mUsageDataTimer?.Change(BeatInterval * 1000, -1);
             }
         }
 

@@ -410,12 +410,12 @@ namespace DashboardExtension
                 return "Readyflux";
 
             return instrumentConfiguration.Replace("Å", "A").Replace("Ä", "A").Replace("Ö", "O").Replace("å", "a")
-                .Replace("ä", "A").Replace("ö", "o");
+                .Replace("ä", "a").Replace("ö", "o");
         }
         private static List<int> GetListOfCurves(string curvesToUse)
         {
             var results = new List<int>();
-            foreach (var s in curvesToUse.Split(','))
+            foreach (var s in (curvesToUse ?? string.Empty).Split(','))
             {
                 try
                 {
