@@ -365,7 +365,8 @@ namespace CADashboard
                 return;
             }
             this.LoggerInstance?.LogInformation("Instruments not updated for: " + CleanupDelay + " days will be removed");
-            this.mCleanupTimer = new Timer(this.DoCleanupBeat, this, TimeSpan.Zero, Timeout.InfiniteTimeSpan);
+            this.mCleanupTimer = new Timer(this.DoCleanupBeat, this, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+            this.mCleanupTimer.Change(TimeSpan.Zero, Timeout.InfiniteTimeSpan);
         }
 
         private void DoCleanupBeat(object state)

@@ -1,0 +1,248 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.Composition.Hosting;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Xml;
+using Mimera.Certificate.CertificateUtilities;
+using Mimera.GatewayCore.Api.Configuration;
+using Mimera.UNICORN.Security.Http;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Security;
+
+namespace GatewayCore.Tests
+{
+    /// <summary>The deployment documents of a test gateway, written to a folder of their own (as in tests/GatewayCore.Tests).</summary>
+    internal static class DeploymentTests
+    {
+        internal static IDictionary<DeploymentSetting, string> Write(string deployItems, string messageRouting)
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "gw-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "DeployItems.xml"), deployItems);
+            File.WriteAllText(Path.Combine(folder, "MessageRouting.xml"), messageRouting);
+            return new Dictionary<DeploymentSetting, string>
+            {
+                { DeploymentSetting.ControlUnitDeployItemsDocument, Path.Combine(folder, "DeployItems.xml") },
+                { DeploymentSetting.ControlUnitMessageRoutingDocument, Path.Combine(folder, "MessageRouting.xml") },
+                { DeploymentSetting.DataDirectory, folder }
+            };
+        }
+    }
+}
+
+namespace Adapters.Tests
+{
+    public class CertificateInput : ICertificateInput
+    {
+        public X509KeyStorageFlags KeyStorageFlags { get; set; }
+        public string Algorithm { get; set; }
+        public int Strength { get; set; }
+        public int ValidYears { get; set; }
+        public string FriendlyName { get; set; }
+        public string Issuer { get; set; }
+        public string Subject { get; set; }
+        public List<string> SubjectAlternativeNames { get; set; }
+        public List<string> SubjectAlternativeIps { get; set; }
+        public string PrivateKeyPassword { get; set; }
+        public string PrivateKeyFileName { get; set; }
+        public string PublicCertificateFileNamePem { get; set; }
+        public string PublicCertificateFileNameDer { get; set; }
+        public string PublicCertificateFileNamePfx { get; set; }
+        public KeyPurposeID[] CertExtendedKeyUsage { get; set; }
+    }
+
+    /// <summary>
+    /// For the run: the netsh and cmd stand-ins on PATH; a test CA (in Mono's LocalMachine Root store, trusted by this process's
+    /// HTTPS clients) and a localhost certificate issued by it (in LocalMachine My, its key in Mono's machine key store under its
+    /// thumbprint, where the netsh stand-in reads it); both adapters' build output in one deployment folder. Removed at the end.
+    /// </summary>
+    public sealed class Deployment : IDisposable
+    {
+        public static readonly string Repository = FindRepository();
+        public readonly X509Certificate2 Ca;
+        public readonly X509Certificate2 Server;
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "adapters-" + Guid.NewGuid().ToString("N"));
+        private readonly Org.BouncyCastle.Crypto.AsymmetricKeyParameter mCaKey;
+        private readonly List<int> mPorts = new List<int>();
+
+        public Deployment()
+        {
+            string configuration = Path.GetFileName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            Environment.SetEnvironmentVariable("PATH", string.Join(Path.PathSeparator.ToString(),
+                Path.Combine(Repository, "stubs", "netsh", "bin", configuration), Path.Combine(Repository, "stubs", "cmd", "bin", configuration), Environment.GetEnvironmentVariable("PATH")));
+
+            Ca = CertificateUtils.CreateCertificateAuthorityCertificate("Adapters test CA", "CN=Adapters Test CA", null, null, "ca-secret", 1);
+            Server = CertificateUtils.IssueCertificate(Ca, new CertificateInput
+            {
+                Strength = 2048, ValidYears = 1, FriendlyName = "localhost", Subject = "CN=localhost", PrivateKeyPassword = "server-secret",
+                SubjectAlternativeNames = new List<string> { "localhost" }, SubjectAlternativeIps = new List<string> { "127.0.0.1" },
+                CertExtendedKeyUsage = new[] { KeyPurposeID.IdKPServerAuth },
+            });
+            CertificateUtils.StoreCertificate(Ca, StoreName.Root, StoreLocation.LocalMachine, false);
+            CertificateUtils.StoreCertificate(Server, StoreName.My, StoreLocation.LocalMachine, true);
+            using (var key = new RSACryptoServiceProvider(KeyContainer))
+            {
+                key.ImportParameters(((RSA)Server.PrivateKey).ExportParameters(true));
+                key.PersistKeyInCsp = true;
+            }
+            mCaKey = DotNetUtilities.FromX509Certificate(Ca).GetPublicKey();
+            ServicePointManager.ServerCertificateValidationCallback = IssuedByTestCa;
+
+            Directory.CreateDirectory(Folder);
+            foreach (var adapter in new[] { "DataLinkAdapter", "CADashboard" })
+            {
+                var output = Path.Combine(Repository, "projects", adapter, "bin", configuration);
+                foreach (var file in Directory.GetFiles(output, "*", SearchOption.AllDirectories))
+                {
+                    var target = Path.Combine(Folder, file.Substring(output.Length + 1));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(file, target, true);
+                }
+            }
+        }
+
+        public string DataLinkAdapter => Path.Combine(Folder, "DataLinkAdapter.dll");
+
+        public string CADashboard => Path.Combine(Folder, "CADashboard.dll");
+
+        /// <summary>The parts of both adapter libraries, as the loaders compose a checked library.</summary>
+        public AggregateCatalog Parts(params Type[] more) =>
+            new AggregateCatalog(new AssemblyCatalog(DataLinkAdapter), new AssemblyCatalog(CADashboard), new TypeCatalog(more));
+
+        private CspParameters KeyContainer => new CspParameters { KeyContainerName = Server.Thumbprint, Flags = CspProviderFlags.UseMachineKeyStore };
+
+        /// <summary>Sets appSettings of an adapter's .dll.config (and users, "id" = "password:realm:roles:privileges").</summary>
+        public void Configure(string adapter, IDictionary<string, string> settings, IDictionary<string, string> users = null)
+        {
+            var path = Path.Combine(Folder, adapter + ".dll.config");
+            var document = new XmlDocument();
+            document.Load(path);
+            void Set(string section, string key, string value)
+            {
+                var add = (XmlElement)document.SelectSingleNode($"/configuration/{section}/add[@key='{key}']")
+                    ?? (XmlElement)document.SelectSingleNode($"/configuration/{section}").AppendChild(document.CreateElement("add"));
+                add.SetAttribute("key", key);
+                add.SetAttribute("value", value);
+            }
+            foreach (var setting in settings)
+            {
+                Set("appSettings", setting.Key, setting.Value);
+            }
+            foreach (var user in users ?? new Dictionary<string, string>())
+            {
+                var parts = user.Value.Split(':');
+                Set("users", user.Key, $"{user.Key}:{Mimera.UNICORN.Security.WebSocket.Encryption.CreateHashedPassword(user.Key, parts[1], parts[0])}:{parts[1]}:{parts[2]}:{parts[3]}");
+            }
+            document.Save(path);
+        }
+
+        /// <summary>A free loopback port (remembered, its netsh binding is removed at the end).</summary>
+        public int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            mPorts.Add(port);
+            return port;
+        }
+
+        /// <summary>Waits until something listens on the port.</summary>
+        public static bool Listening(int port) => GatewayCore.Tests.Gateway.WaitFor(() =>
+        {
+            try { using (new TcpClient("127.0.0.1", port)) return true; }
+            catch (SocketException) { return false; }
+        }, 20000);
+
+        /// <summary>Logs in with the security library's HTTP client support, as the UNICORN dashboard extension does.</summary>
+        public static HttpClientSupport Login(int port, string user, string password)
+        {
+            var url = $"https://localhost:{port}/rest/";
+            var client = new HttpClientSupport(user, password, url + "GETDIGEST", url + "AUTHENTICATE", url + "KILLSESSION", new Mimera.UNICORN.Security.AuditLogging.NullAuditLogger());
+            client.Connect();
+            return client;
+        }
+
+        /// <summary>One HTTPS request; the status, body and headers of the answer (also of an error answer).</summary>
+        public static (HttpStatusCode Status, byte[] Body, WebHeaderCollection Headers) Send(string method, string url, string body = null, HttpClientSupport session = null, string elevated = null)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.Method = method;
+            session?.AddSessionHeader(request);
+            if (elevated != null)
+            {
+                request.Headers["ElevatedUser"] = elevated;
+            }
+            if (body != null)
+            {
+                var bytes = Encoding.UTF8.GetBytes(body);
+                request.ContentType = "application/json";
+                using (var stream = request.GetRequestStream())
+                {
+                    stream.Write(bytes, 0, bytes.Length);
+                }
+            }
+            HttpWebResponse response;
+            try { response = (HttpWebResponse)request.GetResponse(); }
+            catch (WebException ex) when (ex.Response != null) { response = (HttpWebResponse)ex.Response; }
+            using (response)
+            using (var content = new MemoryStream())
+            {
+                response.GetResponseStream().CopyTo(content);
+                return (response.StatusCode, content.ToArray(), response.Headers);
+            }
+        }
+
+        public static string Text(byte[] body) => Encoding.UTF8.GetString(body);
+
+        /// <summary>The test CA is trusted for the run: a server certificate it signed is accepted.</summary>
+        private bool IssuedByTestCa(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
+        {
+            try
+            {
+                var server = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certificate.GetRawCertData());
+                server.Verify(mCaKey);
+                server.CheckValidity();
+                return true;
+            }
+            catch (Exception)
+            {
+                return errors == SslPolicyErrors.None;
+            }
+        }
+
+        private static string FindRepository()
+        {
+            var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(folder.FullName, "Mimera.slnx")))
+            {
+                folder = folder.Parent;
+            }
+            return folder.FullName;
+        }
+
+        public void Dispose()
+        {
+            foreach (int port in mPorts)
+            {
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("netsh.exe", $"http delete sslcert ipport=0.0.0.0:{port}") { UseShellExecute = false }).WaitForExit();
+            }
+            using (var key = new RSACryptoServiceProvider(KeyContainer))
+            {
+                key.PersistKeyInCsp = false;
+                key.Clear();
+            }
+            CertificateUtils.RemoveCertificateFromStore(Server.Thumbprint, StoreName.My, StoreLocation.LocalMachine);
+            CertificateUtils.RemoveCertificateFromStore(Ca.Thumbprint, StoreName.Root, StoreLocation.LocalMachine);
+            ServicePointManager.ServerCertificateValidationCallback = null;
+            Directory.Delete(Folder, true);
+        }
+    }
+}
