@@ -134,6 +134,12 @@ namespace Adapters.Tests
                 Assert.Equal("", (string)Json(Send("GET", Dashboard + "rest/ALLINSTRUMENTS", session: view, elevated: "FALSE"))["A1"]["remoteControl"]);
                 Assert.Equal("vnc://pc-18", (string)Json(Send("GET", Dashboard + "rest/INSTRUMENT/A1", session: control, elevated: "TRUE"))["remoteControl"]);
                 Assert.Equal(HttpStatusCode.Unauthorized, Send("GET", Dashboard + "rest/INSTRUMENT/A1", session: view, elevated: "TRUE").Status);
+
+                // What another plug-in posts to the DataLinkAdapter's published API goes the same way.
+                var dataLink = BehindTheCheck.Api<IGatewayClient>("GatewayClientAPIFactory").GetAdapters(new List<string> { "SendDashboardInfo" }).Single();
+                ((IGatewayAccess)dataLink.GetPublishedApi().Single()).Post(Instrument("A2", ""), "updateinstrument");
+                Assert.Equal("AKTA pure A2", (string)Json(Send("GET", Dashboard + "rest/INSTRUMENT/A2", session: view, elevated: "FALSE"))["name"]);
+                Assert.Equal("updateinstrument " + Instrument("A2", ""), Recorder.Posts.Last());
             }
         }
 
