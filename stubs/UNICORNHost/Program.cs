@@ -116,6 +116,7 @@ namespace UNICORNHost
             }
 
             sInstrument.EndSession();
+            Environment.Exit(0); // UNICORN ends its process at exit, whatever threads its plug-ins still run
             return 0;
         }
 
