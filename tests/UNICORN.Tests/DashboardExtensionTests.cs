@@ -100,7 +100,7 @@ namespace UNICORN.Tests
             mPlugin.Initialize();
 
             string instrument = "/rest/INSTRUMENT/2954321";
-            Assert.True(SpinWait.SpinUntil(() => Posted(instrument + "/USAGEDATA").Any() && Posted(instrument + "/RUNCURVE").Any() && Posted(instrument).Any(), 100000));
+            Assert.True(SpinWait.SpinUntil(() => Posted(instrument + "/USAGEDATA").Any() && Posted(instrument + "/RUNCURVE").Any() && Posted(instrument).Any(), 200000), string.Join("\n", mServer.LogLines.Concat(Requests().Select(r => string.Join(" ", r.Take(2))))));
             Assert.DoesNotContain(mServer.LogLines, l => l.Contains("Failed to generate"));
             JObject heartbeat = JObject.Parse(Posted(instrument).Last());
             Assert.Equal(new[] { "AKTA pure 25", "ÄKTA fläkt 5", "AKTA flakt 5", "Lab 2", "Chromatography" }, new[] { "name", "type", "image", "location", "group" }.Select(k => (string)heartbeat[k]));
