@@ -16,27 +16,6 @@ using Mimera.UNICORN.Security.Http;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Security;
 
-namespace GatewayCore.Tests
-{
-    /// <summary>The deployment documents of a test gateway, written to a folder of their own (as in tests/GatewayCore.Tests).</summary>
-    internal static class DeploymentTests
-    {
-        internal static IDictionary<DeploymentSetting, string> Write(string deployItems, string messageRouting)
-        {
-            var folder = Path.Combine(Path.GetTempPath(), "gw-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "DeployItems.xml"), deployItems);
-            File.WriteAllText(Path.Combine(folder, "MessageRouting.xml"), messageRouting);
-            return new Dictionary<DeploymentSetting, string>
-            {
-                { DeploymentSetting.ControlUnitDeployItemsDocument, Path.Combine(folder, "DeployItems.xml") },
-                { DeploymentSetting.ControlUnitMessageRoutingDocument, Path.Combine(folder, "MessageRouting.xml") },
-                { DeploymentSetting.DataDirectory, folder }
-            };
-        }
-    }
-}
-
 namespace Adapters.Tests
 {
     public class CertificateInput : ICertificateInput

@@ -22,27 +22,13 @@ namespace GatewayCore.Tests
   </RouteSink></MessageRoute>
 </MessageRoutes></MessageRouting></ControlUnitMessageRouting>";
 
-        internal static IDictionary<DeploymentSetting, string> Write(string deployItems, string messageRouting)
-        {
-            var folder = Path.Combine(Path.GetTempPath(), "gw-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "DeployItems.xml"), deployItems);
-            File.WriteAllText(Path.Combine(folder, "MessageRouting.xml"), messageRouting);
-            return new Dictionary<DeploymentSetting, string>
-            {
-                { DeploymentSetting.ControlUnitDeployItemsDocument, Path.Combine(folder, "DeployItems.xml") },
-                { DeploymentSetting.ControlUnitMessageRoutingDocument, Path.Combine(folder, "MessageRouting.xml") },
-                { DeploymentSetting.DataDirectory, folder }
-            };
-        }
-
         [Fact]
         public void DeployedDocumentsGiveItemsQueuesAndSubscriptions()
         {
             using (var configurator = new GatewayCoreConfigurator(false))
             {
                 configurator.Initialize();
-                configurator.Deploy(Write(DeployItems, MessageRouting));
+                configurator.Deploy(Gateway.Write(DeployItems, MessageRouting));
                 var deployment = configurator.GatewayDeploymentUtility;
 
                 Assert.Equal(new[] { "Producer", "Receiver" }, deployment.GetValidDeploymentItems().Select(x => x.Name));
@@ -63,7 +49,7 @@ namespace GatewayCore.Tests
             using (var configurator = new GatewayCoreConfigurator(false))
             {
                 configurator.Initialize();
-                var settings = Write(DeployItems.Replace("2.0.0.0", "1.0.0.0"), MessageRouting);
+                var settings = Gateway.Write(DeployItems.Replace("2.0.0.0", "1.0.0.0"), MessageRouting);
                 Assert.ThrowsAny<Exception>(() => configurator.Deploy(settings));
                 Assert.False(configurator.GatewayDeploymentUtility.HasDeploymentItems);
             }

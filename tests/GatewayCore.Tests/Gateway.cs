@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 using Mimera.GatewayCore;
 using Mimera.GatewayCore.Api.Configuration;
@@ -32,12 +33,27 @@ namespace GatewayCore.Tests
         /// <summary>Initializes and starts a gateway on the given documents and waits until its deployment is loaded.</summary>
         public static Gateway Start(string deployItems, string messageRouting)
         {
-            var gateway = new Gateway(DeploymentTests.Write(deployItems, messageRouting));
+            var gateway = new Gateway(Write(deployItems, messageRouting));
             Assert(gateway.Core.Initialize(gateway) == GatewayCoreReply.RequestGranted);
             Assert(WaitFor(() => gateway.Core.IsInitialized));
             Assert(gateway.Core.Start() == GatewayCoreReply.RequestGranted);
             Assert(WaitFor(() => gateway.Core.IsStarted || gateway.Core.IsStopped, 30000));
             return gateway;
+        }
+
+        /// <summary>Writes the deployment documents to a folder of their own and gives the settings that name them.</summary>
+        internal static IDictionary<DeploymentSetting, string> Write(string deployItems, string messageRouting)
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "gw-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "DeployItems.xml"), deployItems);
+            File.WriteAllText(Path.Combine(folder, "MessageRouting.xml"), messageRouting);
+            return new Dictionary<DeploymentSetting, string>
+            {
+                { DeploymentSetting.ControlUnitDeployItemsDocument, Path.Combine(folder, "DeployItems.xml") },
+                { DeploymentSetting.ControlUnitMessageRoutingDocument, Path.Combine(folder, "MessageRouting.xml") },
+                { DeploymentSetting.DataDirectory, folder }
+            };
         }
 
         public static bool WaitFor(Func<bool> condition, int milliseconds = 10000)

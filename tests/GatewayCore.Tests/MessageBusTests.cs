@@ -212,7 +212,7 @@ namespace GatewayCore.Tests
                 using (var configurator = new GatewayCoreConfigurator(false))
                 {
                     configurator.Initialize();
-                    configurator.Deploy(DeploymentTests.Write(DeployItems, routing));
+                    configurator.Deploy(Gateway.Write(DeployItems, routing));
                     Assert.Equal(3, configurator.GatewayDeploymentUtility.GetValidDeploymentItems().Count);
                     Assert.Equal(queues, configurator.GatewayDeploymentUtility.GetSupplierQueues().Select(x => x.GUID));
                     Assert.Empty(configurator.GatewayDeploymentUtility.GetDepositQueues());
