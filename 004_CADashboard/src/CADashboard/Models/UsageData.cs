@@ -54,15 +54,7 @@ namespace CADashboard.Models
   /// <summary>
   /// An instrument's accumulated run, idle and offline time, as the dashboard shows it.
   /// </summary>
-  public class Usage
+  public class Usage : AccumulatedUsageData
   {
-    [JsonProperty(PropertyName = "runTime")]
-    public double RunTime { get; set; }
-
-    [JsonProperty(PropertyName = "idleTime")]
-    public double IdleTime { get; set; }
-
-    [JsonProperty(PropertyName = "offlineTime")]
-    public double OfflineTime { get; set; }
   }
 }
