@@ -10,6 +10,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml;
+using Certificate.Tests;
 using Mimera.Certificate.CertificateUtilities;
 using Mimera.GatewayCore.Api.Configuration;
 using Mimera.UNICORN.Security.Http;
@@ -18,25 +19,6 @@ using Org.BouncyCastle.Security;
 
 namespace Adapters.Tests
 {
-    public class CertificateInput : ICertificateInput
-    {
-        public X509KeyStorageFlags KeyStorageFlags { get; set; }
-        public string Algorithm { get; set; }
-        public int Strength { get; set; }
-        public int ValidYears { get; set; }
-        public string FriendlyName { get; set; }
-        public string Issuer { get; set; }
-        public string Subject { get; set; }
-        public List<string> SubjectAlternativeNames { get; set; }
-        public List<string> SubjectAlternativeIps { get; set; }
-        public string PrivateKeyPassword { get; set; }
-        public string PrivateKeyFileName { get; set; }
-        public string PublicCertificateFileNamePem { get; set; }
-        public string PublicCertificateFileNameDer { get; set; }
-        public string PublicCertificateFileNamePfx { get; set; }
-        public KeyPurposeID[] CertExtendedKeyUsage { get; set; }
-    }
-
     /// <summary>
     /// For the run: the netsh and cmd stand-ins on PATH; a test CA (in Mono's LocalMachine Root store, trusted by this process's
     /// HTTPS clients) and a localhost certificate issued by it (in LocalMachine My, its key in Mono's machine key store under its
