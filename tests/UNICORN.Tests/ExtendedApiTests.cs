@@ -134,6 +134,23 @@ namespace UNICORN.Tests
         }
 
         [Fact]
+        public void LiveTimeInAStateIsBookedOnce()
+        {
+            mInstrument.StartSession();
+            IUNICORNExtendedAPI api = Load("7.8.0.0", "UNICORNExtendedAPI_ImplMimera");
+            double Running() => api.GetUtilizationData(DateTime.Today, DateTime.Now, UtilizationType.Day)[DateTime.Today].Running;
+
+            mInstrument.SetState("Running");
+            Assert.True(SpinWait.SpinUntil(() => Running() > 0, 5000));
+            var spent = System.Diagnostics.Stopwatch.StartNew();
+            Thread.Sleep(1500);
+            mInstrument.SetState("Idle");
+            Thread.Sleep(500);
+
+            Assert.InRange(Running(), 1.2, spent.Elapsed.TotalSeconds + 0.2);
+        }
+
+        [Fact]
         public void StatusAndRunDataFollowTheirDefinitions()
         {
             mInstrument.SetValue(1, 1.5f);

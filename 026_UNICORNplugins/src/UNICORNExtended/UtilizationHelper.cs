@@ -619,7 +619,7 @@ namespace UNICORNExtended
 
                     mLiveSessionUtilTimeDict = new SortedList<DateTime, IInstrumentUtilization>
                     {
-                        { last.Key, last.Value }
+                        { last.Key, last.Value.Clone() }
                     };
                 }
                 else
