@@ -27,7 +27,7 @@ namespace GatewayCore.Tests
             using (var process = Process.Start(start))
             {
                 string line;
-                while ((line = process.StandardOutput.ReadLine()) != null && !line.Contains("Gateway Core deployed."))
+                while ((line = process.StandardOutput.ReadLine()) != null && !line.Contains("Gateway Core started."))
                 {
                     Output += line + "\n";
                 }
@@ -54,7 +54,7 @@ namespace GatewayCore.Tests
         public void ControlUnitStartsFromItsManifestAndStopsOnEnter()
         {
             Assert.Contains("Gateway Core initialized.", mRun.Output);
-            Assert.Contains("Gateway Core deployed.", mRun.Output);
+            Assert.Contains("Gateway Core started.", mRun.Output);
             Assert.Contains("Gateway Core terminating.", mRun.Output);
             Assert.Equal(0, mRun.ExitCode);
         }
@@ -64,7 +64,7 @@ namespace GatewayCore.Tests
         {
             var runLog = File.ReadAllText(Path.Combine(mRun.DataFolder, "Logs", "RunLog.txt"));
             var coreLog = File.ReadAllLines(Path.Combine(mRun.DataFolder, "Logs", "CoreLog.txt"));
-            Assert.Contains("INFO  ControlUnit: \"Mimera.ControlUnit\" - Gateway Core deployed.", runLog);
+            Assert.Contains("INFO  ControlUnit: \"Mimera.ControlUnit\" - Gateway Core started.", runLog);
             Assert.Contains(coreLog, line => line.Contains("DEBUG ServicesHandler:"));
             Assert.DoesNotContain(coreLog, line => line.Contains("DEBUG") && !line.Contains("DEBUG ServicesHandler:"));
         }
@@ -76,9 +76,9 @@ namespace GatewayCore.Tests
             Assert.Equal(GatewayCoreReply.StartRequestRejected, notStarted.Start());
             notStarted.Dispose();
 
-            using (var gateway = Gateway.Start(DeploymentTests.DeployItems, DeploymentTests.MessageRouting))
+            using (var gateway = Gateway.Start(BehindTheCheck.Deployment(), @"<ControlUnitMessageRouting><Format version=""3.0.0.0""/><MessageRouting/></ControlUnitMessageRouting>"))
             {
-                Assert.Equal(GatewayState.StartOfGatewayInitiated, gateway.Core.State);
+                Assert.Equal(GatewayState.Started, gateway.Core.State);
                 Assert.Equal(GatewayCoreReply.InitializeRequestRejected, gateway.Core.Initialize(gateway));
                 Assert.Equal(GatewayCoreReply.StartRequestRejected, gateway.Core.Start());
 

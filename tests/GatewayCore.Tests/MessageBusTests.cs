@@ -19,19 +19,18 @@ namespace GatewayCore.Tests
     /// <summary>G7 to G10: queues, routing, queue monitoring and the performance run, as plug-ins reach them.</summary>
     public class MessageBusTests
     {
-        private const string DeployItems = @"<ControlUnitDeployItems><Format version=""2.0.0.0""/><DeploymentItems>
-  <DeployItem><ItemType>Supplier</ItemType><ItemName>Producer</ItemName></DeployItem>
-  <DeployItem><ItemType>Mediator</ItemType><ItemName>Receiver</ItemName></DeployItem>
-  <DeployItem><ItemType>Consumer</ItemType><ItemName>Archive</ItemName></DeployItem>
-</DeploymentItems></ControlUnitDeployItems>";
+        private static readonly string Library = typeof(MessageBusTests).Assembly.Location;
 
-        // Measurement is routed on two channels: Producer publishes to Receiver (Any), Receiver to Archive (Second).
+        private static readonly string DeployItems = BehindTheCheck.Deployment(BehindTheCheck.Item("DataSourceAdapter", "Source", "SourceFactory", Library),
+            BehindTheCheck.Item("ClientAdapter", "Client", "ClientFactory", Library), BehindTheCheck.Item("Component", "Worker", "WorkerFactory", Library));
+
+        // Measurement is routed on two channels: Source publishes to Client (Any), Client to Worker (Second).
         private const string Routing = @"<ControlUnitMessageRouting><Format version=""3.0.0.0""/><MessageRouting><MessageRoutes>
-  <MessageRoute Owner=""Receiver""><RouteSink Name=""ReceiverQueue"" Capacity=""1000"" WarningLevel=""{0}"" ErrorLevel=""{1}"" Monitoring=""true"">
-    <MessageSubscriptions><MessageSubscription Name=""Measurement""><AcceptedPublishers><AcceptedPublisher Name=""Producer""/></AcceptedPublishers></MessageSubscription></MessageSubscriptions>
+  <MessageRoute Owner=""Client""><RouteSink Name=""ClientQueue"" Capacity=""1000"" WarningLevel=""{0}"" ErrorLevel=""{1}"" Monitoring=""true"">
+    <MessageSubscriptions><MessageSubscription Name=""Measurement""><AcceptedPublishers><AcceptedPublisher Name=""Source""/></AcceptedPublishers></MessageSubscription></MessageSubscriptions>
   </RouteSink></MessageRoute>
-  <MessageRoute Owner=""Archive""><RouteSink Name=""ArchiveQueue"" Channel=""Second"">
-    <MessageSubscriptions><MessageSubscription Name=""Measurement""><AcceptedPublishers><AcceptedPublisher Name=""Receiver""/></AcceptedPublishers></MessageSubscription></MessageSubscriptions>
+  <MessageRoute Owner=""Worker""><RouteSink Name=""WorkerQueue"" Channel=""Second"">
+    <MessageSubscriptions><MessageSubscription Name=""Measurement""><AcceptedPublishers><AcceptedPublisher Name=""Client""/></AcceptedPublishers></MessageSubscription></MessageSubscriptions>
   </RouteSink></MessageRoute>
 </MessageRoutes></MessageRouting></ControlUnitMessageRouting>";
 
@@ -44,7 +43,7 @@ namespace GatewayCore.Tests
             public long GatewayCoreMessageReceived { get; set; }
         }
 
-        /// <summary>Starts a gateway with settings of its Mimera.GatewayCore.dll.config changed while it reads them.</summary>
+        /// <summary>Starts a gateway with the three plug-ins behind the check, settings of its Mimera.GatewayCore.dll.config changed while it reads them.</summary>
         private static Gateway Start(int warningLevel = 500, int errorLevel = 800, params string[] settings)
         {
             var path = typeof(Mimera.GatewayCore.GatewayCore).Assembly.Location + ".config";
@@ -57,7 +56,12 @@ namespace GatewayCore.Tests
             File.WriteAllText(path, changed);
             try
             {
-                return Gateway.Start(DeployItems, string.Format(Routing, warningLevel, errorLevel));
+                using (BehindTheCheck.Enter(typeof(Source), typeof(Client), typeof(Worker)))
+                {
+                    var gateway = Gateway.Start(DeployItems, string.Format(Routing, warningLevel, errorLevel));
+                    Assert.True(Gateway.WaitFor(() => { lock (gateway.States) return gateway.States.Contains(GatewayState.Started); }, 20000));
+                    return gateway;
+                }
             }
             finally
             {
@@ -74,9 +78,9 @@ namespace GatewayCore.Tests
             using (Start())
             {
                 var queues = Api<IQueue>("GatewayQueueAPIFactory");
-                var deposit = Assert.Single(queues.GetDepositQueue("Any", "Producer"));
-                var supplier = Assert.Single(queues.GetSupplierQueue("Any", "Receiver"));
-                Assert.Equal(("ReceiverQueue", "ReceiverQueue", "1000", "500"), (deposit.GUID, supplier.GUID, supplier.Capacity, supplier.WarningLevel));
+                var deposit = Assert.Single(queues.GetDepositQueue("Any", "Source"));
+                var supplier = Assert.Single(queues.GetSupplierQueue("Any", "Client"));
+                Assert.Equal(("ClientQueue", "ClientQueue", "1000", "500"), (deposit.GUID, supplier.GUID, supplier.Capacity, supplier.WarningLevel));
 
                 deposit.PutToQueue("first");
                 deposit.PutToQueue("second");
@@ -95,12 +99,12 @@ namespace GatewayCore.Tests
             using (Start())
             {
                 var router = Api<IGatewayCoreRouter>("RouterServiceAPIFactory");
-                Assert.Equal(GatewayCoreRetCode.NoError, router.GetRouterTicket("Producer").PostMessage(new Message()));
+                Assert.Equal(GatewayCoreRetCode.NoError, router.GetRouterTicket("Source").PostMessage(new Message()));
 
                 object received = null;
-                var receiver = router.GetRouterTicket("Receiver");
+                var receiver = router.GetRouterTicket("Client");
                 Assert.Equal(GatewayCoreRetCode.NoError, receiver.ReceiveMessage("Any", 1000, ref received));
-                Assert.Equal("Producer", ((Message)received).GatewayCoreMessageSource);
+                Assert.Equal("Source", ((Message)received).GatewayCoreMessageSource);
                 Assert.Equal(GatewayCoreRetCode.QueueTimeout, receiver.ReceiveMessage("Any", 100, ref received));
             }
         }
@@ -108,23 +112,21 @@ namespace GatewayCore.Tests
         [Fact]
         public void LastingOverloadWarnsErrsAndTerminatesTheGateway()
         {
-            var notifications = new List<GatewayNotificationEventArgs>();
             using (var gateway = Start(2, 3, "MonitorQueuesFatalErrorTimeout", "1000", "TransitionToTerminateTimeout", "1000"))
             {
-                Api<IGateway>("GatewayDataSourceAPIFactory").Notification += (sender, e) => { lock (notifications) notifications.Add(e); };
-                // Notifications are held back until the gateway runs; with no plug-in deployed, the test sets it running.
-                Api<IGatewayStateManager>("GatewayDataSourceAPIFactory").State = GatewayState.Running;
-                var deposit = Assert.Single(Api<IQueue>("GatewayQueueAPIFactory").GetDepositQueue("Any", "Producer"));
+                // The source subscribed to the gateway's notifications when it was initialized.
+                var notifications = TestAdapter.Instances["Source"].Notifications;
+                var deposit = Assert.Single(Api<IQueue>("GatewayQueueAPIFactory").GetDepositQueue("Any", "Source"));
                 for (var i = 0; i < 4; i++) deposit.PutToQueue(i);
-                Assert.Equal(0, Assert.Single(Api<IQueue>("GatewayQueueAPIFactory").GetSupplierQueue("Any", "Receiver")).GetFromQueue(100));
+                Assert.Equal(0, Assert.Single(Api<IQueue>("GatewayQueueAPIFactory").GetSupplierQueue("Any", "Client")).GetFromQueue(100));
 
                 Assert.True(gateway.StopRequested.WaitOne(10000));
                 Assert.True(Gateway.WaitFor(() => { lock (notifications) return notifications.Any(n => n.Notification == GatewayNotification.RequestStopOfGateway); }));
                 lock (notifications)
                 {
-                    Assert.Contains(notifications, n => n.Notification == GatewayNotification.Status && n.HelpText.Contains("warning level 2 reached at ReceiverQueue"));
-                    Assert.Contains(notifications, n => n.Notification == GatewayNotification.Error && n.HelpText.Contains("error level 3 reached at ReceiverQueue"));
-                    Assert.Contains("Unable to recover from high load at \"ReceiverQueue\". Current load: 3. Error limit: 3", notifications.Last().HelpText);
+                    Assert.Contains(notifications, n => n.Notification == GatewayNotification.Status && n.HelpText.Contains("warning level 2 reached at ClientQueue"));
+                    Assert.Contains(notifications, n => n.Notification == GatewayNotification.Error && n.HelpText.Contains("error level 3 reached at ClientQueue"));
+                    Assert.Contains("Unable to recover from high load at \"ClientQueue\". Current load: 3. Error limit: 3", notifications.Last().HelpText);
                 }
             }
         }
@@ -139,8 +141,8 @@ namespace GatewayCore.Tests
             {
                 Assert.True(Api<IGateway>("GatewayDataSourceAPIFactory").IsPerformanceRunEnabled());
                 var router = Api<IGatewayCoreRouter>("RouterServiceAPIFactory");
-                var receiver = router.GetRouterTicket("Receiver");
-                var supplier = Assert.Single(Api<IQueue>("GatewayQueueAPIFactory").GetSupplierQueue("Any", "Receiver"));
+                var receiver = router.GetRouterTicket("Client");
+                var supplier = Assert.Single(Api<IQueue>("GatewayQueueAPIFactory").GetSupplierQueue("Any", "Client"));
                 supplier.TimestampIdentity = 7;
                 supplier.TimestampModulus = 2;
                 var performance = (IGatewayCorePerformance)receiver;
@@ -152,7 +154,7 @@ namespace GatewayCore.Tests
                 object received = null;
                 Assert.True(Gateway.WaitFor(() =>
                 {
-                    router.GetRouterTicket("Producer").PostMessage(new Message());
+                    router.GetRouterTicket("Source").PostMessage(new Message());
                     receiver.ReceiveMessage("Any", 1000, ref received);
                     return view.ReadInt32(64) == 7;
                 }));
@@ -170,8 +172,8 @@ namespace GatewayCore.Tests
             using (Start())
             {
                 var router = Api<IGatewayCoreRouter>("RouterServiceAPIFactory");
-                var producer = router.GetRouterTicket("Producer");
-                receiver = router.GetRouterTicket("Receiver");
+                var producer = router.GetRouterTicket("Source");
+                receiver = router.GetRouterTicket("Client");
                 Assert.Equal(RoutingType.LoopbackRoute, receiver.SupportedMessageRouting("Measurement", "Any"));
                 Assert.Equal(RoutingType.ForwardRoute, receiver.SupportedMessageRouting("Measurement", "Second"));
                 Assert.Equal(RoutingType.ForwardRoute, producer.SupportedMessageRouting("Measurement", "Any"));
@@ -179,8 +181,8 @@ namespace GatewayCore.Tests
                 Assert.Equal(RoutingType.NotSupportedRoute, producer.SupportedMessageRouting("Unknown", "Any"));
 
                 Assert.Equal(GatewayCoreRetCode.MapUnknownMessageIdentifier, producer.PostMessage(new Message { GatewayCoreMessageIdentifier = "Unknown" }));
-                Assert.Equal(GatewayCoreRetCode.MapUnknownMessageIdentifier, router.GetRouterTicket("Archive").PostMessage(new Message()));
-                // Producer publishes Measurement on Any only, not on Second: delivered where it may, and that is no error.
+                Assert.Equal(GatewayCoreRetCode.MapUnknownMessageIdentifier, router.GetRouterTicket("Worker").PostMessage(new Message()));
+                // Source publishes Measurement on Any only, not on Second: delivered where it may, and that is no error.
                 Assert.Equal(GatewayCoreRetCode.NoError, producer.PostMessage(new Message()));
                 object received = null;
                 Assert.Equal(GatewayCoreRetCode.NoError, receiver.ReceiveMessage("Any", 100, ref received));
@@ -196,7 +198,7 @@ namespace GatewayCore.Tests
             using (var gateway = Start(500, 800, "MonitorQueuesScanPeriod", "often"))
             {
                 Assert.True(gateway.Core.IsStarted);
-                Assert.True(Api<IQueue>("GatewayQueueAPIFactory").ExistsSupplierQueue("Second", "ArchiveQueue"));
+                Assert.True(Api<IQueue>("GatewayQueueAPIFactory").ExistsSupplierQueue("Second", "WorkerQueue"));
             }
         }
 
@@ -205,7 +207,7 @@ namespace GatewayCore.Tests
         {
             const string noRoutes = @"<ControlUnitMessageRouting><Format version=""3.0.0.0""/><MessageRouting/></ControlUnitMessageRouting>";
             const string bareSinks = @"<ControlUnitMessageRouting><Format version=""3.0.0.0""/><MessageRouting><MessageRoutes>
-  <MessageRoute Owner=""Receiver""><RouteSink Name=""Bare""/><RouteSink Name=""Unpublished""><MessageSubscriptions><MessageSubscription Name=""Measurement""/></MessageSubscriptions></RouteSink></MessageRoute>
+  <MessageRoute Owner=""Client""><RouteSink Name=""Bare""/><RouteSink Name=""Unpublished""><MessageSubscriptions><MessageSubscription Name=""Measurement""/></MessageSubscriptions></RouteSink></MessageRoute>
 </MessageRoutes></MessageRouting></ControlUnitMessageRouting>";
             foreach (var (routing, queues) in new[] { (noRoutes, new string[0]), (bareSinks, new[] { "Bare", "Unpublished" }) })
             {

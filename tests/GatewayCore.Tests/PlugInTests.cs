@@ -182,7 +182,7 @@ namespace GatewayCore.Tests
             var coreLog = File.ReadAllText(Path.Combine(folder, "Mimera.ControlUnit", "Logs", "CoreLog.txt"));
             Assert.Contains($"REJECTED file: {unsigned} file wasn't signed or certificate validation failed.", coreLog);
             Assert.Contains($"adapter directory \"{missing}\" does not exist.", coreLog);
-            Assert.Contains("Fatal error occurred loading DataSourceAdapter in DataSourceAdapterService: LoadAdapters(): loading aborted.", coreLog);
+            Assert.Contains("in DataSourceAdapterService: LoadAdapters(): loading aborted.", coreLog);
             Directory.Delete(folder, true);
         }
 

@@ -13,10 +13,10 @@ namespace Mimera.GatewayCore.Api.Configuration
         Undefined = Idle,
         /// <summary>The component loader's state before loading: joined with <see cref="Idle"/>.</summary>
         Configured = Idle,
-        /// <summary>A loaded plug-in; joined with <see cref="Idle"/> so that items without a library (queue owners) count as loaded.</summary>
-        Loaded = Idle,
+        /// <summary>A loaded plug-in (AdapterManager, ComponentManager).</summary>
+        Loaded,
         /// <summary>StartPdc starts when every item is loaded: joined with <see cref="Loaded"/>.</summary>
-        Running = Idle,
+        Running = Loaded,
         /// <summary>The plug-in took LOADED (AdapterManager, ComponentManager); all items so: READY is broadcast.</summary>
         Dispatched,
         /// <summary>The plug-in took READY; all items so: GO is broadcast.</summary>

@@ -9,31 +9,34 @@ namespace Mimera.GatewayCore.Api.Configuration
         /// <summary>Joins AdapterManager's "no item type" with ComponentManager's <see cref="None"/>.</summary>
         Undefined = None,
 
-        // Queue-owning items of the deployment.
-        Supplier,
-        Mediator,
-        Consumer,
-        Depository,
         Inbound,
         Share,
         Channel,
         Factory,
         Replicate,
 
-        // Plug-ins.
+        // Plug-ins; they own the queues and hold the router tickets.
         DataSourceAdapter,
         /// <summary>Joins the data-source loader's name with <see cref="DataSourceAdapter"/>.</summary>
         DataSource = DataSourceAdapter,
+        /// <summary>Joins the router's name (GetValidDeploymentItems) with <see cref="DataSourceAdapter"/>.</summary>
+        Supplier = DataSourceAdapter,
         ClientAdapter,
         /// <summary>Joins the client loader's name with <see cref="ClientAdapter"/>.</summary>
         GatewayClient = ClientAdapter,
         /// <summary>Joins CADashboard's (a client adapter) name with <see cref="ClientAdapter"/>.</summary>
         Adapter = ClientAdapter,
+        /// <summary>Joins the router's name (GetValidDeploymentItems) with <see cref="ClientAdapter"/>.</summary>
+        Consumer = ClientAdapter,
         AdminAdapter,
         /// <summary>Joins the admin loader's name with <see cref="AdminAdapter"/>.</summary>
         GatewayAdmin = AdminAdapter,
+        /// <summary>Joins the router's name (GetValidDeploymentItems) with <see cref="AdminAdapter"/>.</summary>
+        Depository = AdminAdapter,
         Component,
         /// <summary>Joins the component loader's name with <see cref="Component"/>.</summary>
-        Library = Component
+        Library = Component,
+        /// <summary>Joins the router's name (GetValidDeploymentItems) with <see cref="Component"/>.</summary>
+        Mediator = Component
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Mimera.GatewayCore.Api.Configuration
 {
     /// <summary>
-    /// An item of the deployment: a queue owner or a plug-in.
+    /// An item of the deployment: a plug-in, owner of its queues.
     /// </summary>
     public interface IDeploymentItem
     {
