@@ -1,10 +1,10 @@
-// Stand-in for Windows' cmd.exe, only "cmd.exe /c <command line>" as 009 runs it: runs the program the command line
-// names (found on PATH as named, else with ".exe" as cmd finds "netsh" as netsh.exe) with the rest of the line as its
-// arguments, passes its output through and exits with its exit code.
+// Stand-in for Windows' cmd.exe, only "cmd.exe /c <command line>" as 009 runs it: runs the .NET program the command line
+// names (found on PATH as named, else with ".exe" as cmd finds "netsh" as netsh.exe) inside its own process, with the rest
+// of the line as its arguments, so the program writes to cmd's own output and its exit code is cmd's (no child process
+// to wait for).
 namespace Cmd
 {
     using System;
-    using System.Diagnostics;
     using System.IO;
     using System.Linq;
 
@@ -24,24 +24,16 @@ namespace Cmd
                 return 1;
             }
 
-            string program = args[1];
-            bool onPath = (Environment.GetEnvironmentVariable("PATH") ?? string.Empty).Split(Path.PathSeparator)
-                .Any(folder => File.Exists(Path.Combine(folder, program)));
-            var start = new ProcessStartInfo(onPath || Path.HasExtension(program) ? program : program + ".exe", string.Join(" ", args.Skip(2)))
+            string[] folders = (Environment.GetEnvironmentVariable("PATH") ?? string.Empty).Split(Path.PathSeparator);
+            string program = folders.Select(folder => Path.Combine(folder, args[1])).Concat(folders.Select(folder => Path.Combine(folder, args[1] + ".exe")))
+                .FirstOrDefault(File.Exists);
+            if (program == null)
             {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-
-            using (var process = Process.Start(start))
-            {
-                var error = process.StandardError.ReadToEndAsync();
-                Console.Write(process.StandardOutput.ReadToEnd());
-                Console.Error.Write(error.Result);
-                process.WaitForExit();
-                return process.ExitCode;
+                Console.Error.WriteLine($"'{args[1]}' is not recognized as an internal or external command, operable program or batch file.");
+                return 1;
             }
+
+            return AppDomain.CurrentDomain.ExecuteAssembly(program, args.Skip(2).ToArray());
         }
     }
 }
