@@ -30,16 +30,20 @@ namespace Nancy.Extensions
     public static class StreamExtensions
     {
         /// <summary>
-        /// Reads the stream from its current position to its end as text; the stream stays open and positioned at its end.
+        /// Reads the whole stream as text, from position 0, as Nancy does; the stream stays open and keeps its position.
         /// </summary>
         /// <param name="stream">The stream.</param>
         /// <param name="encoding">The encoding; UTF-8 when null.</param>
         /// <returns>The text read.</returns>
         public static string AsString(this Stream stream, Encoding encoding = null)
         {
+            var position = stream.Position;
+            stream.Position = 0;
             using (var reader = new StreamReader(stream, encoding ?? Encoding.UTF8, true, 4096, true))
             {
-                return reader.ReadToEnd();
+                var content = reader.ReadToEnd();
+                stream.Position = position;
+                return content;
             }
         }
     }

@@ -54,13 +54,12 @@ namespace DataLinkAdapter.Modules
                 return HttpStatusCode.Unauthorized;
             }
 
-            var ccOutput = request.Body.AsString();
-
             foreach (var adapter in Adapters)
             {
                 foreach (var api in adapter.GetPublishedApi())
                 {
                     var gatewayApi = (IGatewayAccess)api;
+                    var ccOutput = request.Body.AsString();
                     gatewayApi.Post(ccOutput, REQUEST_UPDATE_INSTRUMENT_USAGE_DATA);
                 }
             }
@@ -75,13 +74,12 @@ namespace DataLinkAdapter.Modules
                 return HttpStatusCode.Unauthorized;
             }
 
-            var ccOutput = request.Body.AsString();
-
             foreach (var adapter in Adapters)
             {
                 foreach (var api in adapter.GetPublishedApi())
                 {
                     var gatewayApi = (IGatewayAccess)api;
+                    var ccOutput = request.Body.AsString();
                     gatewayApi.Post(ccOutput, REQUEST_UPDATE_INSTRUMENT_CURVE_DATA);
                 }
             }
@@ -96,13 +94,12 @@ namespace DataLinkAdapter.Modules
                 return HttpStatusCode.Unauthorized;
             }
 
-            var ccOutput = request.Body.AsString();
-
             foreach (var adapter in Adapters)
             {
                 foreach (var api in adapter.GetPublishedApi())
                 {
                     var gatewayApi = (IGatewayAccess)api;
+                    var ccOutput = request.Body.AsString();
                     gatewayApi.Post(ccOutput, REQUEST_UPDATE_INSTRUMENT);
                 }
             }
