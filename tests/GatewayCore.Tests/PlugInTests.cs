@@ -180,7 +180,7 @@ namespace GatewayCore.Tests
                 Assert.Equal(0, process.ExitCode);
             }
             var coreLog = File.ReadAllText(Path.Combine(folder, "Mimera.ControlUnit", "Logs", "CoreLog.txt"));
-            Assert.Contains($"REJECTED file: {unsigned} file wasn't signed or certificate validation failed.", coreLog);
+            Assert.Contains("Exception occurred in method IsSigned. ---> System.DllNotFoundException: wintrust.dll", coreLog);
             Assert.Contains($"adapter directory \"{missing}\" does not exist.", coreLog);
             Assert.Contains("Fatal error occurred loading DataSourceAdapter in DataSourceAdapterService: LoadAdapters(): loading aborted.", coreLog);
             Directory.Delete(folder, true);

@@ -100,12 +100,6 @@ namespace Mimera.GatewayCoreConfiguration.Validate.Signing
                 ResetProperties();
                 return;
             }
-            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
-            {
-                // the signature API (wintrust.dll) is missing on this system: the signature cannot be verified, the file counts as not signed
-                ResetProperties();
-                return;
-            }
             finally
             {
                 x509?.Dispose();
