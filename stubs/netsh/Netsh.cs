@@ -1,8 +1,8 @@
 // Stand-in for Windows' netsh.exe, only the "http" commands the adapters (004, 009) run:
 //   netsh http add urlacl url=U user=X         succeeds (nothing to reserve: HttpListener needs no URL reservation here)
 //   netsh http delete urlacl url=U             succeeds
-//   netsh http add sslcert ipport=A:PORT certhash=H [appid=G] [certstorename=S]
-//                                              binds the certificate whose thumbprint is H (LocalMachine store S, default My)
+//   netsh http add sslcert ipport=A:PORT certhash=H [appid=G]
+//                                              binds the certificate whose thumbprint is H (LocalMachine\My)
 //                                              to PORT the way Mono's HttpListener reads it: PORT.cer and PORT.pvk in
 //                                              ~/.config/.mono/httplistener. The private key is the certificate's own, else
 //                                              the one Mono's machine key store holds for it (key container named H).
@@ -41,7 +41,7 @@ namespace Netsh
                         Console.WriteLine("URL reservation successfully deleted");
                         return 0;
                     case "http add sslcert":
-                        Bind(Port(args), Value(args, "certhash"), Value(args, "certstorename") ?? "My");
+                        Bind(Port(args), Value(args, "certhash"));
                         Console.WriteLine("SSL Certificate successfully added");
                         return 0;
                     case "http delete sslcert":
@@ -74,17 +74,17 @@ namespace Netsh
             return int.TryParse(port, out int number) && number > 0 && number <= 65535 ? port : throw new ArgumentException("The parameter is incorrect: ipport.");
         }
 
-        private static void Bind(string port, string certhash, string storeName)
+        private static void Bind(string port, string certhash)
         {
             if (string.IsNullOrEmpty(certhash))
             {
                 throw new ArgumentException("The parameter is incorrect: certhash.");
             }
 
-            var store = new X509Store(storeName, StoreLocation.LocalMachine);
+            var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadOnly);
             var certificate = store.Certificates.Find(X509FindType.FindByThumbprint, certhash, false).OfType<X509Certificate2>().FirstOrDefault()
-                ?? throw new ArgumentException($"SSL Certificate add failed: no certificate {certhash} in LocalMachine\\{storeName}.");
+                ?? throw new ArgumentException($"SSL Certificate add failed: no certificate {certhash} in LocalMachine\\My.");
             store.Close();
 
             RSA key = certificate.HasPrivateKey

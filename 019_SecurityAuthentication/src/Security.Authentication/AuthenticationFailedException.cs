@@ -8,15 +8,7 @@ namespace Mimera.UNICORN.Security.Authentication
     [Serializable]
     public class AuthenticationFailedException : Exception
     {
-        public AuthenticationFailedException()
-        {
-        }
-
         public AuthenticationFailedException(string message) : base(message)
-        {
-        }
-
-        public AuthenticationFailedException(string message, Exception inner) : base(message, inner)
         {
         }
     }

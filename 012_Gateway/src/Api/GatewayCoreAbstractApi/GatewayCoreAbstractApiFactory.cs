@@ -27,12 +27,6 @@ namespace Mimera.GatewayCore.GatewayCoreAbstractApi
     [Serializable]
     public class GatewayCoreApiNotInitializedException : Exception
     {
-        /// <summary>
-        /// Creates the exception with a message.
-        /// </summary>
-        public GatewayCoreApiNotInitializedException(string message) : base(message)
-        {
-        }
     }
 
     /// <summary>

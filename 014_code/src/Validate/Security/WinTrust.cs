@@ -28,15 +28,15 @@ namespace Mimera.GatewayCoreConfiguration.Validate.Security
 
 namespace Mimera.GatewayCoreConfiguration.Validate.Security.SecurityWinTrust
 {
-    public enum WinTrustDataUiChoice : uint { All = 1, None = 2, NoBad = 3, NoGood = 4 }
+    public enum WinTrustDataUiChoice : uint { None = 2 }
 
-    public enum WinTrustDataUiContext : uint { Execute = 0, Install = 1 }
+    public enum WinTrustDataUiContext : uint { Execute = 0 }
 
     public enum WinTrustDataRevocationChecks : uint { None = 0, WholeChain = 1 }
 
     public enum WinTrustDataChoice : uint { File = 1 }
 
-    public enum WinTrustDataStateAction : uint { Ignore = 0, Verify = 1, Close = 2 }
+    public enum WinTrustDataStateAction : uint { Ignore = 0, Verify = 1 }
 
     [Flags]
     public enum WinTrustDataProvFlags : uint { RevocationCheckNone = 0x10 }
