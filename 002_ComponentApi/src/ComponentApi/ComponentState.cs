@@ -75,12 +75,15 @@ namespace Mimera.GatewayCore.Api.Component
         [EnumMember]
         Warning,
 
+        /// <summary>ComponentManager: the component paused (deployment item Paused).</summary>
         [EnumMember]
         Paused,
 
+        /// <summary>ComponentManager: the component was interrupted (deployment item Interrupted).</summary>
         [EnumMember]
         Interrupted,
 
+        /// <summary>ComponentManager: the component exited (deployment item Exited).</summary>
         [EnumMember]
         Exited,
 

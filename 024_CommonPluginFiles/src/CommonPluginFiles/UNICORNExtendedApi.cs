@@ -75,11 +75,17 @@ namespace UNICORNExtendedAPI
         /// Daily type, by day
         /// </summary>
         Day = Daily,
+        /// <summary>
+        /// Daily type, as the Mimera build names it
+        /// </summary>
         AggregateByDay = Daily,
         /// <summary>
         /// Monthly type, by month
         /// </summary>
         Month = Monthly,
+        /// <summary>
+        /// Monthly type, as the Mimera build names it
+        /// </summary>
         AggregateByMonth = Monthly
     }
 

@@ -794,9 +794,11 @@ namespace Mimera.GatewayCore.PDC.Queue
                         // dispose of managed objects
 
                         if (this.mQueueList != null) // never initialized when the gateway failed to initialize
-                        foreach (QueueList queues in mQueueList.Values)
                         {
-                            queues.Dispose();
+                            foreach (QueueList queues in mQueueList.Values)
+                            {
+                                queues.Dispose();
+                            }
                         }
 
                         this.mQueueList?.Clear();
