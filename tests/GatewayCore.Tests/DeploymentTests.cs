@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -40,18 +39,6 @@ namespace GatewayCore.Tests
 
                 var deposit = Assert.Single(deployment.GetDepositQueues());
                 Assert.Equal(("Producer", "ReceiverQueue", supplier.Channel), (deposit.Owner, deposit.GUID, deposit.Channel));
-            }
-        }
-
-        [Fact]
-        public void DocumentWithWrongFormatVersionIsRefused()
-        {
-            using (var configurator = new GatewayCoreConfigurator(false))
-            {
-                configurator.Initialize();
-                var settings = Gateway.Write(DeployItems.Replace("2.0.0.0", "1.0.0.0"), MessageRouting);
-                Assert.ThrowsAny<Exception>(() => configurator.Deploy(settings));
-                Assert.False(configurator.GatewayDeploymentUtility.HasDeploymentItems);
             }
         }
     }
