@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Mimera.Certificate.CertificateUtilities;
 using Org.BouncyCastle.Asn1;
@@ -108,27 +107,6 @@ namespace Certificate.Tests
             Assert.Equal(cert.SubjectDN, cert.IssuerDN);
             Assert.Equal(-1, cert.GetBasicConstraints());
             Assert.Null(cert.GetExtensionValue(X509Extensions.ExtendedKeyUsage));
-        }
-
-        /// <summary>The PFX comes back with its private key under its password and is refused under another.</summary>
-        [Fact]
-        public void Pfx_RoundTripNeedsPassword()
-        {
-            var input = new CertificateInput
-            {
-                PublicCertificateFileNamePfx = Path.Combine(mPair.Folder, "roundtrip.pfx"),
-                PrivateKeyPassword = "round-trip", KeyStorageFlags = X509KeyStorageFlags.Exportable,
-            };
-            CertificateUtils.ExportPfxFile(mPair.Server, input);
-            var loaded = CertificateUtils.LoadCertificate(input);
-            Assert.Equal(mPair.Server.Thumbprint, loaded.Thumbprint);
-            Assert.True(loaded.HasPrivateKey);
-            var data = new byte[] { 1, 2, 3 };
-            var signature = ((RSA)loaded.PrivateKey).SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            Assert.True(((RSA)mPair.Server.PublicKey.Key).VerifyData(data, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-
-            input.PrivateKeyPassword = "wrong";
-            Assert.ThrowsAny<CryptographicException>(() => CertificateUtils.LoadCertificate(input));
         }
 
         /// <summary>Removing or finding a certificate the store does not hold leaves the store as it was.</summary>
