@@ -1,98 +1,35 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel.Composition;
-using System.IO;
 using System.Linq;
 using System.Net;
 using GatewayCore.Tests;
 using Mimera.GatewayCore.Api.Adapter;
-using Mimera.GatewayCore.Api.Configuration;
 using Mimera.GatewayCore.Api.Gateway;
-using Mimera.GatewayCore.GatewayCoreAbstractApi;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Adapters.Tests.Deployment;
 
 namespace Adapters.Tests
 {
-    /// <summary>A second adapter with capability ShowDashboardInfo: records what the DataLinkAdapter forwards to it.</summary>
-    [Export(typeof(IClientAdapter))]
-    public sealed class Recorder : IClientAdapter, IGatewayAccess
-    {
-        public static readonly List<string> Posts = new List<string>();
-        public string Name => "Recorder";
-        public string FactoryName => string.Empty;
-        public string ContractName => "RecorderContract";
-        public string GetInformation => string.Empty;
-        public AdapterState State { get; private set; }
-        public string ErrorInfo => string.Empty;
-        public event EventHandler<AdapterStateChangedEventArgs> StateChanged;
-        public ConfigItem GetConfiguration() => new ConfigItem();
-        public bool SetConfiguration(ConfigItem item) => true;
-        public bool Initialize(IGatewayCoreApiFactory parentFactory) => Take(AdapterState.Init);
-        public bool LoadDependencies() => true;
-        public void GatewayServicesLoaded(object sender, EventArgs e) => Take(AdapterState.Loaded);
-        public void GatewayReady(object sender, EventArgs e) => Take(AdapterState.Ready);
-        public void GatewayStart(object sender, EventArgs e) => Take(AdapterState.Active);
-        public IList<IGatewayCoreGeneralApi> GetPublishedApi() => new List<IGatewayCoreGeneralApi> { this };
-        public IList<string> GetCapabilities() => new List<string> { "ShowDashboardInfo" };
-        public void Post(object incomingValue) => Post(incomingValue, null);
-        public void Post(object incomingValue, string description) { lock (Posts) Posts.Add(description + " " + incomingValue); }
-        public void Dispose() { }
-
-        private bool Take(AdapterState state)
-        {
-            var old = State;
-            State = state;
-            StateChanged?.Invoke(this, new AdapterStateChangedEventArgs(Name, state, old));
-            return true;
-        }
-    }
-
     /// <summary>A1 DataLinkAdapter and A2 CADashboard in the real gateway, behind the plug-in check, over HTTPS.</summary>
     public class AdapterTests : IClassFixture<Deployment>
     {
-        private const string Routing = @"<ControlUnitMessageRouting><Format version=""3.0.0.0""/><MessageRouting><MessageRoutes/></MessageRouting></ControlUnitMessageRouting>";
         private readonly Deployment mDeployment;
-        private int mDataLinkPort;
-        private int mDashboardPort;
 
         public AdapterTests(Deployment deployment)
         {
             mDeployment = deployment;
         }
 
-        private string DataLink => $"https://localhost:{mDataLinkPort}/";
+        private string DataLink => $"https://localhost:{mDeployment.DataLinkPort}/";
 
-        private string Dashboard => $"https://localhost:{mDashboardPort}/";
+        private string Dashboard => $"https://localhost:{mDeployment.DashboardPort}/";
 
         private static string Instrument(string id, string remoteControl) =>
             $@"{{""id"":""{id}"",""name"":""AKTA pure {id}"",""type"":""AKTA pure"",""location"":""Lab 2"",""heartbeat"":""2026-12-10T12:00:00Z"",""group"":""Purification"",
 ""alerts"":[{{""timeStamp"":""2026-12-10T11:59:00Z"",""type"":""Error"",""message"":""Air in sample""}}],""systemStates"":[{{""key"":""Run state"",""value"":""Running""}}],
 ""users"":[{{""name"":""alice"",""role"":""Operator"",""client"":""PC-17""}}],""systemMethodInfo"":[{{""key"":""Method running"",""value"":""Purification""}}],
 ""runData"":[{{""key"":""Column volume"",""value"":""4.7"",""unit"":""ml""}}],""remoteControl"":""{remoteControl}""}}";
-
-        /// <summary>Starts the gateway with both adapters (and more parts) on new ports, the adapters' configs set for the test.</summary>
-        private Gateway Start(Dictionary<string, string> dashboard = null, Dictionary<string, string> dataLink = null, params Type[] more)
-        {
-            mDataLinkPort = mDeployment.FreePort();
-            mDashboardPort = mDeployment.FreePort();
-            Dictionary<string, string> Settings(int port, Dictionary<string, string> extra) =>
-                new Dictionary<string, string> { ["PortNumber"] = port.ToString(), ["CertFingerprint"] = mDeployment.Server.Thumbprint, ["MaxRequests"] = "1000", ["EnableCleanup"] = "true", ["CleanupDelay"] = "7" }
-                    .Concat((extra ?? new Dictionary<string, string>()).Where(e => e.Key != "PortNumber")).GroupBy(e => e.Key).ToDictionary(g => g.Key, g => g.Last().Value);
-            mDeployment.Configure("CADashboard", Settings(dashboard != null && dashboard.ContainsKey("PortNumber") ? int.Parse(dashboard["PortNumber"]) : mDashboardPort, dashboard));
-            mDeployment.Configure("DataLinkAdapter", Settings(mDataLinkPort, dataLink), new Dictionary<string, string> { ["reader"] = "Reader#2024:DataLinkAdapter:reader:dashboard" });
-            var items = new List<string>
-            {
-                BehindTheCheck.Item("DataSourceAdapter", "DataLinkAdapter", "DataLinkAdapterFactory", mDeployment.DataLinkAdapter),
-                BehindTheCheck.Item("ClientAdapter", "CADashboard", "CADashboardFactory", mDeployment.CADashboard),
-            };
-            items.AddRange(more.Select(t => BehindTheCheck.Item("ClientAdapter", t.Name, t.Name + "Factory", t.Assembly.Location)));
-            using (BehindTheCheck.Enter(mDeployment.Parts(more)))
-            {
-                return Gateway.Start(BehindTheCheck.Deployment(items.ToArray()), Routing);
-            }
-        }
 
         private static JToken Json((HttpStatusCode Status, byte[] Body, WebHeaderCollection Headers) answer)
         {
@@ -103,18 +40,18 @@ namespace Adapters.Tests
         [Fact]
         public void A1_A2_PostedInstrumentRunCurveAndUsageReachTheDashboardByPrivilege()
         {
-            using (var gateway = Start(more: typeof(Recorder)))
+            using (var gateway = mDeployment.Start(more: typeof(Client)))
             {
-                Assert.True(Listening(mDataLinkPort) && Listening(mDashboardPort));
-                var system = Login(mDataLinkPort, "unicorn", "Unicorn#2024");
+                Assert.True(Listening(mDeployment.DataLinkPort) && Listening(mDeployment.DashboardPort));
+                var system = Login(mDeployment.DataLinkPort, "unicorn", "Unicorn#2024");
                 const string curve = @"[{""id"":""A1"",""name"":""UV"",""unitX"":""ml"",""unitY"":""mAU"",""coords"":[{""x"":0,""y"":1.5},{""x"":1,""y"":2.5}]}]";
                 const string usage = @"{""instrumentId"":""A1"",""accumulated"":{""runTime"":5,""idleTime"":2,""offlineTime"":1},""shortTerm"":[],""longTerm"":[]}";
                 Assert.Equal("OK", Text(Send("POST", DataLink + "rest/INSTRUMENT/A1", Instrument("A1", "vnc://pc-17"), system).Body));
                 Assert.Equal("OK", Text(Send("POST", DataLink + "rest/INSTRUMENT/A1/RUNCURVE", curve, system).Body));
                 Assert.Equal("OK", Text(Send("POST", DataLink + "rest/instrument/A1/usagedata", usage, system).Body));
-                Assert.Equal(new[] { "updateinstrument " + Instrument("A1", "vnc://pc-17"), "updateinstrumentcurvedata " + curve, "updateinstrumentusagedata " + usage }, Recorder.Posts);
+                Assert.Equal(new[] { "updateinstrument " + Instrument("A1", "vnc://pc-17"), "updateinstrumentcurvedata " + curve, "updateinstrumentusagedata " + usage }, TestAdapter.Instances["Client"].Posts);
 
-                var control = Login(mDashboardPort, "operator", "Operator#2024");
+                var control = Login(mDeployment.DashboardPort, "operator", "Operator#2024");
                 Assert.Equal("True", Text(Send("GET", Dashboard + "rest/PRIVILEGE", session: control).Body));
                 var all = Json(Send("GET", Dashboard + "rest/ALLINSTRUMENTS", session: control, elevated: "TRUE"));
                 Assert.Equal("AKTA pure A1", (string)all["A1"]["name"]);
@@ -127,7 +64,7 @@ namespace Adapters.Tests
                 Assert.Equal(5, (double)Json(Send("GET", Dashboard + "rest/INSTRUMENT/A1/USAGEDATA", session: control, elevated: "TRUE"))["accumulated"]["runTime"]);
 
                 // A view user sees the instrument without its remote control, after the first post and after an update.
-                var view = Login(mDashboardPort, "viewer", "Viewer#2024");
+                var view = Login(mDeployment.DashboardPort, "viewer", "Viewer#2024");
                 Assert.Equal("False", Text(Send("GET", Dashboard + "rest/PRIVILEGE", session: view).Body));
                 Assert.Equal("", (string)Json(Send("GET", Dashboard + "rest/INSTRUMENT/A1", session: view, elevated: "FALSE"))["remoteControl"]);
                 Send("POST", DataLink + "rest/INSTRUMENT/A1", Instrument("A1", "vnc://pc-18"), system);
@@ -139,16 +76,16 @@ namespace Adapters.Tests
                 var dataLink = BehindTheCheck.Api<IGatewayClient>("GatewayClientAPIFactory").GetAdapters(new List<string> { "SendDashboardInfo" }).Single();
                 ((IGatewayAccess)dataLink.GetPublishedApi().Single()).Post(Instrument("A2", ""), "updateinstrument");
                 Assert.Equal("AKTA pure A2", (string)Json(Send("GET", Dashboard + "rest/INSTRUMENT/A2", session: view, elevated: "FALSE"))["name"]);
-                Assert.Equal("updateinstrument " + Instrument("A2", ""), Recorder.Posts.Last());
+                Assert.Equal("updateinstrument " + Instrument("A2", ""), TestAdapter.Instances["Client"].Posts.Last());
             }
         }
 
         [Fact]
         public void A2_DashboardServesItsPagesFilesAndSecurityHeaders()
         {
-            using (var gateway = Start())
+            using (var gateway = mDeployment.Start())
             {
-                Assert.True(Listening(mDataLinkPort) && Listening(mDashboardPort));
+                Assert.True(Listening(mDeployment.DataLinkPort) && Listening(mDeployment.DashboardPort));
                 var login = Send("GET", Dashboard);
                 Assert.Contains("/js/login.js", Text(login.Body));
                 Assert.Equal("deny", login.Headers["X-Frame-Options"]);
@@ -169,16 +106,16 @@ namespace Adapters.Tests
         [Fact]
         public void LoginsAndRequestsAreRefusedForBadCredentialsWrongRoleNoSessionAndUnknownInstruments()
         {
-            using (var gateway = Start())
+            using (var gateway = mDeployment.Start())
             {
-                Assert.True(Listening(mDataLinkPort) && Listening(mDashboardPort));
-                Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)Assert.Throws<WebException>(() => Login(mDataLinkPort, "unicorn", "guess")).Response).StatusCode);
-                Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)Assert.Throws<WebException>(() => Login(mDashboardPort, "nobody", "Viewer#2024")).Response).StatusCode);
-                var reader = Login(mDataLinkPort, "reader", "Reader#2024");
+                Assert.True(Listening(mDeployment.DataLinkPort) && Listening(mDeployment.DashboardPort));
+                Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)Assert.Throws<WebException>(() => Login(mDeployment.DataLinkPort, "unicorn", "guess")).Response).StatusCode);
+                Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)Assert.Throws<WebException>(() => Login(mDeployment.DashboardPort, "nobody", "Viewer#2024")).Response).StatusCode);
+                var reader = Login(mDeployment.DataLinkPort, "reader", "Reader#2024");
                 Assert.Equal(HttpStatusCode.Unauthorized, Send("POST", DataLink + "rest/INSTRUMENT/R1", Instrument("R1", ""), reader).Status);
                 Assert.Equal(HttpStatusCode.Unauthorized, Send("POST", DataLink + "rest/INSTRUMENT/R1", Instrument("R1", "")).Status);
                 Assert.Equal(HttpStatusCode.Unauthorized, Send("GET", Dashboard + "rest/ALLINSTRUMENTS", elevated: "FALSE").Status);
-                var view = Login(mDashboardPort, "viewer", "Viewer#2024");
+                var view = Login(mDeployment.DashboardPort, "viewer", "Viewer#2024");
                 Assert.Equal(HttpStatusCode.InternalServerError, Send("GET", Dashboard + "rest/INSTRUMENT/unknown", session: view, elevated: "FALSE").Status);
             }
         }
@@ -186,9 +123,9 @@ namespace Adapters.Tests
         [Fact]
         public void TooManyRequestsFromOneClientGet429()
         {
-            using (var gateway = Start(dataLink: new Dictionary<string, string> { ["MaxRequests"] = "2" }))
+            using (var gateway = mDeployment.Start(dataLink: new Dictionary<string, string> { ["MaxRequests"] = "2" }))
             {
-                Assert.True(Listening(mDataLinkPort));
+                Assert.True(Listening(mDeployment.DataLinkPort));
                 Assert.Equal(new[] { 200, 200, 200, 429 }, Enumerable.Range(0, 4).Select(i => (int)Send("GET", DataLink).Status).ToArray());
             }
         }
@@ -196,16 +133,16 @@ namespace Adapters.Tests
         [Fact]
         public void CleanupRemovesInstrumentsNotUpdatedForCleanupDelayDays()
         {
-            using (var gateway = Start(new Dictionary<string, string> { ["EnableCleanup"] = "true", ["CleanupDelay"] = "7" }))
+            using (var gateway = mDeployment.Start(new Dictionary<string, string> { ["EnableCleanup"] = "true", ["CleanupDelay"] = "7" }))
             {
-                Assert.True(Listening(mDataLinkPort) && Listening(mDashboardPort));
-                Send("POST", DataLink + "rest/INSTRUMENT/C1", Instrument("C1", ""), Login(mDataLinkPort, "unicorn", "Unicorn#2024"));
-                Assert.NotNull(Json(Send("GET", Dashboard + "rest/ALLINSTRUMENTS", session: Login(mDashboardPort, "viewer", "Viewer#2024"), elevated: "FALSE"))["C1"]);
+                Assert.True(Listening(mDeployment.DataLinkPort) && Listening(mDeployment.DashboardPort));
+                Send("POST", DataLink + "rest/INSTRUMENT/C1", Instrument("C1", ""), Login(mDeployment.DataLinkPort, "unicorn", "Unicorn#2024"));
+                Assert.NotNull(Json(Send("GET", Dashboard + "rest/ALLINSTRUMENTS", session: Login(mDeployment.DashboardPort, "viewer", "Viewer#2024"), elevated: "FALSE"))["C1"]);
             }
-            using (var gateway = Start(new Dictionary<string, string> { ["EnableCleanup"] = "true", ["CleanupDelay"] = "0" }))
+            using (var gateway = mDeployment.Start(new Dictionary<string, string> { ["EnableCleanup"] = "true", ["CleanupDelay"] = "0" }))
             {
-                Assert.True(Listening(mDashboardPort));
-                var view = Login(mDashboardPort, "viewer", "Viewer#2024");
+                Assert.True(Listening(mDeployment.DashboardPort));
+                var view = Login(mDeployment.DashboardPort, "viewer", "Viewer#2024");
                 Assert.True(Gateway.WaitFor(() => Json(Send("GET", Dashboard + "rest/ALLINSTRUMENTS", session: view, elevated: "FALSE"))["C1"] == null));
             }
         }
@@ -213,12 +150,12 @@ namespace Adapters.Tests
         [Fact]
         public void DashboardOnATakenPortFailsAndSaysWhichPort()
         {
-            var taken = new System.Net.Sockets.TcpListener(IPAddress.Loopback, mDeployment.FreePort());
+            var taken = new System.Net.Sockets.TcpListener(IPAddress.Loopback, Security.Tests.Ports.Free());
             taken.Start();
             try
             {
                 int port = ((IPEndPoint)taken.LocalEndpoint).Port;
-                using (var gateway = Start(new Dictionary<string, string> { ["PortNumber"] = port.ToString() }))
+                using (var gateway = mDeployment.Start(new Dictionary<string, string> { ["PortNumber"] = port.ToString() }))
                 {
                     var dashboard = BehindTheCheck.Api<IGatewayDataSource>("GatewayDataSourceAPIFactory").GetAdapters(new List<string> { "ShowDashboardInfo" }).Single();
                     Assert.True(Gateway.WaitFor(() => dashboard.State == AdapterState.FatalError));

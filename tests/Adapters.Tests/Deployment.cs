@@ -4,25 +4,26 @@ using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml;
 using Certificate.Tests;
+using GatewayCore.Tests;
 using Mimera.Certificate.CertificateUtilities;
 using Mimera.GatewayCore.Api.Configuration;
 using Mimera.UNICORN.Security.Http;
 using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Security;
+using Security.Tests;
 
 namespace Adapters.Tests
 {
     /// <summary>
-    /// For the run: the netsh and cmd stand-ins on PATH; a test CA (in Mono's LocalMachine Root store, trusted by this process's
-    /// HTTPS clients) and a localhost certificate issued by it (in LocalMachine My, its key in Mono's machine key store under its
-    /// thumbprint, where the netsh stand-in reads it); both adapters' build output in one deployment folder. Removed at the end.
+    /// For the run: the netsh and cmd stand-ins on PATH; a test CA (in Mono's LocalMachine Root store, where CADashboard finds it,
+    /// and in the new-certs Trust store that Mono's TLS trusts) and a localhost certificate issued by it (in LocalMachine My, its key
+    /// in Mono's machine key store under its thumbprint, where the netsh stand-in reads it); both adapters' build output in one
+    /// deployment folder. Removed at the end. Linked into the UNICORN tests.
     /// </summary>
     public sealed class Deployment : IDisposable
     {
@@ -30,8 +31,9 @@ namespace Adapters.Tests
         public readonly X509Certificate2 Ca;
         public readonly X509Certificate2 Server;
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "adapters-" + Guid.NewGuid().ToString("N"));
-        private readonly Org.BouncyCastle.Crypto.AsymmetricKeyParameter mCaKey;
-        private readonly List<int> mPorts = new List<int>();
+        public int DataLinkPort;
+        public int DashboardPort;
+        private const string Routing = @"<ControlUnitMessageRouting><Format version=""3.0.0.0""/><MessageRouting><MessageRoutes/></MessageRouting></ControlUnitMessageRouting>";
 
         public Deployment()
         {
@@ -53,8 +55,7 @@ namespace Adapters.Tests
                 key.ImportParameters(((RSA)Server.PrivateKey).ExportParameters(true));
                 key.PersistKeyInCsp = true;
             }
-            mCaKey = DotNetUtilities.FromX509Certificate(Ca).GetPublicKey();
-            ServicePointManager.ServerCertificateValidationCallback = IssuedByTestCa;
+            Mono.Security.X509.X509StoreManager.NewCurrentUser.TrustedRoot.Import(new Mono.Security.X509.X509Certificate(Ca.RawData));
 
             Directory.CreateDirectory(Folder);
             foreach (var adapter in new[] { "DataLinkAdapter", "CADashboard" })
@@ -104,19 +105,30 @@ namespace Adapters.Tests
             document.Save(path);
         }
 
-        /// <summary>A free loopback port (remembered, its netsh binding is removed at the end).</summary>
-        public int FreePort()
+        /// <summary>Starts the real gateway with both adapters (and more parts) behind the check on new ports, the adapters' configs set for the test.</summary>
+        internal Gateway Start(Dictionary<string, string> dashboard = null, Dictionary<string, string> dataLink = null, params Type[] more)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            mPorts.Add(port);
-            return port;
+            DataLinkPort = Ports.Free();
+            DashboardPort = Ports.Free();
+            Dictionary<string, string> Settings(int port, Dictionary<string, string> extra) =>
+                new Dictionary<string, string> { ["PortNumber"] = port.ToString(), ["CertFingerprint"] = Server.Thumbprint, ["MaxRequests"] = "1000", ["EnableCleanup"] = "true", ["CleanupDelay"] = "7" }
+                    .Concat((extra ?? new Dictionary<string, string>()).Where(e => e.Key != "PortNumber")).GroupBy(e => e.Key).ToDictionary(g => g.Key, g => g.Last().Value);
+            Configure("CADashboard", Settings(dashboard != null && dashboard.ContainsKey("PortNumber") ? int.Parse(dashboard["PortNumber"]) : DashboardPort, dashboard));
+            Configure("DataLinkAdapter", Settings(DataLinkPort, dataLink), new Dictionary<string, string> { ["reader"] = "Reader#2024:DataLinkAdapter:reader:dashboard" });
+            var items = new List<string>
+            {
+                BehindTheCheck.Item("DataSourceAdapter", "DataLinkAdapter", "DataLinkAdapterFactory", DataLinkAdapter),
+                BehindTheCheck.Item("ClientAdapter", "CADashboard", "CADashboardFactory", CADashboard),
+            };
+            items.AddRange(more.Select(t => BehindTheCheck.Item("ClientAdapter", t.Name, t.Name + "Factory", t.Assembly.Location)));
+            using (BehindTheCheck.Enter(Parts(more)))
+            {
+                return Gateway.Start(BehindTheCheck.Deployment(items.ToArray()), Routing);
+            }
         }
 
         /// <summary>Waits until something listens on the port.</summary>
-        public static bool Listening(int port) => GatewayCore.Tests.Gateway.WaitFor(() =>
+        public static bool Listening(int port) => Gateway.WaitFor(() =>
         {
             try { using (new TcpClient("127.0.0.1", port)) return true; }
             catch (SocketException) { return false; }
@@ -163,22 +175,6 @@ namespace Adapters.Tests
 
         public static string Text(byte[] body) => Encoding.UTF8.GetString(body);
 
-        /// <summary>The test CA is trusted for the run: a server certificate it signed is accepted.</summary>
-        private bool IssuedByTestCa(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
-        {
-            try
-            {
-                var server = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(certificate.GetRawCertData());
-                server.Verify(mCaKey);
-                server.CheckValidity();
-                return true;
-            }
-            catch (Exception)
-            {
-                return errors == SslPolicyErrors.None;
-            }
-        }
-
         private static string FindRepository()
         {
             var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
@@ -191,9 +187,10 @@ namespace Adapters.Tests
 
         public void Dispose()
         {
-            foreach (int port in mPorts)
+            var bindings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "httplistener");
+            foreach (var binding in Directory.CreateDirectory(bindings).GetFiles("*.cer").Where(file => File.ReadAllBytes(file.FullName).SequenceEqual(Server.RawData)))
             {
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("netsh.exe", $"http delete sslcert ipport=0.0.0.0:{port}") { UseShellExecute = false }).WaitForExit();
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("netsh.exe", $"http delete sslcert ipport=0.0.0.0:{Path.GetFileNameWithoutExtension(binding.Name)}") { UseShellExecute = false }).WaitForExit();
             }
             using (var key = new RSACryptoServiceProvider(KeyContainer))
             {
@@ -202,7 +199,7 @@ namespace Adapters.Tests
             }
             CertificateUtils.RemoveCertificateFromStore(Server.Thumbprint, StoreName.My, StoreLocation.LocalMachine);
             CertificateUtils.RemoveCertificateFromStore(Ca.Thumbprint, StoreName.Root, StoreLocation.LocalMachine);
-            ServicePointManager.ServerCertificateValidationCallback = null;
+            Mono.Security.X509.X509StoreManager.NewCurrentUser.TrustedRoot.Remove(new Mono.Security.X509.X509Certificate(Ca.RawData));
             Directory.Delete(Folder, true);
         }
     }

@@ -14,46 +14,6 @@ using Xunit;
 
 namespace GatewayCore.Tests
 {
-    /// <summary>A plug-in of the tests' own that goes through its life cycle as 004 and 009 do.</summary>
-    public abstract class TestAdapter : IAdapter
-    {
-        public static readonly Dictionary<string, TestAdapter> Instances = new Dictionary<string, TestAdapter>();
-        public readonly List<string> Broadcasts = new List<string>();
-        public readonly List<GatewayNotificationEventArgs> Notifications = new List<GatewayNotificationEventArgs>();
-        public readonly ConfigItem Configuration = new ConfigItem();
-        private AdapterState mState;
-
-        protected TestAdapter() { lock (Instances) Instances[Name] = this; }
-        public abstract string Name { get; }
-        public string FactoryName { get; protected set; }
-        public string ContractName => Name + "Contract";
-        public string GetInformation => $"<{Name}/>";
-        public string ErrorInfo => string.Empty;
-        public event EventHandler<AdapterStateChangedEventArgs> StateChanged;
-        public AdapterState State
-        {
-            get => mState;
-            set { var old = mState; mState = value; StateChanged?.Invoke(this, new AdapterStateChangedEventArgs(Name, value, old)); }
-        }
-        public ConfigItem GetConfiguration() => Configuration;
-        public bool SetConfiguration(ConfigItem item) => true;
-        public abstract bool Initialize(IGatewayCoreApiFactory parentFactory);
-        public bool LoadDependencies() => true;
-        public void GatewayServicesLoaded(object sender, EventArgs e) => Take("LOADED", AdapterState.ServicesLoaded);
-        public void GatewayReady(object sender, EventArgs e) => Take("READY", AdapterState.ServiceReady);
-        public void GatewayStart(object sender, EventArgs e) => Take("GO", AdapterState.Active);
-        public IList<IGatewayCoreGeneralApi> GetPublishedApi() => new List<IGatewayCoreGeneralApi>();
-        public abstract IList<string> GetCapabilities();
-        public void Dispose() { }
-        protected void OnNotification(object sender, GatewayNotificationEventArgs e) { lock (Notifications) Notifications.Add(e); }
-
-        private void Take(string broadcast, AdapterState state)
-        {
-            lock (Broadcasts) Broadcasts.Add(broadcast);
-            State = state;
-        }
-    }
-
     [Export(typeof(IDataSourceAdapter))]
     public sealed class Source : TestAdapter, IDataSourceAdapter
     {
@@ -74,22 +34,6 @@ namespace GatewayCore.Tests
         {
             Api.RegisterAdapter(this);
             Api.RegisterAdapterData(this, "Instrument", "A1");
-        }
-    }
-
-    [Export(typeof(IClientAdapter))]
-    public sealed class Client : TestAdapter, IClientAdapter
-    {
-        public IGatewayClient Api;
-        public override string Name => "Client";
-        public override IList<string> GetCapabilities() => new List<string> { "ShowInfo" };
-
-        public override bool Initialize(IGatewayCoreApiFactory parentFactory)
-        {
-            Api = parentFactory.GetApiImplementation<IGatewayClient>();
-            FactoryName = Api.GetPublishedApiFactory(GatewayItem.Adapter, Name); // as 004 asks
-            State = AdapterState.ServiceInitialized;
-            return true;
         }
     }
 
@@ -203,7 +147,7 @@ namespace GatewayCore.Tests
                 Assert.Equal(("SourceFactory", "ClientFactory"), (source.FactoryName, client.FactoryName));
 
                 // G6: each finds the other by capability; once the source registers itself, the client finds it by contract and data.
-                Assert.Same(client, Assert.Single(source.Api.GetAdapters(new List<string> { "ShowInfo" })));
+                Assert.Same(client, Assert.Single(source.Api.GetAdapters(new List<string> { "ShowDashboardInfo" })));
                 Assert.Same(source, Assert.Single(client.Api.GetAdapters(new List<string> { "SendInfo" })));
                 source.Register();
                 Assert.Same(source, Assert.Single(client.Api.GetDataSourceAdaptersByContractName("SourceContract")));

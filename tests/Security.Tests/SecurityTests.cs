@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Mimera.UNICORN.Security.AccessControl;
 using Mimera.UNICORN.Security.AuditLogging;
@@ -81,10 +80,7 @@ namespace Security.Tests
         [Fact]
         public void S2_HttpClientLogsInToHttpServerSupportAndDisconnects()
         {
-            int port;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
-            string url = $"http://127.0.0.1:{port}/";
+            string url = $"http://127.0.0.1:{Ports.Free()}/";
             var server = new HttpServerSupport(mAccess);
             var results = new List<bool>();
             var listener = new HttpListener();
