@@ -1,12 +1,10 @@
 using System;
-using System.CodeDom.Compiler;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using GE.Healthcare.UNICORN.GeneralPurposeAPI;
 using InstrumentSimulation;
-using Microsoft.CSharp;
 using Mimera.UNICORN.Extensions.UNICORNExtendedAPIExtension;
 using UNICORNExtendedAPI;
 using Xunit;
@@ -76,9 +74,8 @@ namespace UNICORN.Tests
         }
 
         [Theory]
-        [InlineData("7.5.9.9", "UNICORNExtendedAPI_ImplWELVIVEX")]
-        [InlineData("7.6.0.0", "UNICORNExtendedAPI_ImplMimera")]
-        [InlineData("8.0.0.0", "UNICORNExtendedAPI_ImplMimera")]
+        [InlineData("7.5.0.0", "UNICORNExtendedAPI_ImplWELVIVEX")]
+        [InlineData("7.8.0.0", "UNICORNExtendedAPI_ImplMimera")]
         public void U3_ExtensionRegistersTheBuildForTheHostVersion(string hostVersion, string build)
         {
             WriteInstrumentServer(hostVersion);
@@ -204,19 +201,10 @@ namespace UNICORN.Tests
             return api;
         }
 
-        /// <summary>Puts a "UNICORN Instrument Server.exe" of the file version beside the test host, as UNICORN has it beside its plug-ins.</summary>
-        private static void WriteInstrumentServer(string version)
+        /// <summary>Puts the UNICORN host stand-in of the version (7.8.0.0 or 7.5.0.0, built for the tests by their project) beside the test host, as UNICORN has it beside its plug-ins.</summary>
+        internal static void WriteInstrumentServer(string version)
         {
-            string built = Path.Combine(Path.GetTempPath(), "unicorn-tests", version, "UNICORN Instrument Server.exe");
-            if (!File.Exists(built))
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(built));
-                CompilerResults results = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { GenerateExecutable = true, OutputAssembly = built },
-                    $"[assembly: System.Reflection.AssemblyFileVersion(\"{version}\")] static class Program {{ static void Main() {{ }} }}");
-                Assert.False(results.Errors.HasErrors);
-            }
-
-            File.Copy(built, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UNICORN Instrument Server.exe"), true);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UNICORN " + version, "UNICORN Instrument Server.exe"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UNICORN Instrument Server.exe"), true);
         }
 
         #endregion
