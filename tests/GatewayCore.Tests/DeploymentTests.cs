@@ -11,8 +11,8 @@ namespace GatewayCore.Tests
     public class DeploymentTests
     {
         internal const string DeployItems = @"<ControlUnitDeployItems><Format version=""2.0.0.0""/><DeploymentItems>
-  <DeployItem><ItemType>Supplier</ItemType><ItemName>Producer</ItemName><ItemApiFactory>ProducerFactory</ItemApiFactory></DeployItem>
-  <DeployItem><ItemType>Consumer</ItemType><ItemName>Receiver</ItemName></DeployItem>
+  <DeployItem><ItemType>DataSourceAdapter</ItemType><ItemName>Producer</ItemName><ItemApiFactory>ProducerFactory</ItemApiFactory></DeployItem>
+  <DeployItem><ItemType>ClientAdapter</ItemType><ItemName>Receiver</ItemName></DeployItem>
 </DeploymentItems></ControlUnitDeployItems>";
 
         internal const string MessageRouting = @"<ControlUnitMessageRouting><Format version=""3.0.0.0""/><MessageRouting><MessageRoutes>
