@@ -56,6 +56,9 @@ namespace GatewayCore.Tests
             };
         }
 
+        /// <summary>Waits until the gateway has passed through the state.</summary>
+        public bool Reached(GatewayState state, int milliseconds = 20000) => WaitFor(() => { lock (States) return States.Contains(state); }, milliseconds);
+
         public static bool WaitFor(Func<bool> condition, int milliseconds = 10000)
         {
             var until = DateTime.UtcNow.AddMilliseconds(milliseconds);

@@ -76,7 +76,7 @@ namespace GatewayCore.Tests
             Assert.Equal(GatewayCoreReply.StartRequestRejected, notStarted.Start());
             notStarted.Dispose();
 
-            using (var gateway = Gateway.Start(BehindTheCheck.Deployment(), @"<ControlUnitMessageRouting><Format version=""3.0.0.0""/><MessageRouting/></ControlUnitMessageRouting>"))
+            using (var gateway = Gateway.Start(BehindTheCheck.Deployment(), MessageBusTests.NoRoutes))
             {
                 Assert.Equal(GatewayState.Started, gateway.Core.State);
                 Assert.Equal(GatewayCoreReply.InitializeRequestRejected, gateway.Core.Initialize(gateway));
@@ -84,7 +84,7 @@ namespace GatewayCore.Tests
 
                 gateway.Core.Stop();
                 Assert.True(gateway.Core.IsStopped);
-                Assert.True(Gateway.WaitFor(() => { lock (gateway.States) return gateway.States.Contains(GatewayState.TerminationPendingTransitionToStopped); }));
+                Assert.True(gateway.Reached(GatewayState.TerminationPendingTransitionToStopped, 10000));
             }
         }
 

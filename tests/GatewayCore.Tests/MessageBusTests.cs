@@ -34,6 +34,8 @@ namespace GatewayCore.Tests
   </RouteSink></MessageRoute>
 </MessageRoutes></MessageRouting></ControlUnitMessageRouting>";
 
+        internal const string NoRoutes = @"<ControlUnitMessageRouting><Format version=""3.0.0.0""/><MessageRouting/></ControlUnitMessageRouting>";
+
         /// <summary>A plug-in's message: the router reads its identifier and stamps source and times.</summary>
         private sealed class Message : IGatewayCoreMessage
         {
@@ -59,7 +61,7 @@ namespace GatewayCore.Tests
                 using (BehindTheCheck.Enter(typeof(Source), typeof(Client), typeof(Worker)))
                 {
                     var gateway = Gateway.Start(DeployItems, string.Format(Routing, warningLevel, errorLevel));
-                    Assert.True(Gateway.WaitFor(() => { lock (gateway.States) return gateway.States.Contains(GatewayState.Started); }, 20000));
+                    Assert.True(gateway.Reached(GatewayState.Started));
                     return gateway;
                 }
             }
@@ -205,11 +207,10 @@ namespace GatewayCore.Tests
         [Fact]
         public void RoutingWithoutRoutesSubscriptionsOrPublishersDeploys()
         {
-            const string noRoutes = @"<ControlUnitMessageRouting><Format version=""3.0.0.0""/><MessageRouting/></ControlUnitMessageRouting>";
             const string bareSinks = @"<ControlUnitMessageRouting><Format version=""3.0.0.0""/><MessageRouting><MessageRoutes>
   <MessageRoute Owner=""Client""><RouteSink Name=""Bare""/><RouteSink Name=""Unpublished""><MessageSubscriptions><MessageSubscription Name=""Measurement""/></MessageSubscriptions></RouteSink></MessageRoute>
 </MessageRoutes></MessageRouting></ControlUnitMessageRouting>";
-            foreach (var (routing, queues) in new[] { (noRoutes, new string[0]), (bareSinks, new[] { "Bare", "Unpublished" }) })
+            foreach (var (routing, queues) in new[] { (NoRoutes, new string[0]), (bareSinks, new[] { "Bare", "Unpublished" }) })
             {
                 using (var configurator = new GatewayCoreConfigurator(false))
                 {

@@ -95,7 +95,6 @@ namespace GatewayCore.Tests
   <MessageRoute Owner=""Client""><RouteSink Name=""ClientQueue""><MessageSubscriptions><MessageSubscription Name=""Info""><AcceptedPublishers><AcceptedPublisher Name=""Source""/></AcceptedPublishers></MessageSubscription></MessageSubscriptions></RouteSink></MessageRoute>
 </MessageRoutes></MessageRouting></ControlUnitMessageRouting>";
 
-        private static bool Has(Gateway gateway, GatewayState state) => Gateway.WaitFor(() => { lock (gateway.States) return gateway.States.Contains(state); }, 20000);
 
         [Fact]
         public void ControlUnitRefusesUnsignedAndMissingLibrariesSaysWhyAndStops()
@@ -137,7 +136,7 @@ namespace GatewayCore.Tests
             using (var gateway = Gateway.Start(BehindTheCheck.Deployment(BehindTheCheck.Item("DataSourceAdapter", "Source", "SourceFactory", Library),
                 BehindTheCheck.Item("ClientAdapter", "Client", "ClientFactory", Library)), Routing))
             {
-                Assert.True(Has(gateway, GatewayState.Started));
+                Assert.True(gateway.Reached(GatewayState.Started));
                 var source = (Source)TestAdapter.Instances["Source"];
                 var client = (Client)TestAdapter.Instances["Client"];
                 Assert.Equal(new[] { "LOADED", "READY", "GO" }, source.Broadcasts);
@@ -196,7 +195,7 @@ namespace GatewayCore.Tests
             using (BehindTheCheck.Enter(typeof(Worker)))
             using (var gateway = Gateway.Start(BehindTheCheck.Deployment(BehindTheCheck.Item("Component", "Worker", "WorkerFactory", Library)), Routing))
             {
-                Assert.True(Has(gateway, GatewayState.Started));
+                Assert.True(gateway.Reached(GatewayState.Started));
                 Assert.Equal(new[] { "LOADED", "READY", "GO" }, Worker.Instance.Broadcasts);
                 var api = BehindTheCheck.Api<IGatewayComponentManager>("GatewayComponentAPIFactory");
                 var item = api.GetDeploymentItemByName(GatewayItem.Component, "Worker");
@@ -206,7 +205,7 @@ namespace GatewayCore.Tests
                 Assert.Equal(DeployItemState.Paused, item.State);
                 Worker.Instance.State = ComponentState.Failed;
                 Assert.Equal(DeployItemState.Failed, item.State);
-                Assert.True(Has(gateway, GatewayState.GatewayStopTransitionStarted));
+                Assert.True(gateway.Reached(GatewayState.GatewayStopTransitionStarted));
             }
         }
     }
