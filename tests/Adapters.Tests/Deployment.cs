@@ -42,12 +42,18 @@ namespace Adapters.Tests
                 Path.Combine(Repository, "stubs", "netsh", "bin", configuration), Path.Combine(Repository, "stubs", "cmd", "bin", configuration), Environment.GetEnvironmentVariable("PATH")));
 
             Ca = CertificateUtils.CreateCertificateAuthorityCertificate("Adapters test CA", "CN=Adapters Test CA", null, null, "ca-secret", 1);
-            Server = CertificateUtils.IssueCertificate(Ca, new CertificateInput
+            // Mono's TLS cannot load a private key with a parameter that begins with a zero byte (every handshake fails): issue again.
+            do
             {
-                Strength = 2048, ValidYears = 1, FriendlyName = "localhost", Subject = "CN=localhost", PrivateKeyPassword = "server-secret",
-                SubjectAlternativeNames = new List<string> { "localhost" }, SubjectAlternativeIps = new List<string> { "127.0.0.1" },
-                CertExtendedKeyUsage = new[] { KeyPurposeID.IdKPServerAuth },
-            });
+                Server = CertificateUtils.IssueCertificate(Ca, new CertificateInput
+                {
+                    Strength = 2048, ValidYears = 1, FriendlyName = "localhost", Subject = "CN=localhost", PrivateKeyPassword = "server-secret",
+                    SubjectAlternativeNames = new List<string> { "localhost" }, SubjectAlternativeIps = new List<string> { "127.0.0.1" },
+                    CertExtendedKeyUsage = new[] { KeyPurposeID.IdKPServerAuth },
+                });
+            }
+            while (((RSA)Server.PrivateKey).ExportParameters(true) is var parameters
+                && new[] { parameters.D, parameters.P, parameters.Q, parameters.DP, parameters.DQ, parameters.InverseQ }.Any(parameter => parameter[0] == 0));
             CertificateUtils.StoreCertificate(Ca, StoreName.Root, StoreLocation.LocalMachine, false);
             CertificateUtils.StoreCertificate(Server, StoreName.My, StoreLocation.LocalMachine, true);
             using (var key = new RSACryptoServiceProvider(KeyContainer))
