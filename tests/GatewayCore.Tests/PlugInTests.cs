@@ -95,7 +95,6 @@ namespace GatewayCore.Tests
   <MessageRoute Owner=""Client""><RouteSink Name=""ClientQueue""><MessageSubscriptions><MessageSubscription Name=""Info""><AcceptedPublishers><AcceptedPublisher Name=""Source""/></AcceptedPublishers></MessageSubscription></MessageSubscriptions></RouteSink></MessageRoute>
 </MessageRoutes></MessageRouting></ControlUnitMessageRouting>";
 
-
         [Fact]
         public void ControlUnitRefusesUnsignedAndMissingLibrariesSaysWhyAndStops()
         {
