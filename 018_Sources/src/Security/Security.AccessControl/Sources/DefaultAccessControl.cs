@@ -52,7 +52,10 @@ namespace Mimera.UNICORN.Security.AccessControl
         public void AddRole(string userId, 
                             string role)
         {
-            mAuthorization.AddRole(userId, role);
+            lock (mRequestLock)
+            {
+                mAuthorization.AddRole(userId, role);
+            }
         }
 
         public void RemoveRole(string userId, 
