@@ -70,7 +70,10 @@ namespace Mimera.UNICORN.Security.AccessControl
         public void AddPrivilege(string userId, 
                                  string privilege)
         {
-            mAuthorization.AddPrivilege(userId, privilege);
+            lock (mRequestLock)
+            {
+                mAuthorization.AddPrivilege(userId, privilege);
+            }
         }
 
         public void RemovePrivilege(string userId, 
