@@ -94,7 +94,11 @@ namespace Mimera.UNICORN.Security.Authentication
         {
             var bytes = mEncoding.GetBytes(stringToHash);
 
-            var hashedBytes = mSHA256.ComputeHash(bytes);            
+            byte[] hashedBytes;
+            lock (mSHA256)
+            {
+                hashedBytes = mSHA256.ComputeHash(bytes);
+            }
 
             var builder = new StringBuilder();
 
