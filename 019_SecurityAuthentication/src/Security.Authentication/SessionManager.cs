@@ -264,12 +264,15 @@ namespace Mimera.UNICORN.Security.Authentication
 
                 mDeadSessionDetectionTimer = null;
 
-                if (mSessions != null)
+                lock (mRequestLock)
                 {
-                    mSessions.Clear();
-                }
+                    if (mSessions != null)
+                    {
+                        mSessions.Clear();
+                    }
 
-                mSessions = null;
+                    mSessions = null;
+                }
             }
         }
 
