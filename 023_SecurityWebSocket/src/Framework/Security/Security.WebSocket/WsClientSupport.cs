@@ -81,6 +81,8 @@ namespace Mimera.UNICORN.Security.WebSocket
                 {
                     throw new WsException("Kill session request failed");
                 }
+
+                mSessionId = null;
             }
             catch (Exception e)
             {
