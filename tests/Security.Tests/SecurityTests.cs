@@ -159,6 +159,7 @@ namespace Security.Tests
                 Assert.True(server.ValidateRequest(client.GetSessionId(), "c", "reader", "view"));
             }
             Assert.Equal("text ä", Encryption.DecryptRfc2898(Encryption.EncryptRfc2898("text ä")));
+            Assert.NotEqual(Encryption.EncryptRfc2898("text ä"), Encryption.EncryptRfc2898("text ä"));
         }
 
         [Theory]

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -11,6 +12,16 @@ namespace Mimera.UNICORN.Security.WebSocket
     /// </summary>
     public class Encryption
     {
+        /// <summary>
+        /// Size in bytes of the random salt that leads each encrypted string.
+        /// </summary>
+        private const int SaltSize = 16;
+
+        /// <summary>
+        /// PBKDF2 (SHA-256) iteration count of the key derivation.
+        /// </summary>
+        private const int Iterations = 100000;
+
         /// <summary>
         /// Encryption class should not be instantiated.
         /// </summary>
@@ -112,17 +123,25 @@ namespace Mimera.UNICORN.Security.WebSocket
                 // Convert the stringToEncrypt to a byte array.
                 byte[] cleartextBytes = Encoding.Unicode.GetBytes(stringToEncrypt);
 
+                // A new random salt and IV for each encryption; both lead the encrypted bytes.
+                byte[] salt = new byte[SaltSize];
+                using (RandomNumberGenerator randomNumberGenerator = RandomNumberGenerator.Create())
+                {
+                    randomNumberGenerator.GetBytes(salt);
+                }
+
                 using (Aes aesAlg = Aes.Create())
                 {
                     using (Rfc2898DeriveBytes rfc2898DeriveBytes =
-                           new Rfc2898DeriveBytes(encryptionKey,
-                                                  Encoding.ASCII.GetBytes("SALT_PLACEHOLDER")))
+                           new Rfc2898DeriveBytes(encryptionKey, salt, Iterations, HashAlgorithmName.SHA256))
                     {
                         aesAlg.Key = rfc2898DeriveBytes.GetBytes(32);
-                        aesAlg.IV = rfc2898DeriveBytes.GetBytes(16);
+                        aesAlg.GenerateIV();
 
                         using (MemoryStream memoryStream = new MemoryStream())
                         {
+                            memoryStream.Write(salt, 0, salt.Length);
+                            memoryStream.Write(aesAlg.IV, 0, aesAlg.IV.Length);
                             using (CryptoStream cryptoStream =
                                    new CryptoStream(memoryStream, aesAlg.CreateEncryptor(), CryptoStreamMode.Write))
                             {
@@ -167,18 +186,17 @@ namespace Mimera.UNICORN.Security.WebSocket
                 using (Aes aesAlg = Aes.Create())
                 {
                     using (Rfc2898DeriveBytes rfc2898DeriveBytes =
-                           new Rfc2898DeriveBytes(encryptionKey,
-                                                  Encoding.ASCII.GetBytes("SALT_PLACEHOLDER")))
+                           new Rfc2898DeriveBytes(encryptionKey, cipherTextBytes.Take(SaltSize).ToArray(), Iterations, HashAlgorithmName.SHA256))
                     {
                         aesAlg.Key = rfc2898DeriveBytes.GetBytes(32);
-                        aesAlg.IV = rfc2898DeriveBytes.GetBytes(16);
+                        aesAlg.IV = cipherTextBytes.Skip(SaltSize).Take(16).ToArray();
 
                         using (MemoryStream memoryStream = new MemoryStream())
                         {
                             using (CryptoStream cryptoStream =
                                    new CryptoStream(memoryStream, aesAlg.CreateDecryptor(), CryptoStreamMode.Write))
                             {
-                                cryptoStream.Write(cipherTextBytes, 0, cipherTextBytes.Length);
+                                cryptoStream.Write(cipherTextBytes, SaltSize + 16, cipherTextBytes.Length - SaltSize - 16);
                                 cryptoStream.Close();
                             }
 
