@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml;
 using Mimera.GatewayCore;
 using Mimera.GatewayCore.Api.Gateway;
@@ -40,6 +41,22 @@ namespace GatewayCore.Tests
         }
     }
 
+    /// <summary>A log4net appender that takes its time, as a busy disk does: ten seconds over the core log's first "state Go" entry.</summary>
+    public sealed class SlowAppender : log4net.Appender.AppenderSkeleton
+    {
+        private bool mSlow;
+
+        protected override void Append(log4net.Core.LoggingEvent loggingEvent)
+        {
+            if (!mSlow && loggingEvent.RenderedMessage.Contains("state Go]"))
+            {
+                mSlow = true;
+                Console.WriteLine("Appender busy.");
+                Thread.Sleep(10000);
+            }
+        }
+    }
+
     /// <summary>G1, G2, G11, G12: the control unit, the gateway core's life cycle, logging and storage.</summary>
     public class LifeCycleTests : IClassFixture<ControlUnitRun>
     {
@@ -67,6 +84,34 @@ namespace GatewayCore.Tests
             Assert.Contains("INFO  ControlUnit: \"Mimera.ControlUnit\" - Gateway Core started.", runLog);
             Assert.Contains(coreLog, line => line.Contains("DEBUG ServicesHandler:"));
             Assert.DoesNotContain(coreLog, line => line.Contains("DEBUG") && !line.Contains("DEBUG ServicesHandler:"));
+        }
+
+        [Fact]
+        public void RunLogEntriesQueuedWhileTheCoreLogIsBusyAreWrittenAfterStop()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "cu-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(folder, "Configuration"));
+            var bin = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
+            foreach (var file in Directory.GetFiles(bin).Concat(Directory.GetFiles(Path.Combine(bin, "Configuration"))).Where(f => !Path.GetFileName(f).StartsWith("xunit", StringComparison.Ordinal)))
+            {
+                File.Copy(file, Path.Combine(folder, file.Substring(bin.Length)));
+            }
+            var manifest = Path.Combine(folder, "Configuration", "Manifest.xml");
+            File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("/tmp/Mimera", folder));
+            var config = Path.Combine(folder, "Mimera.ControlUnit.exe.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("<log4net>", "<log4net><appender name=\"Slow\" type=\"GatewayCore.Tests.SlowAppender, GatewayCore.Tests\" />")
+                .Replace("<appender-ref ref=\"CoreLog\" />", "<appender-ref ref=\"CoreLog\" /><appender-ref ref=\"Slow\" />"));
+
+            // The stop's run log entries queue up while the core log is busy, past the logger's dispose; they still reach the console.
+            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(folder, "Mimera.ControlUnit.exe")}\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (var process = Process.Start(start))
+            {
+                while (process.StandardOutput.ReadLine()?.Contains("Appender busy.") == false) { }
+                process.StandardInput.WriteLine();
+                Assert.Contains("Gateway Core terminating.", process.StandardOutput.ReadToEnd());
+                Assert.True(process.WaitForExit(30000));
+            }
+            Directory.Delete(folder, true);
         }
 
         [Fact]

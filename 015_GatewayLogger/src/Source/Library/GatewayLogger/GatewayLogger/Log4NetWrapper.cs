@@ -361,8 +361,12 @@ namespace Mimera.GatewayCore.GatewayLogger
                             }
                         }
 
-                        mShutdownEvent?.Dispose();
-                        mShutdownEvent = null;
+                        // A thread still writing needs the signal to end its loop with the final pass
+                        if (mLogThread == null || !mLogThread.IsAlive)
+                        {
+                            mShutdownEvent?.Dispose();
+                            mShutdownEvent = null;
+                        }
                     }
 
                     // dispose unmanaged resources
