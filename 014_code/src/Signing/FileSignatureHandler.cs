@@ -153,8 +153,8 @@ namespace Mimera.GatewayCoreConfiguration.Validate.Signing
 
             Issuer = issuer;
             Product = product;
-            CreationDate = DateTime.Now;
-            ExpirationDate = DateTime.Now;
+            CreationDate = x509.NotBefore;
+            ExpirationDate = x509.NotAfter;
             CertificationPath = new List<string>();
 
             using (var chain = X509Chain.Create())
