@@ -125,6 +125,8 @@ namespace Mimera.ExecutableHelper.Exceptions
                  */
                 if (!string.Equals(mLogMessage, logMessage, StringComparison.InvariantCultureIgnoreCase))
                 {
+                    mLogger = logger ?? mLogger;
+                    mLogLevel = logLevel;
                     LogMessage(logMessage);
                 }
             }
