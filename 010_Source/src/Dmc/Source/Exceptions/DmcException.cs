@@ -113,7 +113,11 @@ namespace Mimera.GatewayCore.DMC.Exceptions
             else
             {
                 if (!string.Equals(mLogMessage, logMessage, StringComparison.InvariantCulture))
+                {
+                    mLogger = logger ?? mLogger;
+                    mLogLevel = logLevel;
                     LogMessage(logMessage);
+                }
             }
         }
 
