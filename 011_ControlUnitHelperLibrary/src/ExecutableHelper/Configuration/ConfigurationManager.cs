@@ -193,7 +193,7 @@ namespace Mimera.ExecutableHelper.Configuration
 
             if (!string.IsNullOrEmpty(_unitsLoggerSection.DefaultLogLevel))
             {
-                if (Enum.TryParse(_unitsLoggerSection.DefaultLogLevel, out LogLevel logLevel))
+                if (Enum.TryParse(_unitsLoggerSection.DefaultLogLevel, true, out LogLevel logLevel))
                 {
                     Utilities.RunLog.LogInformation(FormattableString.Invariant($"{nameof(SetupProcessLogLevel)} - Default log level set to \"{logLevel}\""));
                     Logger.DefaultLogLevel = logLevel;
