@@ -87,7 +87,7 @@ namespace Mimera.ExecutableHelper.Configuration
 
                 Utilities.RunLog?.LogInformation(logString);
             }
-            catch (Exception exc)
+            catch (Exception exc) when (!(exc is ControlUnitConfigurationException))
             {
                 throw new ControlUnitConfigurationException(
                     FormattableString.Invariant($"{nameof(Exception)} occurred in method {nameof(ValidateCompatibility)}."),
