@@ -174,7 +174,7 @@ namespace Mimera.ExecutableHelper.Manager
                 /* Get the configuration data source; if not exists use the default value. */
                 dataSource = Configurator.ReadAppSettings("ProductInformation", "DataSource", dataSource);
 
-                productInfo.AppendFormat(Invariant($"<Configuration name=\"{cfgName}\" description=\"Deployment for {Support.Utilities.AssemblyName}\" version=\"{Support.Utilities.AssemblyVersion}\" sourcetype=\"{dataSource}\" />"));
+                productInfo.Append(Invariant($"<Configuration name=\"{cfgName}\" description=\"Deployment for {Support.Utilities.AssemblyName}\" version=\"{Support.Utilities.AssemblyVersion}\" sourcetype=\"{dataSource}\" />"));
 
                 return productInfo.ToString();
             }
