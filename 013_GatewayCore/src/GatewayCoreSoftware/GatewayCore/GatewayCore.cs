@@ -448,6 +448,7 @@ namespace Mimera.GatewayCore
                 {
                     // Save the execution context
                     mCallback = callback;
+                    IsInitializing = true;
 
                     _ = Task.Run(() => Initializer());
                 }
