@@ -16,7 +16,7 @@ namespace Mimera.GatewayCoreConfiguration
     public class GatewayCoreConfigurator : IGatewayCoreConfigurator, IDisposable
     {
         /// <summary>Mimera Gateway Core Log appender</summary>
-        private static ILogger mCoreLog = Logger.CreateCoreLogger(typeof(GatewayCoreConfigurator));
+        private ILogger mCoreLog = Logger.CreateCoreLogger(typeof(GatewayCoreConfigurator));
 
     /// <summary>Mimera Gateway Document Manager</summary>
         private IDocumentManager mDocumentManager;
