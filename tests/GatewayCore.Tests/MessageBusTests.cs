@@ -164,6 +164,8 @@ namespace GatewayCore.Tests
                 Assert.True(view.ReadInt32(84) > 0 && view.ReadInt32(80) >= view.ReadInt32(84));
                 performance.StopPerformanceRun();
             }
+            // The stopped run's worker has let go of its view of the file.
+            Assert.True(Gateway.WaitFor(() => !File.ReadAllText("/proc/self/maps").Contains(file)));
             File.Delete(file);
         }
 

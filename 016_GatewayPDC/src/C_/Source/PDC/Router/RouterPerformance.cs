@@ -79,6 +79,7 @@ namespace Mimera.GatewayCore.PDC.Router
 			}
 
 			mIsStartedPerformanceRun = default;
+			mWriterSemaphore.Release();
 		}
 
 		public void AttachMessage(IGatewayCoreMessage message)
