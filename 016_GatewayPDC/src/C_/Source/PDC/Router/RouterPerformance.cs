@@ -68,6 +68,7 @@ namespace Mimera.GatewayCore.PDC.Router
             if (queue == null || queue.IsPerformanceRunEnabled == false || queue.TimestampIdentity == null) return;
             
 			mMonitoredQueue = queue;
+			mIsStartedPerformanceRun = true;
 			Task.Run(() => Runnable());
 		}
 
@@ -106,7 +107,6 @@ namespace Mimera.GatewayCore.PDC.Router
 
 		private void Runnable()
 		{
-			mIsStartedPerformanceRun = true;
             if (mMappedFile == null || mMonitoredQueue.TimestampIdentity == null) return;
             
             using (var writer = mMappedFile.CreateViewAccessor(mMappedOffset, mMappedSize, mMappedFileAccess))
