@@ -8,6 +8,7 @@ using Mimera.GatewayCore.Api.Gateway;
 using Mimera.GatewayCore.Api.Queue;
 using Mimera.GatewayCore.Api.Router;
 using Mimera.GatewayCore.GatewayCoreAbstractApi;
+using Mimera.GatewayCore.PDC.Router;
 using Mimera.GatewayCoreConfiguration;
 using Xunit;
 
@@ -166,6 +167,31 @@ namespace GatewayCore.Tests
             }
             // The stopped run's worker has let go of its view of the file.
             Assert.True(Gateway.WaitFor(() => !File.ReadAllText("/proc/self/maps").Contains(file)));
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void PerformanceRunStartedBeforeItsFileStartsOnceTheFileIsGiven()
+        {
+            var file = Path.Combine(Path.GetTempPath(), "gw-performance-" + Guid.NewGuid().ToString("N"));
+            using (Start(500, 800, "PerformanceRunEnabled", "true"))
+            using (var map = MemoryMappedFile.CreateFromFile(file, FileMode.Create, null, 64))
+            using (var view = map.CreateViewAccessor(0, 64))
+            using (var performance = new RouterPerformance { IsConfiguredPerformanceRun = true, NumberOfPerformanceRunPoints = 100 })
+            {
+                var supplier = Assert.Single(Api<IQueue>("GatewayQueueAPIFactory").GetSupplierQueue("Any", "Client"));
+                supplier.TimestampIdentity = 7;
+                supplier.TimestampModulus = 1;
+                performance.StartPerformanceRun(supplier);
+                performance.InitializePerformanceRun(map, 0, 64, MemoryMappedFileAccess.ReadWrite);
+                performance.StartPerformanceRun(supplier);
+                Assert.True(Gateway.WaitFor(() =>
+                {
+                    performance.AttachMessage(new Message { GatewayCoreMessageSent = 1, GatewayCoreMessageReceived = 2 });
+                    return view.ReadInt32(0) == 7;
+                }));
+                performance.StopPerformanceRun();
+            }
             File.Delete(file);
         }
 

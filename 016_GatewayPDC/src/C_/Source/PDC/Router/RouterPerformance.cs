@@ -65,7 +65,7 @@ namespace Mimera.GatewayCore.PDC.Router
 				return;
 			}
 
-            if (queue == null || queue.IsPerformanceRunEnabled == false || queue.TimestampIdentity == null) return;
+            if (queue == null || queue.IsPerformanceRunEnabled == false || queue.TimestampIdentity == null || mMappedFile == null) return;
             
 			mMonitoredQueue = queue;
 			mIsStartedPerformanceRun = true;
