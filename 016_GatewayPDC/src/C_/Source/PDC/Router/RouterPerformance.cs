@@ -32,6 +32,8 @@ namespace Mimera.GatewayCore.PDC.Router
 
 		private bool mIsStartedPerformanceRun;
 
+		private Task mRunTask;
+
 		private bool mDisposed;
 
 		public RouterPerformance()
@@ -69,7 +71,7 @@ namespace Mimera.GatewayCore.PDC.Router
             
 			mMonitoredQueue = queue;
 			mIsStartedPerformanceRun = true;
-			Task.Run(() => Runnable());
+			mRunTask = Task.Run(() => Runnable());
 		}
 
 		public void StopPerformanceRun()
@@ -205,6 +207,8 @@ namespace Mimera.GatewayCore.PDC.Router
 				{
 					if (disposing)
 					{
+						StopPerformanceRun();
+						mRunTask?.Wait();
 						mWriterSemaphore.Dispose();
 					}
 
