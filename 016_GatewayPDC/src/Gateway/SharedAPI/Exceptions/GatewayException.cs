@@ -120,6 +120,12 @@ namespace Mimera.GatewayCore.PDC.Exceptions
             }
             else if (!String.Equals(mLogMessage, logMessage, StringComparison.InvariantCulture))
             {
+                if (mLogger == null)
+                {
+                    mLogger = logger;
+                    mLogLevel = logLevel;
+                }
+
                 LogMessage(logMessage);
             }
         }
