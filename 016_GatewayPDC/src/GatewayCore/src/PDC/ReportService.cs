@@ -190,6 +190,7 @@ namespace Mimera.GatewayCore.PDC.Reports
             {
                 try
                 {
+                    WriteToEventLog(type, text, helpText);
                     OnPostGatewayNotification(type, text, helpText);
                 }
                 catch (Exception ex)
@@ -216,6 +217,7 @@ namespace Mimera.GatewayCore.PDC.Reports
             {
                 try
                 {
+                    WriteToEventLog(type, text, string.Empty);
                     OnPostGatewayNotification(type, text, string.Empty);
                 }
                 catch (Exception ex)
@@ -258,9 +260,6 @@ namespace Mimera.GatewayCore.PDC.Reports
         {
             try
             {
-                // Write to Event Viewer
-                WriteToEventLog(type, text, helpText);
-
                 // Write notifications to Gateway Notification Framework
                 var args = new GatewayNotificationEventArgs(type, text, helpText);
                 if (IsPending)
