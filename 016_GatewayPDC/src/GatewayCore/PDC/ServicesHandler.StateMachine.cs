@@ -77,21 +77,21 @@ namespace Mimera.GatewayCore.PDC
             var servicesLoadedTask = Task.Run(() => invocation.Invoke(this, EventArgs.Empty));            
             servicesLoadedTask.ContinueWith((i) =>
             {
-              message = Invariant($" - LOADED-event cancelled [task id# {servicesLoadedTask.Id}].");
+              var message = Invariant($" - LOADED-event cancelled [task id# {servicesLoadedTask.Id}].");
               mCoreLog.LogCritical($"{nameof(OnServicesLoaded)} {message}");            
               RaiseFatalError($"{nameof(OnServicesLoaded)} - {message}");
             }, System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnCanceled, TaskScheduler.Default);
             
             servicesLoadedTask.ContinueWith((i) =>
             {
-              message = Invariant($" - LOADED-event failed [task id# {servicesLoadedTask.Id}].");
+              var message = Invariant($" - LOADED-event failed [task id# {servicesLoadedTask.Id}].");
               mCoreLog.LogCritical($"{nameof(OnServicesLoaded)} {message}");
               RaiseFatalError($"{nameof(OnServicesLoaded)} - {message}");
             }, System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
 
             servicesLoadedTask.ContinueWith((i) =>
             {
-              message = Invariant($" - LOADED-event completed [task id# {servicesLoadedTask.Id}].");
+              var message = Invariant($" - LOADED-event completed [task id# {servicesLoadedTask.Id}].");
               mCoreLog.LogDebug($"{nameof(OnServicesLoaded)}" + message);
             }, System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
 
@@ -159,21 +159,21 @@ namespace Mimera.GatewayCore.PDC
             var readyTask = Task.Run(() => invocation.Invoke(this, EventArgs.Empty));
             readyTask.ContinueWith((i) =>
             {
-              message = Invariant($" - READY-event cancelled [task id# {readyTask.Id}].");
+              var message = Invariant($" - READY-event cancelled [task id# {readyTask.Id}].");
               mCoreLog.LogCritical($"{nameof(OnReady)}" + message);
               RaiseFatalError($"{nameof(OnReady)} - {message}");
             }, System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnCanceled, TaskScheduler.Default);
 
             readyTask.ContinueWith((i) =>
             {
-              message = Invariant($" - READY-event failed [task id# {readyTask.Id}].");
+              var message = Invariant($" - READY-event failed [task id# {readyTask.Id}].");
               mCoreLog.LogCritical($"{nameof(OnReady)}" + message);
               RaiseFatalError($"{nameof(OnReady)} - {message}");
             }, System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
 
             readyTask.ContinueWith((i) =>
             {
-              message = Invariant($" - READY-event completed [task id# {readyTask.Id}].");
+              var message = Invariant($" - READY-event completed [task id# {readyTask.Id}].");
               mCoreLog.LogDebug($"{nameof(OnReady)}" + message);
             }, System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
           }
@@ -240,21 +240,21 @@ namespace Mimera.GatewayCore.PDC
             var goTask = Task.Run(() => invocation.Invoke(this, EventArgs.Empty));
             goTask.ContinueWith((i) =>
             {
-              message = Invariant($" - GO-event cancelled [task id# {goTask.Id}].");
+              var message = Invariant($" - GO-event cancelled [task id# {goTask.Id}].");
               mCoreLog.LogCritical($"{nameof(OnGo)} {message}");
               RaiseFatalError($"{nameof(OnGo)} - {message}");
             }, System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnCanceled, TaskScheduler.Default);
 
             goTask.ContinueWith((i) =>
             {
-              message = Invariant($" - GO-event failed [task id# {goTask.Id}].");
+              var message = Invariant($" - GO-event failed [task id# {goTask.Id}].");
               mCoreLog.LogCritical($"{nameof(OnGo)} {message}");
               RaiseFatalError($"{nameof(OnGo)} - {message}");
             }, System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
 
             goTask.ContinueWith((i) =>
             {
-              message = Invariant($" - GO-event completed [task id# {goTask.Id}].");
+              var message = Invariant($" - GO-event completed [task id# {goTask.Id}].");
               mCoreLog.LogDebug($"{nameof(OnGo)}" + message);
             }, System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.Default);
           }
