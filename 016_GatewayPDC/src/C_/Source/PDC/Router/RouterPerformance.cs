@@ -208,7 +208,8 @@ namespace Mimera.GatewayCore.PDC.Router
 					if (disposing)
 					{
 						StopPerformanceRun();
-						mRunTask?.Wait();
+						// waits without throwing what a failed worker threw, which went unobserved before
+						if (mRunTask != null) Task.WaitAny(mRunTask);
 						mWriterSemaphore.Dispose();
 					}
 
