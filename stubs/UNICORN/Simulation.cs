@@ -177,6 +177,8 @@ namespace InstrumentSimulation
         public string BlockName { get; set; } = string.Empty;
         public int ScoutingIndex { get; set; }
         public bool ControlledShutDown { get; private set; }
+        /// <summary>Calls to the instrument service fail, as while the instrument server cannot be reached.</summary>
+        public bool ServiceUnreachable { get; set; }
         public DateTimeOffset? RunStart { get; private set; }
         public bool ManualRun { get; private set; }
 

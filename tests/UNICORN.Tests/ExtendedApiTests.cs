@@ -96,6 +96,17 @@ namespace UNICORN.Tests
             Assert.Throws<FileNotFoundException>(() => new UNICORNExtendedAPIExtension().Initialize());
         }
 
+        [Theory]
+        [InlineData("7.8.0.0", "UNICORNExtendedAPI_ImplMimera")]
+        public void AliveWhileTheInstrumentServiceFailsIsLogged(string hostVersion, string build)
+        {
+            Load(hostVersion, build);
+            mInstrument.ServiceUnreachable = true;
+            mInstrument.Raise("Alive", false);
+
+            Assert.True(SpinWait.SpinUntil(() => mServer.LogLines.Any(l => l.Contains("The instrument service cannot be reached.")), 5000));
+        }
+
         [Fact]
         public void UnitConversionOfKnownAndUnknownUnits()
         {

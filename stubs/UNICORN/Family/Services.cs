@@ -359,7 +359,7 @@ namespace GE.Healthcare.UNICORN
                 mSystem = system;
             }
 
-            public bool IsControlledShutDown => mSystem.ControlledShutDown;
+            public bool IsControlledShutDown => mSystem.ServiceUnreachable ? throw new System.Runtime.Remoting.RemotingException("The instrument service cannot be reached.") : mSystem.ControlledShutDown;
             public string InstrumentConfigurationName => mSystem.ConfigurationName;
             public bool HasVID => mSystem.HasVID;
             public ISystemIterator GetSystemInformation() => new SystemIterator(mServer.Systems, mServer.Systems.IndexOf(mSystem));

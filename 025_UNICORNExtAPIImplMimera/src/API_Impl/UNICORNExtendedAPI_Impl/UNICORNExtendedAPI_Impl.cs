@@ -834,10 +834,17 @@ namespace UNICORNExtended
         /// <param name="state">Argument provided by caller</param>
         private void IsAlive(object state)
         {
-            // Check if instrument is availble
-            if (!this.IsInstrumentAvailable())
+            try
             {
-                this.mUtilCalc.CalcLiveUtil(UtilHelper.UtilType.Init);
+                // Check if instrument is availble
+                if (!this.IsInstrumentAvailable())
+                {
+                    this.mUtilCalc.CalcLiveUtil(UtilHelper.UtilType.Init);
+                }
+            }
+            catch (Exception ex)
+            {
+                this.Logger.LogErrorToUNICORNLog("IsAlive event could not be handled", ex);
             }
         }
 
