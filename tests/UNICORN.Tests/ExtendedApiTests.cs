@@ -98,6 +98,7 @@ namespace UNICORN.Tests
 
         [Theory]
         [InlineData("7.8.0.0", "UNICORNExtendedAPI_ImplMimera")]
+        [InlineData("7.5.0.0", "UNICORNExtendedAPI_ImplWELVIVEX")]
         public void AliveWhileTheInstrumentServiceFailsIsLogged(string hostVersion, string build)
         {
             Load(hostVersion, build);

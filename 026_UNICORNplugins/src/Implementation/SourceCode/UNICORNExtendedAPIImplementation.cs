@@ -699,10 +699,17 @@ namespace UNICORNExtended
 
         private void IsAlive(object state)
         {
-            if (!IsInstrumentAvailable())
+            try
             {
-                mUtilCalc.CalcLiveUtil(UtilHelper.UtilType.Init);
-            }                
+                if (!IsInstrumentAvailable())
+                {
+                    mUtilCalc.CalcLiveUtil(UtilHelper.UtilType.Init);
+                }
+            }
+            catch (Exception exc)
+            {
+                Logger.LogErrorToUNICORNLog("IsAlive event could not be handled", exc);
+            }
         }
 
 
