@@ -142,6 +142,25 @@ namespace UNICORN.Tests
             Assert.Contains("<groupname>StartedMethodRun</groupname>", api.GetAuditTrailLog(day, day.AddDays(1)));
         }
 
+        [Theory]
+        [InlineData("7.8.0.0", "UNICORNExtendedAPI_ImplMimera")]
+        [InlineData("7.5.0.0", "UNICORNExtendedAPI_ImplWELVIVEX")]
+        public void AuditGroupNamesThatAreNoXmlNamesAreRead(string hostVersion, string build)
+        {
+            DateTime day = DateTime.Today.AddDays(-1);
+            mInstrument.Audit("SystemSessionStarted", day.AddHours(8), "u");
+            mInstrument.Audit("Column logbook", day.AddHours(9), "u");
+            mInstrument.Audit("StartedMethodRun", day.AddHours(10), "u");
+            mInstrument.Audit("EndedMethodRun", day.AddHours(12), "u");
+            mInstrument.Audit("", day.AddHours(13), "u");
+            mInstrument.Audit("SystemSessionEnded", day.AddHours(14), "u");
+            mInstrument.StartSession();
+            IUNICORNExtendedAPI api = Load(hostVersion, build);
+
+            Assert.Equal(7200.0, api.GetUtilizationData(day, day, UtilizationType.Day)[day].Running);
+            Assert.Contains("<groupname>Column logbook</groupname>", api.GetAuditTrailLog(day, day.AddDays(1)));
+        }
+
         [Fact]
         public void LiveTimeInAStateIsBookedOnce()
         {

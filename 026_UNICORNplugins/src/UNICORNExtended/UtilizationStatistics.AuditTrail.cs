@@ -14,7 +14,8 @@ namespace UNICORNExtended
 
         /// <summary>
         /// Reads the audit trail of the session's system between startTime and endTime, oldest entry first.
-        /// Each entry is an element whose children are, in this order: groupname (the operation state),
+        /// Each entry is an element named after its group name (encoded as an XML name, "Record" when it has none)
+        /// whose children are, in this order: groupname (the operation state),
         /// Computeranalystid, logBookTypeId, OccurredAtServer (local time as text, UTC in its DateTime attribute)
         /// and Performed_By_Name.
         /// </summary>
@@ -30,7 +31,7 @@ namespace UNICORNExtended
             var records = this.mSession.DmcSession.GetAuditTrailRecords( this.mSession.SystemName, startTime, endTime );
             foreach( var record in records.OrderBy( r => r.OccurredAtServer ) )
             {
-                XmlElement entry = xmlDoc.CreateElement( record.GroupName );
+                XmlElement entry = xmlDoc.CreateElement( string.IsNullOrEmpty( record.GroupName ) ? "Record" : XmlConvert.EncodeLocalName( record.GroupName ) );
                 AppendText( entry, "groupname", record.GroupName );
                 AppendText( entry, "Computeranalystid", record.ComputerName );
                 AppendText( entry, "logBookTypeId", string.Empty );
