@@ -391,15 +391,15 @@ namespace UNICORNExtended
         {
             try
             {
-                var end = DateTime.Now;
                 //Update live timer db
                 lock( mLocker )
                 {
+                    var end = DateTime.Now;
                     UtilHelper.UpdateWithLiveUtilData( mTimeLogger, end, mCurrentState, ref mUtilTimeHolderDict );
                     UtilHelper.UpdateWithLiveUtilData( mTimeLogger, end, mCurrentState, ref mLiveSessionUtilTimeDict );
+                    mCurrentState = state;
+                    mTimeLogger = end;
                 }
-                mCurrentState = state;
-                mTimeLogger = end;
             }
             catch( Exception ex )
             {
@@ -423,7 +423,10 @@ namespace UNICORNExtended
                     )
                 {
                     // Update in case running occur after this state is read.
-                    CalcLiveUtil( this.mCurrentState );
+                    lock( mLocker )
+                    {
+                        CalcLiveUtil( this.mCurrentState );
+                    }
                     return InstrumentUtilizationRange( startTime, endTime );
                 }
 
