@@ -1125,6 +1125,11 @@ namespace UNICORNExtended
 
         protected virtual void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                this.UnRegisterListeners();
+            }
+
             if (disposing && this.mNetworkHelper != null)
             {
                 this.mNetworkHelper.Dispose();
