@@ -941,6 +941,7 @@ namespace UNICORNExtended
         {
             if (disposing)
             {
+                UnRegisterListeners();
                 if (mNetworkHelper != null)
                 {
                     mNetworkHelper.Dispose();
