@@ -259,6 +259,12 @@ namespace UNICORNExtended
                                 this.Session.AccessGroupName);
                         }
                     }
+
+                    // Wait a second before trying again
+                    if (this.mSession == null)
+                    {
+                        Thread.Sleep(1000);
+                    }
                 }
                 catch (Exception)
                 {

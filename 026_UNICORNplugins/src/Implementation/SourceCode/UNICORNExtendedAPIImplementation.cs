@@ -200,6 +200,11 @@ namespace UNICORNExtended
                             this.Connection = this.Session.Connect(Session.UserName, "PDCPlugin", Session.SessionId, Session.AccessGroupName);
                         }
                     }
+
+                    if (mSession == null)
+                    {
+                        Thread.Sleep(1000);
+                    }
                 }
                 catch (Exception)
                 {
