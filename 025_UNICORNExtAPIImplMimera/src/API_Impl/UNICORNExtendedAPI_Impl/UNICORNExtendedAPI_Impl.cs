@@ -221,7 +221,7 @@ namespace UNICORNExtended
         private void GetSession()
         {
             // Session handling
-            this.mNetworkHelper = new NetworkHelper(false, 0);
+            this.mNetworkHelper = this.mNetworkHelper ?? new NetworkHelper(false, 0);
 
             string remotingAddress = string.Format("tcp://{0}:{1}/SessionHandler", "localhost", 40501);
 
