@@ -17,6 +17,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using ErrorEventArgs = Mimera.UNICORN.Common.Events.EventArguments.ErrorEventArgs;
@@ -216,8 +217,9 @@ namespace UNICORNExtended
         }
 
         /// <summary>
-        /// This method will get the log sessions
+        /// This method will get the log sessions, for one caller at a time
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void GetSession()
         {
             // Session handling
