@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using GE.Healthcare.UNICORN.Common.Data;
@@ -177,9 +178,10 @@ namespace UNICORNExtended
 		#region Private methods
 
         #region GetSession
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void GetSession()
         {
-            mNetworkHelper = new NetworkHelper(false, 0);
+            mNetworkHelper = mNetworkHelper ?? new NetworkHelper(false, 0);
             string uri = string.Format("tcp://{0}:{1}/SessionHandler", "localhost", 40501);
 
             for (int loopSession = 0; loopSession < 120; loopSession++)
