@@ -143,6 +143,7 @@ namespace UNICORNExtended
             else
             {
                 // Cant do anything here
+                this.Logger = (AbstractAPIFactory.UniqueInstance.GetAPIFactory() as IPluginAPIFactory)?.GetAPIImplementation<ILogTextMessageAPI>(this.mPlugin);
                 this.Logger?.LogErrorToUNICORNLog("Unable to get session object, construction of system data plug-in terminated");
             }
         }

@@ -120,6 +120,7 @@ namespace UNICORNExtended
             }
             else
             {
+                Logger = (AbstractAPIFactory.UniqueInstance.GetAPIFactory() as IPluginAPIFactory)?.GetAPIImplementation<ILogTextMessageAPI>(mPlugin);
                 Logger?.LogErrorToUNICORNLog("Unable to get session object, construction of system data plug-in terminated");
             }
         }
