@@ -135,8 +135,9 @@ namespace UNICORNExtended
                             retList.Add(curveData);
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        Logger.LogErrorToUNICORNLog("Unable to get current curve data of curve " + curveDef.Key.ToString(), ex);
                     }
                 }
             }

@@ -142,8 +142,9 @@ namespace UNICORNExtended
                             ret.Add(curveData);
                         }
                     }
-                    catch (Exception)
+                    catch (Exception exc)
                     {
+                        Logger.LogErrorToUNICORNLog("Unable to get current curve data of curve " + item.Key.ToString(), exc);
                     }
                 }
             }
