@@ -162,6 +162,7 @@ namespace UNICORNExtended
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
 

@@ -175,6 +175,7 @@ namespace UNICORNExtended
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
                 }
             }
