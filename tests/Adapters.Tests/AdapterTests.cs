@@ -77,6 +77,8 @@ namespace Adapters.Tests
                 ((IGatewayAccess)dataLink.GetPublishedApi().Single()).Post(Instrument("A2", ""), "updateinstrument");
                 Assert.Equal("AKTA pure A2", (string)Json(Send("GET", Dashboard + "rest/INSTRUMENT/A2", session: view, elevated: "FALSE"))["name"]);
                 Assert.Equal("updateinstrument " + Instrument("A2", ""), TestAdapter.Instances["Client"].Posts.Last());
+                ((IGatewayAccess)dataLink.GetPublishedApi().Single()).Post(usage.Replace("A1", "A2"));
+                Assert.Equal(5, (double)Json(Send("GET", Dashboard + "rest/INSTRUMENT/A2/USAGEDATA", session: view, elevated: "FALSE"))["accumulated"]["runTime"]);
             }
         }
 

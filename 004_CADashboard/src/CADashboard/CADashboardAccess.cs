@@ -126,7 +126,7 @@ namespace CADashboard
         {
             if (incomingValue != null)
             {
-                if (GetDataModelFromJson<Instrument>(incomingValue) != null)
+                if (GetDataModelFromJson<Instrument>(incomingValue)?.Id != null)
                 {
                     Post(incomingValue, REQUEST_UPDATE_INSTRUMENT);
                 }
