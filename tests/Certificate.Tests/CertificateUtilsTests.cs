@@ -98,6 +98,14 @@ namespace Certificate.Tests
             Assert.Equal(server.NotBefore.AddYears(1), server.NotAfter);
         }
 
+        /// <summary>A CA whose subject has more than a common name is named with its whole subject.</summary>
+        [Fact]
+        public void IssuedCertificate_NamesCaByItsWholeSubject()
+        {
+            var ca = CertificateUtils.CreateCertificateAuthorityCertificate("Test CA", "CN=Mimera Test CA, O=Mimera, C=SE", null, null, "ca-secret", 2);
+            Assert.Equal(Bc(ca).SubjectDN, Bc(CertificateUtils.IssueCertificate(ca, mPair.ServerInput)).IssuerDN);
+        }
+
         /// <summary>A self-signed certificate is its own issuer and no CA.</summary>
         [Fact]
         public void SelfSigned_IsOwnIssuerAndNotCa()

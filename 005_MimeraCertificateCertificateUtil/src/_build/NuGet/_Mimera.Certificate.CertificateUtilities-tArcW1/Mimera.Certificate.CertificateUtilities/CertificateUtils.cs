@@ -192,7 +192,7 @@ namespace Mimera.Certificate.CertificateUtilities
             var issuerKeyPair = DotNetUtilities.GetKeyPair(aIssuerCertificate.PrivateKey);
             var subjectSerialNumber = GenerateSerialNumber(random);
             var issuerSerialNumber = new BigInteger(aIssuerCertificate.GetSerialNumber().Reverse().ToArray());
-            string issuerName = Regex.Match(aIssuerCertificate.Subject, @"\bCN[^,]*")?.ToString() ?? "";
+            string issuerName = DotNetUtilities.FromX509Certificate(aIssuerCertificate).SubjectDN.ToString();
 
             var certificate = GenerateCertificate(random, 
                 aCertificateInput.Subject, 
