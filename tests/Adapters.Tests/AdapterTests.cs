@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography.X509Certificates;
+using Certificate.Tests;
 using GatewayCore.Tests;
+using Mimera.Certificate.CertificateUtilities;
 using Mimera.GatewayCore.Api.Adapter;
 using Mimera.GatewayCore.Api.Gateway;
 using Newtonsoft.Json.Linq;
@@ -102,6 +106,34 @@ namespace Adapters.Tests
                 Assert.Equal("max-age=31536000, immutable", script.Headers["Cache-Control"]);
                 Assert.Equal(HttpStatusCode.NotFound, Send("GET", Dashboard + "nothing/here").Status);
                 Assert.Contains("POST /rest/INSTRUMENT/{id}", Text(Send("GET", DataLink).Body));
+            }
+        }
+
+        [Fact]
+        public void A2_CertDerIsTheRootCaWhenTheServerCertificateHasAnIntermediate()
+        {
+            X509Certificate2 Issue(X509Certificate2 issuer, string name) => CertificateUtils.IssueCertificate(issuer, new CertificateInput
+            {
+                Strength = 2048, ValidYears = 1, FriendlyName = name, Subject = "CN=" + name, PrivateKeyPassword = "secret",
+                SubjectAlternativeNames = new List<string> { name }, SubjectAlternativeIps = new List<string>(),
+            });
+            var intermediate = Issue(mDeployment.Ca, "Adapters Test Intermediate");
+            var server = Issue(intermediate, "localhost");
+            var file = Path.Combine(mDeployment.Folder, "CADashboardView", "cert.der");
+            try
+            {
+                CertificateUtils.StoreCertificate(intermediate, StoreName.CertificateAuthority, StoreLocation.LocalMachine, false);
+                CertificateUtils.StoreCertificate(server, StoreName.My, StoreLocation.LocalMachine, false);
+                File.Delete(file);
+                using (var gateway = mDeployment.Start(new Dictionary<string, string> { ["CertFingerprint"] = server.Thumbprint }))
+                {
+                    Assert.True(Gateway.WaitFor(() => File.Exists(file) && File.ReadAllBytes(file).SequenceEqual(mDeployment.Ca.RawData)));
+                }
+            }
+            finally
+            {
+                CertificateUtils.RemoveCertificateFromStore(server.Thumbprint, StoreName.My, StoreLocation.LocalMachine);
+                CertificateUtils.RemoveCertificateFromStore(intermediate.Thumbprint, StoreName.CertificateAuthority, StoreLocation.LocalMachine);
             }
         }
 

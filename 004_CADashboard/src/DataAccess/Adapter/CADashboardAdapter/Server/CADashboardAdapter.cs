@@ -839,7 +839,7 @@ namespace CADashboard
                         chain.Build(certificate);
                         if (chain.ChainElements.Count > 1)
                         {
-                            root = chain.ChainElements[1].Certificate;
+                            root = chain.ChainElements[chain.ChainElements.Count - 1].Certificate;
                         }
                         chain.Reset();
                     }
