@@ -308,6 +308,10 @@ namespace CADashboard
                 SetupHttps();
 
                 CreateRootCertificateFile();
+                if (this.State == AdapterState.FatalError)
+                {
+                    return;
+                }
 
                 Nancy.StaticConfiguration.DisableErrorTraces = false;
 
