@@ -30,34 +30,37 @@ namespace DataLinkAdapter
 
         public bool IsRateExceeded(string client)
         {
-            var clientToken = mClientCache.Get(client) as ThrottleToken;
-
-            if (clientToken == null)
+            lock (mLock)
             {
-                if (mClientCache.GetCount() >= mMaxClients)
+                var clientToken = mClientCache.Get(client) as ThrottleToken;
+
+                if (clientToken == null)
                 {
-                    mLogger.LogTrace("ThrottleCache; too many clients, denying access for client: " + client + " Limit is: " + mMaxClients + " clients.");
+                    if (mClientCache.GetCount() >= mMaxClients)
+                    {
+                        mLogger.LogTrace("ThrottleCache; too many clients, denying access for client: " + client + " Limit is: " + mMaxClients + " clients.");
+                        return true;
+                    }
+                    else
+                    {
+                        mLogger.LogDebug("ThrottleCache, adding new client: " + client);
+                        clientToken = new ThrottleToken();
+                        mClientCache.Add(client, clientToken, DateTimeOffset.Now.AddMinutes(1));
+                    }
+                }
+
+                if (clientToken.NumberOfRequests > mMaxRequests)
+                {
+                    mLogger.LogTrace("ThrottleCache; too many requests, denying access for client: " + client + " Limit is: " + mMaxRequests + " requests/minute.");
                     return true;
                 }
                 else
                 {
-                    mLogger.LogDebug("ThrottleCache, adding new client: " + client);
-                    clientToken = new ThrottleToken();
-                    mClientCache.Add(client, clientToken, DateTimeOffset.Now.AddMinutes(1));
+                    clientToken.NumberOfRequests++;
                 }
-            }
 
-            if (clientToken.NumberOfRequests > mMaxRequests)
-            {
-                mLogger.LogTrace("ThrottleCache; too many requests, denying access for client: " + client + " Limit is: " + mMaxRequests + " requests/minute.");
-                return true;
+                return false;
             }
-            else
-            {
-                clientToken.NumberOfRequests++;
-            }
-
-            return false;
         }
 
         // Dispose implementation
