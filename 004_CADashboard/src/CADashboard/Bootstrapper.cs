@@ -52,28 +52,31 @@ namespace CADashboard
 
         public bool IsRateExceeded(string client)
         {
-            var clientToken = mClientCache.Get(client) as ThrottleToken;
-            if (clientToken == null)
+            lock (mLock)
             {
-                if (mClientCache.GetCount() >= mMaxClients)
+                var clientToken = mClientCache.Get(client) as ThrottleToken;
+                if (clientToken == null)
                 {
-                    Logger.LogTrace("ThrottleCache; too many clients, denying access for client: " + client + " Limit is: " + mMaxClients + " clients.");
+                    if (mClientCache.GetCount() >= mMaxClients)
+                    {
+                        Logger.LogTrace("ThrottleCache; too many clients, denying access for client: " + client + " Limit is: " + mMaxClients + " clients.");
+                        return true;
+                    }
+
+                    Logger.LogDebug("ThrottleCache, adding new client: " + client);
+                    clientToken = new ThrottleToken();
+                    mClientCache.Add(client, clientToken, DateTimeOffset.Now.AddMinutes(1));
+                }
+
+                if (clientToken.NumberOfRequests > mMaxRequests)
+                {
+                    Logger.LogTrace("ThrottleCache; too many requests, denying access for client: " + client + " Limit is: " + mMaxRequests + " requests/minute.");
                     return true;
                 }
 
-                Logger.LogDebug("ThrottleCache, adding new client: " + client);
-                clientToken = new ThrottleToken();
-                mClientCache.Add(client, clientToken, DateTimeOffset.Now.AddMinutes(1));
+                clientToken.NumberOfRequests++;
+                return false;
             }
-
-            if (clientToken.NumberOfRequests > mMaxRequests)
-            {
-                Logger.LogTrace("ThrottleCache; too many requests, denying access for client: " + client + " Limit is: " + mMaxRequests + " requests/minute.");
-                return true;
-            }
-
-            clientToken.NumberOfRequests++;
-            return false;
         }
 
         protected bool IsDisposed
