@@ -57,7 +57,14 @@ namespace DashboardExtension.Code
             }
             finally
             {
-                mCurveDataTimer?.Change(BeatInterval * 1000, -1);
+                try
+                {
+                    mCurveDataTimer?.Change(BeatInterval * 1000, -1);
+                }
+                catch (ObjectDisposedException)
+                {
+                    // disposed while this beat ran: no next beat
+                }
             }
         }
         private void DetectNewRun(object state)
@@ -83,7 +90,14 @@ namespace DashboardExtension.Code
             }
             finally
             {
-                mNewRunTimer?.Change(2000, -1);
+                try
+                {
+                    mNewRunTimer?.Change(2000, -1);
+                }
+                catch (ObjectDisposedException)
+                {
+                    // disposed while this check ran: no next check
+                }
             }
         }
         private SystemRunState mLastState;

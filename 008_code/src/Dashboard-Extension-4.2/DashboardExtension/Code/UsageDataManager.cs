@@ -50,7 +50,14 @@ namespace DashboardExtension.Code
             }
             finally
             {
-                mUsageDataTimer?.Change(BeatInterval * 1000, -1);
+                try
+                {
+                    mUsageDataTimer?.Change(BeatInterval * 1000, -1);
+                }
+                catch (ObjectDisposedException)
+                {
+                    // disposed while this beat ran: no next beat
+                }
             }
         }
 
