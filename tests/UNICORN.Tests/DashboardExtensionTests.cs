@@ -96,6 +96,19 @@ namespace UNICORN.Tests
             Assert.True(SpinWait.SpinUntil(() => mServer.LogLines.Any(l => l.Contains("Warning") && l.EndsWith("Dashboard Extension not initialized. Reason: " + reason)), 20000));
         }
 
+        [Fact]
+        public void DisposedWhileNoGatewayAnswers_ItsInitializationEnds()
+        {
+            WriteSettings("AKTA pure 25", true);
+            mPlugin.Initialize();
+            Assert.True(SpinWait.SpinUntil(() => mServer.LogLines.Any(l => l.Contains("Unable to connect to the My Instruments dashboard.")), 20000));
+            Thread.Sleep(1000); // by now it waits for the connect that its 60 s timer retries
+
+            mPlugin.Dispose();
+
+            Assert.True(SpinWait.SpinUntil(() => mServer.LogLines.Any(l => l.Contains("Dashboard Extension not initialized. Reason: ")), 5000));
+        }
+
         #region Helpers
 
         /// <summary>The dashboard settings as 007's dialog stores them, for one system.</summary>

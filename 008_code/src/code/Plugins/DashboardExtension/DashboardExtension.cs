@@ -255,6 +255,10 @@ namespace DashboardExtension
                 mResendTimer.Interval = 60 * 1000;
                 mResendTimer.Enabled = true;
                 mre.WaitOne();
+                if (mResendTimer == null)
+                {
+                    throw new ObjectDisposedException(PLUGIN_NAME);
+                }
             }
         }
 
@@ -382,8 +386,13 @@ namespace DashboardExtension
                 usageDataManager = null;
                 curveDataManager?.Dispose();
                 curveDataManager = null;
-                mResendTimer?.Dispose();
-                mResendTimer = null;
+                if (mResendTimer != null)
+                {
+                    mResendTimer.Dispose();
+                    mResendTimer = null;
+                    // ends an initialization still waiting for its first connection
+                    mre.Set();
+                }
             }
             mre.Close();
             mre.Dispose();
