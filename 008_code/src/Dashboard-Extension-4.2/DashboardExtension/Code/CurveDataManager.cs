@@ -46,9 +46,13 @@ namespace DashboardExtension.Code
             try
             {
                 mCurveDataTimer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
-                if (UpdateCurveData())
+                // a beat that a new run starts meanwhile waits for this one
+                lock (mCurveDataItems)
                 {
-                    mGatewayPublisher.PublishData(mCurveDataItems);
+                    if (UpdateCurveData())
+                    {
+                        mGatewayPublisher.PublishData(mCurveDataItems);
+                    }
                 }
             }
             catch (Exception exp)
