@@ -51,7 +51,7 @@ namespace DashboardExtension.Code
                 {
                     if (UpdateCurveData())
                     {
-                        mGatewayPublisher.PublishData(mCurveDataItems);
+                        mGatewayPublisher.PublishData(mCurveDataItems.ToList());
                     }
                 }
             }

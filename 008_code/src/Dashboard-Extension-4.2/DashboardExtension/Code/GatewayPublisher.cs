@@ -54,7 +54,12 @@ namespace DashboardExtension.Code
 
                 using (var streamWriter = new System.IO.StreamWriter(httpWebRequest.GetRequestStream()))
                 {
-                    string json = JsonConvert.SerializeObject(data);
+                    string json;
+                    // a manager that refills the data for its next beat holds the same lock
+                    lock (data)
+                    {
+                        json = JsonConvert.SerializeObject(data);
+                    }
                     streamWriter.Write(json);
                     streamWriter.Flush();
                     streamWriter.Close();

@@ -39,9 +39,13 @@ namespace DashboardExtension.Code
             try
             {
                 mUsageDataTimer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
-                if (UpdateUsageData())
+                // the publisher serializes the data under the same lock, after this beat has filled it
+                lock (mUsageData)
                 {
-                    mGatewayPublisher.PublishData(mUsageData);
+                    if (UpdateUsageData())
+                    {
+                        mGatewayPublisher.PublishData(mUsageData);
+                    }
                 }
             }
             catch (Exception exp)
