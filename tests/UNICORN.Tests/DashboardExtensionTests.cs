@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using Adapters.Tests;
 using GatewayCore.Tests;
@@ -107,6 +108,14 @@ namespace UNICORN.Tests
             mPlugin.Dispose();
 
             Assert.True(SpinWait.SpinUntil(() => mServer.LogLines.Any(l => l.Contains("Dashboard Extension not initialized. Reason: ")), 5000));
+        }
+
+        [Theory]
+        [InlineData("ÄKTA pure 25", "Pure")]
+        [InlineData("ÄKTA avant 150", "Avant")]
+        public void ASystemTypeWrittenWithItsUmlautGetsItsImage(string type, string image)
+        {
+            Assert.Equal(image, typeof(DashboardExtension.DashboardExtension).GetMethod("GetImage", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { type }));
         }
 
         #region Helpers

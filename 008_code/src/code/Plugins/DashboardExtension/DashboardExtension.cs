@@ -402,6 +402,8 @@ namespace DashboardExtension
 
         private static string GetImage(string instrumentConfiguration)
         {
+            instrumentConfiguration = instrumentConfiguration.Replace("Å", "A").Replace("Ä", "A").Replace("Ö", "O").Replace("å", "a")
+                .Replace("ä", "a").Replace("ö", "o");
             if (instrumentConfiguration.ToLower().StartsWith("akta avant", true,
                     CultureInfo.InvariantCulture))
                 return "Avant";
@@ -418,8 +420,7 @@ namespace DashboardExtension
                     CultureInfo.InvariantCulture))
                 return "Readyflux";
 
-            return instrumentConfiguration.Replace("Å", "A").Replace("Ä", "A").Replace("Ö", "O").Replace("å", "a")
-                .Replace("ä", "a").Replace("ö", "o");
+            return instrumentConfiguration;
         }
         private static List<int> GetListOfCurves(string curvesToUse)
         {
