@@ -67,8 +67,10 @@ namespace DashboardConfigurationExtension
                     return;
                 }
 
-                ConfigurationForm configWindow = new ConfigurationForm(mLogger, mDashboardExtendedPdc.DashboardExtendedAPI);
-                configWindow.ShowDialog();
+                using (ConfigurationForm configWindow = new ConfigurationForm(mLogger, mDashboardExtendedPdc.DashboardExtendedAPI))
+                {
+                    configWindow.ShowDialog();
+                }
             }
             catch(DashboardConfigurationExtendedAPI.ConfigurationException ex)
             {
