@@ -72,27 +72,33 @@ namespace DashboardExtension.Code
                         streamReader.ReadToEnd();
                     }
                 }
-                mWebExceptionMessageFilter.Clear();
+                lock (mWebExceptionMessageFilter)
+                {
+                    mWebExceptionMessageFilter.Clear();
+                }
             }
             catch (WebException wexp)
             {
                 string message = "Failed to send data to LS Gateway, URI:" + mRequestUriString + " Status:" + wexp.Status + " Details:" + wexp.Message;
-                if (!mWebExceptionMessageFilter.Contains(message))
+                lock (mWebExceptionMessageFilter)
                 {
-                    mLogger.LogErrorToUNICORNLog(message);
-                    mWebExceptionTimeStamp = DateTime.Now;
-                    mWebExceptionMessageFilter.Add(message);
-                }
-                else if (mWebExceptionTimeStamp.AddSeconds(WEB_EXCEPTION_NO_LOGGING_TIME_SPAN) < DateTime.Now)
-                {
-                    mWebExceptionTimeStamp = DateTime.Now;
-                    var httpWebResponse = wexp.Response as HttpWebResponse;
-                    if (httpWebResponse != null && httpWebResponse.StatusCode == HttpStatusCode.Unauthorized)
+                    if (!mWebExceptionMessageFilter.Contains(message))
                     {
-                        if (mNoLoggingExtension++ % WEB_EXCEPTION_NO_LOGGING_TIME_SPAN == 0)
-                            mLogger.LogErrorToUNICORNLog("Reconnecting to My Instruments dashboard");
-                        mHttpClientSupport.Connect();
-                        mAuditLoggerFilter.Clear();
+                        mLogger.LogErrorToUNICORNLog(message);
+                        mWebExceptionTimeStamp = DateTime.Now;
+                        mWebExceptionMessageFilter.Add(message);
+                    }
+                    else if (mWebExceptionTimeStamp.AddSeconds(WEB_EXCEPTION_NO_LOGGING_TIME_SPAN) < DateTime.Now)
+                    {
+                        mWebExceptionTimeStamp = DateTime.Now;
+                        var httpWebResponse = wexp.Response as HttpWebResponse;
+                        if (httpWebResponse != null && httpWebResponse.StatusCode == HttpStatusCode.Unauthorized)
+                        {
+                            if (mNoLoggingExtension++ % WEB_EXCEPTION_NO_LOGGING_TIME_SPAN == 0)
+                                mLogger.LogErrorToUNICORNLog("Reconnecting to My Instruments dashboard");
+                            mHttpClientSupport.Connect();
+                            mAuditLoggerFilter.Clear();
+                        }
                     }
                 }
             }
