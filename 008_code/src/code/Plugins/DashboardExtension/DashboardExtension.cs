@@ -264,34 +264,38 @@ namespace DashboardExtension
 
         private void ReSendTimerOnElapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            try 
+            // the timer fires again while a slow connect still runs: one handler at a time
+            lock (mWebExceptionMessageFilter)
             {
-                httpClientSupport.Connect();
-                mResendTimer.Enabled = false;
-                mre.Set();
-                mAuditLogger.Clear();
-            }
-            catch (WebException we)
-            {
-                var msg = "Unable to connect to the My Instruments dashboard." + Environment.NewLine +
-                          "Details:" + we.Message;
-
-                if (!mWebExceptionMessageFilter.Contains(msg))
+                try 
                 {
-                    mLogger.LogErrorToUNICORNLog(msg);
-                    mWebExceptionTimeStamp = DateTime.Now;
-                    mWebExceptionMessageFilter.Add(msg);
+                    httpClientSupport.Connect();
+                    mResendTimer.Enabled = false;
+                    mre.Set();
+                    mAuditLogger.Clear();
                 }
-                else if (mWebExceptionTimeStamp.AddSeconds(WEB_EXCEPTION_NO_LOGGING_TIME_SPAN) < DateTime.Now)
+                catch (WebException we)
                 {
-                    mWebExceptionTimeStamp = DateTime.Now;
-                    if (we.Response is HttpWebResponse response)
+                    var msg = "Unable to connect to the My Instruments dashboard." + Environment.NewLine +
+                              "Details:" + we.Message;
+
+                    if (!mWebExceptionMessageFilter.Contains(msg))
                     {
-                        if (response.StatusCode == HttpStatusCode.Unauthorized)
+                        mLogger.LogErrorToUNICORNLog(msg);
+                        mWebExceptionTimeStamp = DateTime.Now;
+                        mWebExceptionMessageFilter.Add(msg);
+                    }
+                    else if (mWebExceptionTimeStamp.AddSeconds(WEB_EXCEPTION_NO_LOGGING_TIME_SPAN) < DateTime.Now)
+                    {
+                        mWebExceptionTimeStamp = DateTime.Now;
+                        if (we.Response is HttpWebResponse response)
                         {
-                            if (mNoLoggingExtension++ % 120 == 0)
+                            if (response.StatusCode == HttpStatusCode.Unauthorized)
                             {
-                                mLogger.LogErrorToUNICORNLog("Reconnecting to My Instruments dashboard");
+                                if (mNoLoggingExtension++ % 120 == 0)
+                                {
+                                    mLogger.LogErrorToUNICORNLog("Reconnecting to My Instruments dashboard");
+                                }
                             }
                         }
                     }
