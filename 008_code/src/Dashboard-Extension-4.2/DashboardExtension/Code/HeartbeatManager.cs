@@ -47,8 +47,12 @@ namespace DashboardExtension.Code
             try
             {
                 mHeartbeatTimer.Change(Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
-                UpdateHeartBeat();
-                mGatewayPublisher.PublishData(mInstrument);
+                // the publisher serializes the instrument under the same lock, after this beat has filled it
+                lock (mInstrument)
+                {
+                    UpdateHeartBeat();
+                    mGatewayPublisher.PublishData(mInstrument);
+                }
             }
             catch (Exception exp)
             {
@@ -56,7 +60,14 @@ namespace DashboardExtension.Code
             }
             finally
             {
-                mHeartbeatTimer?.Change(BeatInterval * 1000, -1);
+                try
+                {
+                    mHeartbeatTimer?.Change(BeatInterval * 1000, -1);
+                }
+                catch (ObjectDisposedException)
+                {
+                    // disposed while this beat ran: no next beat
+                }
             }
         }
 
