@@ -308,7 +308,7 @@ namespace Mimera.GatewayCore.PDC.Queue
             {
                 foreach (ISupplier queue in this.GetSupplierQueue(item.Channel, item.Owner))
                 {
-                    if (queue.Monitoring)
+                    if (queue.Monitoring && !MonitoredQueue.ContainsKey(queue.GUID))
                     {
                         MonitoredQueue.Add(queue.GUID, new Monitor
                         {
