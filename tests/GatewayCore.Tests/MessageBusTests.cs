@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Mimera.GatewayCore.Api.Gateway;
 using Mimera.GatewayCore.Api.Queue;
 using Mimera.GatewayCore.Api.Router;
@@ -93,6 +94,13 @@ namespace GatewayCore.Tests
                 supplier.Clear();
                 Assert.True(supplier.IsEmptyQueue());
                 Assert.Equal(uint.MaxValue, supplier.GetFromQueue(100));
+
+                // A consumer waiting on the empty queue holds no peek back.
+                var waiting = Task.Run(() => supplier.GetFromQueue());
+                Task.Delay(200).Wait();
+                Assert.True(Task.Run(() => supplier.PeekFromQueue()).Wait(5000));
+                deposit.PutToQueue("third");
+                Assert.Equal("third", waiting.Result);
             }
         }
 

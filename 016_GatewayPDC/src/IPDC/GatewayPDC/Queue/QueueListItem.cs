@@ -281,9 +281,9 @@ namespace Mimera.GatewayCore.PDC.Queue
                 throw new ObjectDisposedException(String.Format("This instance of {0} has already been disposed.", typeof(QueueListItem)));
             }
 
+            this.mConsumerSemaphore.WaitOne();
             lock (this.mQueueReadLock)
             {
-                this.mConsumerSemaphore.WaitOne();
                 return (this.mQueue.TryDequeue(out object arg)) ? arg : null;
             }
         }
@@ -300,16 +300,16 @@ namespace Mimera.GatewayCore.PDC.Queue
                 throw new ObjectDisposedException(String.Format("This instance of {0} has already been disposed.", typeof(QueueListItem)));
             }
 
-            lock (this.mQueueReadLock)
+            if (mConsumerSemaphore.WaitOne(timeout))
             {
-                if (mConsumerSemaphore.WaitOne(timeout))
+                lock (this.mQueueReadLock)
                 {
                     return (this.mQueue.TryDequeue(out object arg)) ? arg : null;
                 }
-                else
-                {
-                    return UInt32.MaxValue;
-                }
+            }
+            else
+            {
+                return UInt32.MaxValue;
             }
         }
 
