@@ -49,6 +49,18 @@ namespace GatewayCore.Tests
         }
     }
 
+    [Export(typeof(IDataSourceAdapter))]
+    public sealed class Mismatched : TestAdapter, IDataSourceAdapter
+    {
+        public override string Name => "Mismatched";
+        public override IList<string> GetCapabilities() => new List<string>();
+        public override bool Initialize(IGatewayCoreApiFactory parentFactory)
+        {
+            FactoryName = "OtherFactory"; // not the factory its item publishes
+            return true;
+        }
+    }
+
     [Export(typeof(IManagedComponent))]
     public sealed class Worker : IManagedComponent
     {
@@ -174,17 +186,19 @@ namespace GatewayCore.Tests
             }
         }
 
-        [Fact]
-        public void AdapterThatFailsToInitializeIsUndeployableAndStopsTheGateway()
+        [Theory]
+        [InlineData(typeof(Failing))]
+        [InlineData(typeof(Mismatched))]
+        public void AdapterThatFailsToLoadIsUndeployableAndStopsTheGateway(Type adapter)
         {
-            using (BehindTheCheck.Enter(typeof(Failing)))
-            using (var gateway = Gateway.Start(BehindTheCheck.Deployment(BehindTheCheck.Item("DataSourceAdapter", "Failing", "FailingFactory", Library)), Routing))
+            using (BehindTheCheck.Enter(adapter))
+            using (var gateway = Gateway.Start(BehindTheCheck.Deployment(BehindTheCheck.Item("DataSourceAdapter", adapter.Name, adapter.Name + "Factory", Library)), Routing))
             {
                 Assert.True(gateway.StopRequested.WaitOne(30000));
                 Assert.False(gateway.Core.IsStarted);
                 var api = BehindTheCheck.Api<IGatewayDataSource>("GatewayDataSourceAPIFactory");
-                Assert.Equal(DeployItemState.Undeployable, api.GetDeploymentItemByName(GatewayItem.DataSourceAdapter, "Failing").State);
-                Assert.Empty(TestAdapter.Instances["Failing"].Broadcasts);
+                Assert.Equal(DeployItemState.Undeployable, api.GetDeploymentItemByName(GatewayItem.DataSourceAdapter, adapter.Name).State);
+                Assert.Empty(TestAdapter.Instances[adapter.Name].Broadcasts);
             }
         }
 

@@ -175,8 +175,7 @@ namespace Mimera.GatewayCore.PDC
                     return true;
                 }
 
-                _coreLog?.LogWarning($"{nameof(AdapterManager<TAdapterType>.CheckDeploymentItemPublication)}(): {adapter.Name} does not publish the expected factory {publishedFactoryName}.");
-                return true;
+                _coreLog?.LogCritical($"{nameof(AdapterManager<TAdapterType>.CheckDeploymentItemPublication)}(): {adapter.Name} does not publish the expected factory {publishedFactoryName}.");
             }
             catch (Exception exception)
             {
