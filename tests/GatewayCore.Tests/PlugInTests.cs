@@ -19,7 +19,7 @@ namespace GatewayCore.Tests
     {
         public IGatewayDataSource Api;
         public override string Name => "Source";
-        public override IList<string> GetCapabilities() => new List<string> { "SendInfo" };
+        public override IList<string> GetCapabilities() => new List<string> { "SendInfo", "SendRuns" };
 
         public override bool Initialize(IGatewayCoreApiFactory parentFactory)
         {
@@ -159,6 +159,7 @@ namespace GatewayCore.Tests
                 // G6: each finds the other by capability; once the source registers itself, the client finds it by contract and data.
                 Assert.Same(client, Assert.Single(source.Api.GetAdapters(new List<string> { "ShowDashboardInfo" })));
                 Assert.Same(source, Assert.Single(client.Api.GetAdapters(new List<string> { "SendInfo" })));
+                Assert.Same(source, Assert.Single(client.Api.GetAdapters(new List<string> { "SendInfo", "SendRuns" }))); // once, though it has both
                 source.Register();
                 Assert.Same(source, Assert.Single(client.Api.GetDataSourceAdaptersByContractName("SourceContract")));
                 Assert.Same(source, Assert.Single(client.Api.GetDataSourceAdapterByDataValue("SourceContract", "Instrument", "A1")));

@@ -106,7 +106,10 @@ namespace Mimera.GatewayCore.PDC
                 foreach (var adapter in _adapterDictionary)
                 {
                     var cap = adapter.Value.GetCapabilities();
-                    adaptersresult.AddRange(cap.Where(capability => capabilities.Contains(capability)).Select(capability => adapter.Value));
+                    if (cap.Any(capability => capabilities.Contains(capability)))
+                    {
+                        adaptersresult.Add(adapter.Value);
+                    }
                 }
 
                 return adaptersresult;
