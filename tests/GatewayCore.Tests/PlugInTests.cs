@@ -10,6 +10,7 @@ using Mimera.GatewayCore.Api.Component;
 using Mimera.GatewayCore.Api.Configuration;
 using Mimera.GatewayCore.Api.Gateway;
 using Mimera.GatewayCore.GatewayCoreAbstractApi;
+using Mimera.GatewayCore.PDC;
 using Xunit;
 
 namespace GatewayCore.Tests
@@ -160,6 +161,9 @@ namespace GatewayCore.Tests
                 Assert.Same(client, Assert.Single(source.Api.GetAdapters(new List<string> { "ShowDashboardInfo" })));
                 Assert.Same(source, Assert.Single(client.Api.GetAdapters(new List<string> { "SendInfo" })));
                 Assert.Same(source, Assert.Single(client.Api.GetAdapters(new List<string> { "SendInfo", "SendRuns" }))); // once, though it has both
+                var service = new AdapterService(null);
+                service.AddAdapter(source);
+                Assert.Same(source, Assert.Single(service.GetAdaptersByCapabilities(new List<string> { "SendInfo", "SendRuns" })));
                 source.Register();
                 Assert.Same(source, Assert.Single(client.Api.GetDataSourceAdaptersByContractName("SourceContract")));
                 Assert.Same(source, Assert.Single(client.Api.GetDataSourceAdapterByDataValue("SourceContract", "Instrument", "A1")));

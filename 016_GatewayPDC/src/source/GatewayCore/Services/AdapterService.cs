@@ -209,7 +209,9 @@ namespace Mimera.GatewayCore.PDC {
             var retAdapters = new List<IAdapter> ();
             foreach (var kvPair in mAdapterNameToAdapterDictionary) {
                 var adapterCapabilities = kvPair.Value.AdapterInterface.GetCapabilities ();
-                retAdapters.AddRange (adapterCapabilities.Where (capability => capabilities.Contains (capability)).Select (capability => kvPair.Value.AdapterInterface));                
+                if (adapterCapabilities.Any (capability => capabilities.Contains (capability))) {
+                    retAdapters.Add (kvPair.Value.AdapterInterface);
+                }
             }
 
             return retAdapters;
