@@ -108,20 +108,22 @@ namespace Mimera.GatewayCore.PDC {
                     throw new ArgumentNullException ($"Argument \"{nameof(adapter)}\" is null for method {nameof(AddAdapterData)}.");
                 }
 
-                var adapterInStructure = mAdapterNameToAdapterDictionary.TryGetValue (adapter.Name, out var adapterDetails);
+                lock (mDataIntegrityLock) {
+                    var adapterInStructure = mAdapterNameToAdapterDictionary.TryGetValue (adapter.Name, out var adapterDetails);
 
-                if (!adapterInStructure) {
-                    mCoreLog.LogWarning ($"Adapter {adapter.Name} was not found in method {nameof(AddAdapterData)}.");
-                    return;
-                }            
+                    if (!adapterInStructure) {
+                        mCoreLog.LogWarning ($"Adapter {adapter.Name} was not found in method {nameof(AddAdapterData)}.");
+                        return;
+                    }            
 
-                var tmpVal = adapterDetails.DataDictionary.TryGetValue (dataName, out var tmpList);
-                if (!tmpVal) {
-                    adapterDetails.DataDictionary.Add (dataName, new List<string> { dataValue });
-                }
-                else {
-                    if (!tmpList.Contains (dataValue)) {
-                        tmpList.Add (dataValue);
+                    var tmpVal = adapterDetails.DataDictionary.TryGetValue (dataName, out var tmpList);
+                    if (!tmpVal) {
+                        adapterDetails.DataDictionary.Add (dataName, new List<string> { dataValue });
+                    }
+                    else {
+                        if (!tmpList.Contains (dataValue)) {
+                            tmpList.Add (dataValue);
+                        }
                     }
                 }
             }
@@ -148,13 +150,15 @@ namespace Mimera.GatewayCore.PDC {
                 return;
             }
 
-            if (!mAdapterNameToAdapterDictionary.TryGetValue (adapter.Name, out var adapterDetails)) {
-                mCoreLog.LogWarning ($"{nameof(RemoveAdapterData)}, tried to remove data from an adapter which has not been added to the {nameof(AdapterService)}");
-                return;
-            }
+            lock (mDataIntegrityLock) {
+                if (!mAdapterNameToAdapterDictionary.TryGetValue (adapter.Name, out var adapterDetails)) {
+                    mCoreLog.LogWarning ($"{nameof(RemoveAdapterData)}, tried to remove data from an adapter which has not been added to the {nameof(AdapterService)}");
+                    return;
+                }
 
-            if (adapterDetails.DataDictionary.TryGetValue (dataName, out var adapterData) && adapterData.Contains (dataValue)) {
-                adapterData.Remove (dataValue);
+                if (adapterDetails.DataDictionary.TryGetValue (dataName, out var adapterData) && adapterData.Contains (dataValue)) {
+                    adapterData.Remove (dataValue);
+                }
             }
         }
 
