@@ -173,11 +173,13 @@ namespace Mimera.GatewayCore.PDC {
                 throw new ObjectDisposedException ($"{nameof(AdapterService)}.{nameof(GetAdapterByName)}({adapterName})");
             }
 
-            if (!mAdapterNameToAdapterDictionary.TryGetValue (adapterName, out var details)) {
-                return null;
-            }
+            lock (mDataIntegrityLock) {
+                if (!mAdapterNameToAdapterDictionary.TryGetValue (adapterName, out var details)) {
+                    return null;
+                }
 
-            return details.AdapterInterface;
+                return details.AdapterInterface;
+            }
         }
 
 
@@ -192,8 +194,10 @@ namespace Mimera.GatewayCore.PDC {
             }
 
             var retAdapters = new List<IAdapter> ();
-            if (mContractNameToAdapterDictionary.TryGetValue (contractName, out var adaptersByContractName)) {                
-                retAdapters.AddRange (adaptersByContractName.Select (tmpAdapter => tmpAdapter.AdapterInterface));
+            lock (mDataIntegrityLock) {
+                if (mContractNameToAdapterDictionary.TryGetValue (contractName, out var adaptersByContractName)) {                
+                    retAdapters.AddRange (adaptersByContractName.Select (tmpAdapter => tmpAdapter.AdapterInterface));
+                }
             }
 
             return retAdapters;
@@ -211,10 +215,12 @@ namespace Mimera.GatewayCore.PDC {
             }
 
             var retAdapters = new List<IAdapter> ();
-            foreach (var kvPair in mAdapterNameToAdapterDictionary) {
-                var adapterCapabilities = kvPair.Value.AdapterInterface.GetCapabilities ();
-                if (adapterCapabilities.Any (capability => capabilities.Contains (capability))) {
-                    retAdapters.Add (kvPair.Value.AdapterInterface);
+            lock (mDataIntegrityLock) {
+                foreach (var kvPair in mAdapterNameToAdapterDictionary) {
+                    var adapterCapabilities = kvPair.Value.AdapterInterface.GetCapabilities ();
+                    if (adapterCapabilities.Any (capability => capabilities.Contains (capability))) {
+                        retAdapters.Add (kvPair.Value.AdapterInterface);
+                    }
                 }
             }
 
@@ -234,8 +240,10 @@ namespace Mimera.GatewayCore.PDC {
             }
 
             var retList = new List<string> ();
-            if (mAdapterNameToAdapterDictionary.TryGetValue (adapterName, out var adapter) && !adapter.DataDictionary.TryGetValue (dataName, out retList)) {
-                retList = new List<string> ();
+            lock (mDataIntegrityLock) {
+                if (mAdapterNameToAdapterDictionary.TryGetValue (adapterName, out var adapter) && !adapter.DataDictionary.TryGetValue (dataName, out retList)) {
+                    retList = new List<string> ();
+                }
             }
 
             return retList;
@@ -253,8 +261,10 @@ namespace Mimera.GatewayCore.PDC {
             }
 
             var retList = new List<string>();
-            if (mAdapterNameToAdapterDictionary.TryGetValue (adapterName, out var adapter)) {
-                retList = adapter.DataDictionary.Keys.ToList();                
+            lock (mDataIntegrityLock) {
+                if (mAdapterNameToAdapterDictionary.TryGetValue (adapterName, out var adapter)) {
+                    retList = adapter.DataDictionary.Keys.ToList();                
+                }
             }
 
             return retList;
@@ -274,14 +284,16 @@ namespace Mimera.GatewayCore.PDC {
             }
 
             var retAdapters = new List<IAdapter> ();
-            if (!mContractNameToAdapterDictionary.TryGetValue (contractName, out var adapterList)) return retAdapters;
-            foreach (var tmpAdapter in adapterList) {
-                if (tmpAdapter.DataDictionary.TryGetValue (dataName, out var x)) {
-                    if (x.Any (tmpValue => string.Equals (dataValue, tmpValue, StringComparison.InvariantCulture))) {
-                        retAdapters.Add (tmpAdapter.AdapterInterface);
+            lock (mDataIntegrityLock) {
+                if (!mContractNameToAdapterDictionary.TryGetValue (contractName, out var adapterList)) return retAdapters;
+                foreach (var tmpAdapter in adapterList) {
+                    if (tmpAdapter.DataDictionary.TryGetValue (dataName, out var x)) {
+                        if (x.Any (tmpValue => string.Equals (dataValue, tmpValue, StringComparison.InvariantCulture))) {
+                            retAdapters.Add (tmpAdapter.AdapterInterface);
+                        }
                     }
-                }
-            }            
+                }            
+            }
 
             return retAdapters;
         }
@@ -299,12 +311,14 @@ namespace Mimera.GatewayCore.PDC {
             }
 
             var retDataValues = new List<string> ();
-            if (!mContractNameToAdapterDictionary.TryGetValue (contractName, out var adapterList)) return retDataValues;
-            foreach (var tmpAdapter in adapterList) {
-                if (tmpAdapter.DataDictionary.TryGetValue (dataName, out var dataValues)) {
-                    foreach (var tmpValue in dataValues) {
-                        if (!retDataValues.Contains (tmpValue)) {
-                            retDataValues.Add(tmpValue);
+            lock (mDataIntegrityLock) {
+                if (!mContractNameToAdapterDictionary.TryGetValue (contractName, out var adapterList)) return retDataValues;
+                foreach (var tmpAdapter in adapterList) {
+                    if (tmpAdapter.DataDictionary.TryGetValue (dataName, out var dataValues)) {
+                        foreach (var tmpValue in dataValues) {
+                            if (!retDataValues.Contains (tmpValue)) {
+                                retDataValues.Add(tmpValue);
+                            }
                         }
                     }
                 }
@@ -325,14 +339,16 @@ namespace Mimera.GatewayCore.PDC {
             }
 
             var retDataNames = new List<string> ();
-            if (!mContractNameToAdapterDictionary.TryGetValue (contractName, out var adapterList)) return retDataNames;
-            foreach (var tmpAdapter in adapterList) {
-                foreach (var tmpName in tmpAdapter.DataDictionary.Keys) {
-                    if (!retDataNames.Contains (tmpName)) {
-                        retDataNames.Add(tmpName);
+            lock (mDataIntegrityLock) {
+                if (!mContractNameToAdapterDictionary.TryGetValue (contractName, out var adapterList)) return retDataNames;
+                foreach (var tmpAdapter in adapterList) {
+                    foreach (var tmpName in tmpAdapter.DataDictionary.Keys) {
+                        if (!retDataNames.Contains (tmpName)) {
+                            retDataNames.Add(tmpName);
+                        }
                     }
-                }
-            }            
+                }            
+            }
 
             return retDataNames;
         }
