@@ -152,22 +152,25 @@ namespace Mimera.GatewayCore.PDC
                     throw new ArgumentNullException(FormattableString.Invariant($"Argument \"{"component"}\" is null for method {nameof(AddComponentData)}."));
                 }
 
-                if (!mComponentNameToComponentDictionary.TryGetValue(component.Name, out Component? localComponent))
+                lock (mDataIntegrityLock)
                 {
-                    mCoreLog.LogWarning(message: FormattableString.Invariant($"Component {component.Name} was not found in method {nameof(AddComponentData)}."));
-                    return;
-                }
-
-                if (!localComponent.DataDictionary.TryGetValue(dataName, out List<string>? dataValueList))
-                {
-                    localComponent.DataDictionary.Add(dataName, new List<string>() { dataValue });
-                    return;
-                }
-                else
-                {
-                    if (!dataValueList.Contains(dataValue))
+                    if (!mComponentNameToComponentDictionary.TryGetValue(component.Name, out Component? localComponent))
                     {
-                        dataValueList.Add(dataValue);
+                        mCoreLog.LogWarning(message: FormattableString.Invariant($"Component {component.Name} was not found in method {nameof(AddComponentData)}."));
+                        return;
+                    }
+
+                    if (!localComponent.DataDictionary.TryGetValue(dataName, out List<string>? dataValueList))
+                    {
+                        localComponent.DataDictionary.Add(dataName, new List<string>() { dataValue });
+                        return;
+                    }
+                    else
+                    {
+                        if (!dataValueList.Contains(dataValue))
+                        {
+                            dataValueList.Add(dataValue);
+                        }
                     }
                 }
             }
@@ -197,16 +200,19 @@ namespace Mimera.GatewayCore.PDC
                 throw new ObjectDisposedException(FormattableString.Invariant($"{nameof(ComponentService)}.{nameof(RemoveComponentData)}({component}, {dataName}, {dataValue})"));
             }
 
-            if (!mComponentNameToComponentDictionary.TryGetValue(component.Name, out Component? localComponent))
+            lock (mDataIntegrityLock)
             {
-                return;
-            }
-
-            if (localComponent.DataDictionary.TryGetValue(dataName, out List<string>? dataValueList))
-            {
-                if (dataValueList.Contains(dataValue))
+                if (!mComponentNameToComponentDictionary.TryGetValue(component.Name, out Component? localComponent))
                 {
-                    dataValueList.Remove(dataValue);
+                    return;
+                }
+
+                if (localComponent.DataDictionary.TryGetValue(dataName, out List<string>? dataValueList))
+                {
+                    if (dataValueList.Contains(dataValue))
+                    {
+                        dataValueList.Remove(dataValue);
+                    }
                 }
             }
         }
