@@ -230,12 +230,15 @@ namespace Mimera.GatewayCore.PDC
                 throw new ObjectDisposedException(FormattableString.Invariant($"{nameof(ComponentService)}.{nameof(GetComponentByName)}({componentName})"));
             }
 
-            if (!mComponentNameToComponentDictionary.TryGetValue(componentName, out Component? component))
+            lock (mDataIntegrityLock)
             {
-                return null;
-            }
+                if (!mComponentNameToComponentDictionary.TryGetValue(componentName, out Component? component))
+                {
+                    return null;
+                }
 
-            return component.ComponentInterface;
+                return component.ComponentInterface;
+            }
         }
 
         /// <summary>
@@ -253,9 +256,12 @@ namespace Mimera.GatewayCore.PDC
 
             List<IComponentBase> componentList = new List<IComponentBase>();
 
-            if (mContractNameToComponentDictionary.TryGetValue(contractName, out List<Component>? localComponentList))
+            lock (mDataIntegrityLock)
             {
-                componentList.AddRange(localComponentList.Select(tmpCmp => tmpCmp.ComponentInterface));
+                if (mContractNameToComponentDictionary.TryGetValue(contractName, out List<Component>? localComponentList))
+                {
+                    componentList.AddRange(localComponentList.Select(tmpCmp => tmpCmp.ComponentInterface));
+                }
             }
 
             return componentList;
@@ -277,11 +283,14 @@ namespace Mimera.GatewayCore.PDC
 
             List<string> dataValueList = new List<string>();
 
-            if (mComponentNameToComponentDictionary.TryGetValue(componentName, out Component? component))
+            lock (mDataIntegrityLock)
             {
-                if (!component.DataDictionary.TryGetValue(dataName, out dataValueList))
+                if (mComponentNameToComponentDictionary.TryGetValue(componentName, out Component? component))
                 {
-                    dataValueList = new List<string>();
+                    if (!component.DataDictionary.TryGetValue(dataName, out dataValueList))
+                    {
+                        dataValueList = new List<string>();
+                    }
                 }
             }
 
@@ -297,9 +306,12 @@ namespace Mimera.GatewayCore.PDC
 
             List<string> dataNameList = new List<string>();
 
-            if (mComponentNameToComponentDictionary.TryGetValue(componentName, out Component? component))
+            lock (mDataIntegrityLock)
             {
-                dataNameList = component.DataDictionary.Keys.ToList();
+                if (mComponentNameToComponentDictionary.TryGetValue(componentName, out Component? component))
+                {
+                    dataNameList = component.DataDictionary.Keys.ToList();
+                }
             }
 
             return dataNameList;
@@ -322,15 +334,18 @@ namespace Mimera.GatewayCore.PDC
 
             List<IComponentBase> componentList = new List<IComponentBase>();
 
-            if (mContractNameToComponentDictionary.TryGetValue(contractName, out List<Component>? localComponentList))
+            lock (mDataIntegrityLock)
             {
-                foreach (Component tmpComponent in localComponentList)
+                if (mContractNameToComponentDictionary.TryGetValue(contractName, out List<Component>? localComponentList))
                 {
-                    if (tmpComponent.DataDictionary.TryGetValue(dataName, out List<string>? dataValueList))
+                    foreach (Component tmpComponent in localComponentList)
                     {
-                        if (dataValueList.Any(tmpValue => string.Equals(dataValue, tmpValue, StringComparison.InvariantCulture)))
+                        if (tmpComponent.DataDictionary.TryGetValue(dataName, out List<string>? dataValueList))
                         {
-                            componentList.Add(tmpComponent.ComponentInterface);
+                            if (dataValueList.Any(tmpValue => string.Equals(dataValue, tmpValue, StringComparison.InvariantCulture)))
+                            {
+                                componentList.Add(tmpComponent.ComponentInterface);
+                            }
                         }
                     }
                 }
@@ -354,17 +369,20 @@ namespace Mimera.GatewayCore.PDC
             }
 
             List<string> dataValueList = new List<string>();
-            if (mContractNameToComponentDictionary.TryGetValue(contractName, out List<Component>? localComponentList))
+            lock (mDataIntegrityLock)
             {
-                foreach (Component tmpComponent in localComponentList)
+                if (mContractNameToComponentDictionary.TryGetValue(contractName, out List<Component>? localComponentList))
                 {
-                    if (tmpComponent.DataDictionary.TryGetValue(dataName, out List<string>? tmpDataValueList))
+                    foreach (Component tmpComponent in localComponentList)
                     {
-                        foreach (string dataValue in tmpDataValueList)
+                        if (tmpComponent.DataDictionary.TryGetValue(dataName, out List<string>? tmpDataValueList))
                         {
-                            if (!dataValueList.Contains(dataValue))
+                            foreach (string dataValue in tmpDataValueList)
                             {
-                                dataValueList.Add(dataValue);
+                                if (!dataValueList.Contains(dataValue))
+                                {
+                                    dataValueList.Add(dataValue);
+                                }
                             }
                         }
                     }
@@ -388,15 +406,18 @@ namespace Mimera.GatewayCore.PDC
             }
 
             List<string> dataNameList = new List<string>();
-            if (mContractNameToComponentDictionary.TryGetValue(contractName, out List<Component>? localComponentList))
+            lock (mDataIntegrityLock)
             {
-                foreach (Component tmpComponent in localComponentList)
+                if (mContractNameToComponentDictionary.TryGetValue(contractName, out List<Component>? localComponentList))
                 {
-                    foreach (string tmpDataName in tmpComponent.DataDictionary.Keys)
+                    foreach (Component tmpComponent in localComponentList)
                     {
-                        if (!dataNameList.Contains(tmpDataName))
+                        foreach (string tmpDataName in tmpComponent.DataDictionary.Keys)
                         {
-                            dataNameList.Add(tmpDataName);
+                            if (!dataNameList.Contains(tmpDataName))
+                            {
+                                dataNameList.Add(tmpDataName);
+                            }
                         }
                     }
                 }
