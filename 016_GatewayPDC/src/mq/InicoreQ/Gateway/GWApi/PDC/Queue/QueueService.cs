@@ -26,7 +26,7 @@ namespace Mimera.GatewayCore.PDC.Queue
         private IServicesHandler mServicesHandler;
         private Dictionary<string, QueueList> mQueueList;
         private const string ApiFactoryName = "GatewayQueueAPIFactory";
-        private bool mMonitorRunning;
+        private volatile bool mMonitorRunning;
 
         private bool MonitorEnabled
         {
@@ -338,12 +338,11 @@ namespace Mimera.GatewayCore.PDC.Queue
 
             /////////////////////////////////////////////////////////
             // start monitoring loop
+            mMonitorRunning = true;
             Task.Run(() =>
             {
                 try
                 {
-                    mMonitorRunning = true;
-
                     while (mMonitorRunning)
                     {
                         foreach (KeyValuePair<string, IMonitor> entry in MonitoredQueue)
