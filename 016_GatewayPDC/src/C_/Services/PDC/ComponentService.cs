@@ -292,9 +292,9 @@ namespace Mimera.GatewayCore.PDC
                         dataValueList = new List<string>();
                     }
                 }
-            }
 
-            return dataValueList;
+                return dataValueList.ToList();
+            }
         }
 
         public virtual IList<string> GetDataNamesForComponent(string componentName)
