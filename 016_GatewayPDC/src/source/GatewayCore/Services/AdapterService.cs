@@ -244,9 +244,9 @@ namespace Mimera.GatewayCore.PDC {
                 if (mAdapterNameToAdapterDictionary.TryGetValue (adapterName, out var adapter) && !adapter.DataDictionary.TryGetValue (dataName, out retList)) {
                     retList = new List<string> ();
                 }
-            }
 
-            return retList;
+                return retList.ToList ();
+            }
         }
 
 
