@@ -80,7 +80,7 @@ namespace Mimera.GatewayCore.PDC
 
             if (component == null)
             {
-                throw new ArgumentNullException("AddComponent component variable is null");
+                throw new ArgumentNullException(nameof(component), "AddComponent component variable is null");
             }
 
             try
