@@ -114,8 +114,12 @@ namespace Mimera.GatewayCore.DMC.Exceptions
             {
                 if (!string.Equals(mLogMessage, logMessage, StringComparison.InvariantCulture))
                 {
-                    mLogger = logger ?? mLogger;
-                    mLogLevel = logLevel;
+                    if (mLogger == null)
+                    {
+                        mLogger = logger;
+                        mLogLevel = logLevel;
+                    }
+
                     LogMessage(logMessage);
                 }
             }

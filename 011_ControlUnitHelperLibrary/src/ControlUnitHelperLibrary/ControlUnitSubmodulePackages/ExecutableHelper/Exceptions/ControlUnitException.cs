@@ -125,8 +125,12 @@ namespace Mimera.ExecutableHelper.Exceptions
                  */
                 if (!string.Equals(mLogMessage, logMessage, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    mLogger = logger ?? mLogger;
-                    mLogLevel = logLevel;
+                    if (mLogger == null)
+                    {
+                        mLogger = logger;
+                        mLogLevel = logLevel;
+                    }
+
                     LogMessage(logMessage);
                 }
             }
