@@ -84,9 +84,7 @@ namespace Mimera.UNICORN.Security.Authentication
         {
             lock (mRequestLock)
             {
-                var realm = mUserManager.GetRealm(userId);
-
-                return realm;
+                return mUserManager.GetRealm(userId);
             }
         }
 
