@@ -84,9 +84,9 @@ namespace Mimera.UNICORN.Security.PasswordValidation
 
 
 
-            Regex regex1 = new Regex(regEx);
+            Regex passwordRegex = new Regex(regEx);
 
-            bool match = (regex1).Matches(password).Count > 0;
+            bool match = passwordRegex.Matches(password).Count > 0;
             if (badPasswords != null && badPasswords.Contains(password))
             {
                 match = false;
@@ -104,9 +104,9 @@ namespace Mimera.UNICORN.Security.PasswordValidation
         public static bool IsValid(string password, string username)
         {
 
-            Regex regex1 = new Regex("^(?=(.*[0-9]){2})(?=.*[a-z])[a-zA-Z][a-zA-Z0-9@._-]{6,13}[a-zA-Z]$");
+            Regex passwordRegex = new Regex("^(?=(.*[0-9]){2})(?=.*[a-z])[a-zA-Z][a-zA-Z0-9@._-]{6,13}[a-zA-Z]$");
 
-            bool match = (regex1).Matches(password).Count > 0;
+            bool match = passwordRegex.Matches(password).Count > 0;
             if (!string.IsNullOrEmpty(username) && password.Contains(username))
             {
                 match = false;
