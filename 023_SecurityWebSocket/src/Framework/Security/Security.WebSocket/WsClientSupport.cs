@@ -45,15 +45,15 @@ namespace Mimera.UNICORN.Security.WebSocket
 
                 // Compute the authentication response
                 progressInfo = "authenticating";
-                string AuthenticationResponse = GetAuthenticationResponse(theDigestResponse);
+                string authenticationResponse = GetAuthenticationResponse(theDigestResponse);
 
                 // Send authentication request
-                byte[] data3 = Encryption.StringToByteArray(
-                    JsonConvert.SerializeObject(new AuthenticationRequest(mUserId, AuthenticationResponse)));
-                IMessage message3 = new Message(Message.AUTHENTICATION_TYPE, data3);
+                byte[] authenticationData = Encryption.StringToByteArray(
+                    JsonConvert.SerializeObject(new AuthenticationRequest(mUserId, authenticationResponse)));
+                IMessage authenticationMessage = new Message(Message.AUTHENTICATION_TYPE, authenticationData);
                 AuthenticationResponse theAuthenticationResponse =
                     JsonConvert.DeserializeObject<AuthenticationResponse>(Encryption.ByteArrayToString(
-                        mRequester.Request(message3).Data));
+                        mRequester.Request(authenticationMessage).Data));
                 if (!theAuthenticationResponse.Status)
                 {
                     throw new WsException("Authentication request failed");
