@@ -5,7 +5,7 @@ namespace Mimera.Certificate.CertificateUtilities
 {
     internal class SecureRandom2
     {
-        private static Double GetSecureRandomDouble2()
+        private static Double GetSecureRandomDouble()
         {
             var rng = new RNGCryptoServiceProvider();
             var buffer = new byte[8];
@@ -13,7 +13,7 @@ namespace Mimera.Certificate.CertificateUtilities
             return BitConverter.ToDouble(buffer, 0);
         }
 
-        private static uint GetSecureRandomUInt2()
+        private static uint GetSecureRandomUInt()
         {
             var rng = new RNGCryptoServiceProvider();
             var buffer = new byte[4];
