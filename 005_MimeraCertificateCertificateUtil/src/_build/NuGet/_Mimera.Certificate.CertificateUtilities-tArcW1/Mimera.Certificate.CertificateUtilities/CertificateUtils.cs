@@ -309,8 +309,7 @@ namespace Mimera.Certificate.CertificateUtilities
             }
 
             // Generating Certificate
-            var certificate = certificateGenerator.Generate(issuerKeyPair.Private, random);
-            return certificate;
+            return certificateGenerator.Generate(issuerKeyPair.Private, random);
         }
 
         #endregion
@@ -428,12 +427,9 @@ namespace Mimera.Certificate.CertificateUtilities
             var stream = new MemoryStream();
             store.Save(stream, password.ToCharArray(), random);
 
-            var convertedCertificate =
-                new X509Certificate2(stream.ToArray(),
+            return new X509Certificate2(stream.ToArray(),
                                     password,
                                     X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
-
-            return convertedCertificate;
         }
 
         #endregion
