@@ -353,8 +353,7 @@ namespace CADashboard
         {
             try
             {
-                var dataObject = JsonConvert.DeserializeObject<T>(incomingObject.ToString());
-                return dataObject;
+                return JsonConvert.DeserializeObject<T>(incomingObject.ToString());
             }
             catch (Exception ex)
             {
