@@ -124,7 +124,7 @@ namespace Mimera.GatewayCoreConfiguration.DocumentManager
             try
             {
                 CoreItemsDocument = LoadAndValidateXml(path, EmbeddedXmlSchemas.ControlUnitDeployItems);
-                ValidateCompatibility(DeploymentSetting.ControlUnitDeployItemsDocument, "2.0.*.*");
+                ValidateCompatibility(DeploymentSetting.ControlUnitDeployItemsDocument, XmlConstants.DeploymentItemsFmt);
                 mCoreLog.LogDebug(FormattableString.Invariant($"{nameof(Deploy)} - successfully loaded and validated core items configuration document."));
                 DeserializeCoreItems();
                 mCoreLog.LogDebug(FormattableString.Invariant($"{nameof(Deploy)} - successfully deserialized configuration of {DeployItems.Items.Count} Core items."));
@@ -140,7 +140,7 @@ namespace Mimera.GatewayCoreConfiguration.DocumentManager
             try
             {
                 CoreMessageQueuesDocument = LoadAndValidateXml(path, EmbeddedXmlSchemas.ControlUnitMessageRouting);
-                ValidateCompatibility(DeploymentSetting.ControlUnitMessageRoutingDocument, "3.0.*.*");
+                ValidateCompatibility(DeploymentSetting.ControlUnitMessageRoutingDocument, XmlConstants.MessageQueuesFmt3);
                 mCoreLog.LogDebug(FormattableString.Invariant($"{nameof(Deploy)} - successfully loaded and validated core message queues configuration document."));
                 DeserializeCoreMessageRouting();
                 mCoreLog.LogDebug(FormattableString.Invariant($"{nameof(Deploy)} - successfully deserialized configuration of {CoreMessageRouting.Routes?.Items.Count ?? 0} Core message queues."));
@@ -465,7 +465,7 @@ namespace Mimera.GatewayCoreConfiguration.DocumentManager
                 throw new GatewayFatalErrorException(FormattableString.Invariant($"{nameof(Deploy)} - deserialization of configuration document failed."), mCoreLog, LogLevel.Critical);
             }
 
-            var docElement = docNavigator.SelectSingleNode(@"//DeploymentItems");
+            var docElement = docNavigator.SelectSingleNode(XmlConstants.DeploymentItems);
             if (docElement == null)
             {
                 throw new GatewayFatalErrorException(FormattableString.Invariant($"{nameof(Deploy)} - deserialization of configuration document failed."), mCoreLog, LogLevel.Critical);
@@ -488,7 +488,7 @@ namespace Mimera.GatewayCoreConfiguration.DocumentManager
                 throw new GatewayFatalErrorException(FormattableString.Invariant($"{nameof(Deploy)} - deserialization of configuration document failed."), mCoreLog, LogLevel.Critical);
             }
 
-            var docElement = docNavigator.SelectSingleNode(@"//MessageRouting");
+            var docElement = docNavigator.SelectSingleNode(XmlConstants.MessageRouting);
             if (docElement == null)
             {
                 throw new GatewayFatalErrorException(FormattableString.Invariant($"{nameof(Deploy)} - deserialization of configuration document failed."), mCoreLog, LogLevel.Critical);
