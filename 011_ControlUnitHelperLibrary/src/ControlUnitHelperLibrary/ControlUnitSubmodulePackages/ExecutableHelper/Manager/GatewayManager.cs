@@ -303,7 +303,7 @@ namespace Mimera.ExecutableHelper.Manager
                 {
                     if (disposing)
                     {
-                        ((IDisposable)mGatewayCore)?.Dispose();
+                        mGatewayCore?.Dispose();
                     }
                     mDisposed = true;
                 }
