@@ -185,7 +185,7 @@ namespace Mimera.ExecutableHelper.Configuration
         /// </summary>
         internal static void SetupProcessLogLevel()
         {
-            if (!(System.Configuration.ConfigurationManager.GetSection("GatewayLogger") is ControlUnitLoggerSection _unitsLoggerSection))
+            if (!(System.Configuration.ConfigurationManager.GetSection(ControlUnitLoggerSection.GatewayConfigurationSectionName) is ControlUnitLoggerSection _unitsLoggerSection))
             {
                 Utilities.RunLog.LogError(FormattableString.Invariant($"{nameof(SetupProcessLogLevel)} - Failed to get {nameof(ControlUnitLoggerSection)}."));
                 return;
