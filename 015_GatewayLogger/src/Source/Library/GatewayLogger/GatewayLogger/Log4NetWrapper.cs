@@ -70,19 +70,19 @@ namespace Mimera.GatewayCore.GatewayLogger
             mLogQueues = logQueues;
 
             // Obtain Log4Net configuration
-            var useCallingAssembly = Assembly.GetEntryAssembly();
-            if (useCallingAssembly == null)
+            var entryAssembly = Assembly.GetEntryAssembly();
+            if (entryAssembly == null)
             {
                 throw new InvalidOperationException(FormattableString.Invariant($"Entry assembly is null."));
             }
 
-            var Log4NetRepository = LogManager.GetRepository(useCallingAssembly);
-            var assemblyPath = useCallingAssembly.Location;
+            var Log4NetRepository = LogManager.GetRepository(entryAssembly);
+            var assemblyPath = entryAssembly.Location;
             Configuration cfg = ConfigurationManager.OpenExeConfiguration(assemblyPath);
             XmlConfigurator.Configure(Log4NetRepository, new FileInfo(cfg.FilePath));
 
             // Setup Loggers
-            foreach (var logger in LogManager.GetCurrentLoggers(useCallingAssembly))
+            foreach (var logger in LogManager.GetCurrentLoggers(entryAssembly))
             {
                 mLogs.Add(logger.Logger.Name, logger);
             }
