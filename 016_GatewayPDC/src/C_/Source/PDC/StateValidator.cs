@@ -89,9 +89,7 @@ namespace Mimera.GatewayCore.PDC
                     throw new GatewayFatalErrorException(message);
                 }
 
-                var result = ValidatorPattern[currentState][(int)requestedState].Equals('1') ? StateValidatorResult.RequestGranted : StateValidatorResult.RequestRejected;
-
-                return result;
+                return ValidatorPattern[currentState][(int)requestedState].Equals('1') ? StateValidatorResult.RequestGranted : StateValidatorResult.RequestRejected;
             }
             catch (Exception e)
             {
