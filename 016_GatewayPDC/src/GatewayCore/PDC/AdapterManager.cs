@@ -555,7 +555,7 @@ namespace Mimera.GatewayCore.PDC
             {
                 foreach (var adapter in _adapterDictionary)
                 {
-                    ((IDisposable)adapter.Value)?.Dispose();
+                    adapter.Value?.Dispose();
                 }
                 _adapterDictionary.Clear();
                 _adapterListDictionary.Clear();

@@ -480,7 +480,7 @@ namespace Mimera.GatewayCore.PDC
             {
                 foreach (KeyValuePair<string, IComponentBase> pair in mComponentDictionary)
                 {
-                    ((IDisposable)pair.Value)?.Dispose();
+                    pair.Value?.Dispose();
                 }
 
                 mComponentDictionary.Clear();
