@@ -287,8 +287,8 @@ namespace Mimera.GatewayCore.PDC {
             lock (mDataIntegrityLock) {
                 if (!mContractNameToAdapterDictionary.TryGetValue (contractName, out var adapterList)) return retAdapters;
                 foreach (var tmpAdapter in adapterList) {
-                    if (tmpAdapter.DataDictionary.TryGetValue (dataName, out var x)) {
-                        if (x.Any (tmpValue => string.Equals (dataValue, tmpValue, StringComparison.InvariantCulture))) {
+                    if (tmpAdapter.DataDictionary.TryGetValue (dataName, out var dataValues)) {
+                        if (dataValues.Any (tmpValue => string.Equals (dataValue, tmpValue, StringComparison.InvariantCulture))) {
                             retAdapters.Add (tmpAdapter.AdapterInterface);
                         }
                     }
