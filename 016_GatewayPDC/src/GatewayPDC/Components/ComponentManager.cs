@@ -275,9 +275,9 @@ namespace Mimera.GatewayCore.PDC
             {
                 mCoreLog?.LogCritical(e, Invariant($"{nameof(ReflectionTypeLoadException)} occurred in method {nameof(container.GetExportedValues)}."));
 
-                foreach (Exception subExceptionType in e.LoaderExceptions)
+                foreach (Exception loaderException in e.LoaderExceptions)
                 {
-                    mCoreLog?.LogCritical(subExceptionType, Invariant($"{nameof(ReflectionTypeLoadException)} - failed to load component."));
+                    mCoreLog?.LogCritical(loaderException, Invariant($"{nameof(ReflectionTypeLoadException)} - failed to load component."));
                 }
                 throw;
             }
