@@ -481,7 +481,7 @@ namespace Mimera.GatewayCore.PDC.Configuration
                 });
                 tasks.Add(infoTaskDataSource);
 
-                Task infoTaskEventListener = Task.Run(() =>
+                Task infoTaskComponent = Task.Run(() =>
                 {
                     var Items = GatewayDeploymentUtility?.GetDeploymentItemByItem(GatewayItem.Component);
                     var adapter = mServicesHandler.GetService<IComponentManagerService>();
@@ -489,7 +489,7 @@ namespace Mimera.GatewayCore.PDC.Configuration
                     infoCollection.Add(infoComponent);
                     mRunLog.LogDebug($"Retrieved information from {GatewayItem.Component} service.");
                 });
-                tasks.Add(infoTaskEventListener);
+                tasks.Add(infoTaskComponent);
 
                 try
                 {
