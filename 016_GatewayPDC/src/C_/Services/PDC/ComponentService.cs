@@ -398,11 +398,11 @@ namespace Mimera.GatewayCore.PDC
         /// <param name="contractName">The contract name</param>
         /// <returns>List of data names</returns>
         /// <exception cref="ObjectDisposedException"></exception>
-        public virtual IList<string> GetDataNamesByContact(string contractName)
+        public virtual IList<string> GetDataNamesByContract(string contractName)
         {
             if (IsDisposed)
             {
-                throw new ObjectDisposedException(FormattableString.Invariant($"{nameof(ComponentService)}.{nameof(GetDataNamesByContact)}({contractName})"));
+                throw new ObjectDisposedException(FormattableString.Invariant($"{nameof(ComponentService)}.{nameof(GetDataNamesByContract)}({contractName})"));
             }
 
             List<string> dataNameList = new List<string>();

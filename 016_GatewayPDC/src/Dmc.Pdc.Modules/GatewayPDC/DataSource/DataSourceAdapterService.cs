@@ -383,7 +383,7 @@ namespace Mimera.GatewayCore.PDC.DataSource
 
             try
             {
-                return GetDataNamesByContact(contractName);
+                return GetDataNamesByContract(contractName);
             }
             catch (Exception ex)
             {

@@ -333,9 +333,9 @@ namespace Mimera.GatewayCore.PDC {
         /// </summary>
         /// <param name="contractName">Contract name of the adapters to check</param>
         /// <returns>List of data names for adapters of the given contract, empty list if contract not found</returns>
-        public virtual IList<string> GetDataNamesByContact (string contractName) {
+        public virtual IList<string> GetDataNamesByContract (string contractName) {
             if (IsDisposed) {
-                throw new ObjectDisposedException ($"{nameof(AdapterService)}.{nameof(GetDataNamesByContact)}({contractName})");
+                throw new ObjectDisposedException ($"{nameof(AdapterService)}.{nameof(GetDataNamesByContract)}({contractName})");
             }
 
             var retDataNames = new List<string> ();
