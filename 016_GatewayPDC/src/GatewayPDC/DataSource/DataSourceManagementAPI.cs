@@ -310,7 +310,7 @@ namespace Mimera.GatewayCore.PDC.DataSource
         /// <param name="adapterDataNode">Data to persist</param>
         public void StoreAdapterData(string adapterName, XPathNavigator adapterDataNode)
         {
-            ((Api.PersistentStorage.IPersistentStorage)this.ServicesHandler.GetService<IPersistentStorageService>()).SaveModuleData(adapterName, adapterDataNode);
+            this.ServicesHandler.GetService<IPersistentStorageService>().SaveModuleData(adapterName, adapterDataNode);
         }
 
         /// <summary>
@@ -320,7 +320,7 @@ namespace Mimera.GatewayCore.PDC.DataSource
         /// <returns>Data stored</returns>
         public IXPathNavigable LoadAdapterData(string adapterName)
         {
-            return ((Api.PersistentStorage.IPersistentStorage)this.ServicesHandler.GetService<IPersistentStorageService>()).GetModuleData(adapterName);
+            return this.ServicesHandler.GetService<IPersistentStorageService>().GetModuleData(adapterName);
         }
 
         /// <summary>

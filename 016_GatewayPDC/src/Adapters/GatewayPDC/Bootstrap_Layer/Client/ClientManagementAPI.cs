@@ -313,14 +313,14 @@ namespace Mimera.GatewayCore.PDC.Client
         /// </summary>
         /// <param name="adapterName">Adapter name</param>
         /// <param name="adapterDataNode">Data node of adapter to be saved</param>
-        public void StoreAdapterData(string adapterName, XPathNavigator adapterDataNode) => ((IPersistentStorage)this.ServicesHandler.GetService<IPersistentStorageService>()).SaveModuleData(adapterName, adapterDataNode);
+        public void StoreAdapterData(string adapterName, XPathNavigator adapterDataNode) => this.ServicesHandler.GetService<IPersistentStorageService>().SaveModuleData(adapterName, adapterDataNode);
 
         /// <summary>
         ///     Load specified adapter's data from data file.
         /// </summary>
         /// <param name="adapterName">Adapter name</param>
         /// <returns>If successful, the adapter's data; otherwise, 'null'.</returns>
-        public IXPathNavigable LoadAdapterData(string adapterName) => ((IPersistentStorage)this.ServicesHandler.GetService<IPersistentStorageService>()).GetModuleData(adapterName);
+        public IXPathNavigable LoadAdapterData(string adapterName) => this.ServicesHandler.GetService<IPersistentStorageService>().GetModuleData(adapterName);
 
         #endregion
 
