@@ -150,7 +150,7 @@ namespace Mimera.GatewayCore.PDC.Component
                     Api.Component.IManagedComponent component = GetComponent(item.GUID);
                     if (component != null)
                     {
-                        string information = ((Api.Component.IComponentBase) (component)).GetInformation;
+                        string information = component.GetInformation;
                         result.Append(information);
                     }
                 }
