@@ -75,10 +75,10 @@ namespace Mimera.GatewayCore.PDC.Router
 		///
 		public void CreateRouterTickets()
 		{
-			const string NewMethodName = nameof(CreateRouterTickets);
+			const string MethodName = nameof(CreateRouterTickets);
 			if (IsDisposed)
 			{
-				throw new ObjectDisposedException(Invariant($"{nameof(RouterService)}.{NewMethodName}()"));
+				throw new ObjectDisposedException(Invariant($"{nameof(RouterService)}.{MethodName}()"));
 			}
 			string msg;
 
@@ -144,10 +144,10 @@ namespace Mimera.GatewayCore.PDC.Router
 		///
 		public IGatewayCoreRouterTicket GetRouterTicket(string client)
 		{
-			const string NewMethodName = nameof(GetRouterTicket);
+			const string MethodName = nameof(GetRouterTicket);
 			if (IsDisposed)
 			{
-				throw new ObjectDisposedException(Invariant($"{nameof(RouterService)}.{NewMethodName}()"));
+				throw new ObjectDisposedException(Invariant($"{nameof(RouterService)}.{MethodName}()"));
 			}
 
 			RouterTicket routerTicket = null;
@@ -410,10 +410,10 @@ namespace Mimera.GatewayCore.PDC.Router
 		///
 		public void Initialize(IServicesHandler serviceHandler)
 		{
-			const string NewMethodName = nameof(Initialize);
+			const string MethodName = nameof(Initialize);
 			if (IsDisposed)
 			{
-				throw new ObjectDisposedException(Invariant($"{nameof(RouterService)}.{NewMethodName}({serviceHandler})"));
+				throw new ObjectDisposedException(Invariant($"{nameof(RouterService)}.{MethodName}({serviceHandler})"));
 			}
 
 			//	Initialize services.
