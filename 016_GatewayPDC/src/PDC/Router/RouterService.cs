@@ -52,7 +52,7 @@ namespace Mimera.GatewayCore.PDC.Router
 		/// </summary>
 		/// <param>None.</param>
 		///
-		private IDictionary<string, RouterTicket> RouterTicket {get; set; }
+		private IDictionary<string, RouterTicket> RouterTickets {get; set; }
 
 		private Stopwatch Timestamp { get; set; }
 
@@ -82,7 +82,7 @@ namespace Mimera.GatewayCore.PDC.Router
 			}
 			string msg;
 
-			if (RouterTicket == null)
+			if (RouterTickets == null)
 			{
 				msg = Invariant($"{nameof(RouterService)} - Unable to create router tickets.");
 				mCoreLog.LogError(msg);
@@ -91,7 +91,7 @@ namespace Mimera.GatewayCore.PDC.Router
 
 			}
 
-			if (RouterTicket.Count > 0)
+			if (RouterTickets.Count > 0)
 			{
 				msg = Invariant($"{nameof(RouterService)} - Router tickets already exist.");
 				mCoreLog.LogError(msg);
@@ -128,7 +128,7 @@ namespace Mimera.GatewayCore.PDC.Router
 				AttachDepositMap(routerTicket.Owner, ref routerTicket);
 				AttachSupplierMap(routerTicket.Owner, ref routerTicket);
 				mCoreLog.LogDebug(Invariant($"CreateRouterTicket - Created router ticket for '{routerTicket.Owner}'."));
-				RouterTicket.Add(routerTicket.Owner, routerTicket);
+				RouterTickets.Add(routerTicket.Owner, routerTicket);
 			}
 
 			SupplierQueues.Clear();
@@ -153,9 +153,9 @@ namespace Mimera.GatewayCore.PDC.Router
 			RouterTicket routerTicket = null;
 			string msg;
 
-			if (RouterTicket.Keys.Contains(client))
+			if (RouterTickets.Keys.Contains(client))
 			{
-				routerTicket = RouterTicket[client];
+				routerTicket = RouterTickets[client];
 				mCoreLog.LogDebug(Invariant($"GetRouterTicket - router ticket supplied for '{client}'."));
 			}
 			else
@@ -295,7 +295,7 @@ namespace Mimera.GatewayCore.PDC.Router
 					if (!string.IsNullOrEmpty(queue.Channel) && !channels.Contains(queue.Channel))
 					{
 						channels.Add(queue.Channel);
-						if (RouterTicket.Count == 0)
+						if (RouterTickets.Count == 0)
 							mCoreLog.LogDebug(Invariant($"[RouterMessageMap ] - \"{msg}\" bound to Channel: \"{queue.Channel}\" Queue: \"{queue.Name}\" "));
 					}
 				}
@@ -419,7 +419,7 @@ namespace Mimera.GatewayCore.PDC.Router
 			//	Initialize services.
 			mServiceshandler = serviceHandler;
 			CreateAndRegisterFactory();
-			RouterTicket = new Dictionary<string, RouterTicket>();
+			RouterTickets = new Dictionary<string, RouterTicket>();
 
 		}
 
@@ -494,8 +494,8 @@ namespace Mimera.GatewayCore.PDC.Router
 					if (disposing)
 					{
 						UnregisterAPIFactory();
-						RouterTicket?.Clear();
-						RouterTicket = null;
+						RouterTickets?.Clear();
+						RouterTickets = null;
 					}
 
 					mDisposed = true;
