@@ -452,7 +452,7 @@ namespace Mimera.GatewayCore.PDC.Router
 			}
 			catch (GatewayCoreApiNotInitializedException e)
 			{
-				mCoreLog.LogError(default(EventId), e, Invariant($"Failed to unregister factory '{ApiFactoryName}'."), new object[] { });
+				mCoreLog.LogError(e, Invariant($"Failed to unregister factory '{ApiFactoryName}'."));
 			}
 		}
 
