@@ -81,7 +81,7 @@ namespace DashboardExtension.Code
             {
                 var shortTermUsageData = new ShortTermUsageData
                 {
-                    Time = (long)(shortTermKeyvalue.Key - new DateTime(1970, 1, 1)).TotalMilliseconds,
+                    Time = (long)(shortTermKeyvalue.Key - mUnixTimeZero).TotalMilliseconds,
                     RunTime = shortTermKeyvalue.Value.Running,
                     IdleTime = shortTermKeyvalue.Value.Idle,
                     OfflineTime = shortTermKeyvalue.Value.Offline
