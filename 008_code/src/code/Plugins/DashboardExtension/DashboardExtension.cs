@@ -187,18 +187,18 @@ namespace DashboardExtension
 
             mGlobalConfiguration = configuration.Global;
 
-            var instrumentService = mExtendedAPI.GetSystemName();
+            var systemName = mExtendedAPI.GetSystemName();
 
             foreach (var instrumentConfiguration in configuration.Instruments)
             {
-                if (instrumentConfiguration.Name == instrumentService)
+                if (instrumentConfiguration.Name == systemName)
                 {
                     mInstrumentConfiguration = instrumentConfiguration;
 
                     if (!mInstrumentConfiguration.IsEnabled)
                     {
                         throw new InstrumentNotEnabledException("Configuration for Dashboard Extension indicates that it shall not be enabled: "
-                                                                + instrumentService);
+                                                                + systemName);
                     }
 
                     return;
@@ -206,7 +206,7 @@ namespace DashboardExtension
             }
 
             throw new NoMatchingConfigurationException("No configuration found for Dashboard Extension matching instrument: "
-                                                       + instrumentService);
+                                                       + systemName);
         }
 
         private void SetupSSL()
