@@ -404,27 +404,27 @@ namespace DashboardExtension
 
 
 
-        private static string GetImage(string instrumentConfiguration)
+        private static string GetImage(string systemType)
         {
-            instrumentConfiguration = instrumentConfiguration.Replace("Å", "A").Replace("Ä", "A").Replace("Ö", "O").Replace("å", "a")
+            systemType = systemType.Replace("Å", "A").Replace("Ä", "A").Replace("Ö", "O").Replace("å", "a")
                 .Replace("ä", "a").Replace("ö", "o");
-            if (instrumentConfiguration.ToLower().StartsWith("akta avant", true,
+            if (systemType.ToLower().StartsWith("akta avant", true,
                     CultureInfo.InvariantCulture))
                 return "Avant";
-            if (instrumentConfiguration.ToLower().StartsWith("akta pure", true,
+            if (systemType.ToLower().StartsWith("akta pure", true,
                     CultureInfo.InvariantCulture))
                 return "Pure";
-            if (instrumentConfiguration.ToLower().StartsWith("wave", true,
+            if (systemType.ToLower().StartsWith("wave", true,
                     CultureInfo.InvariantCulture))
                 return "Wave";
-            if (instrumentConfiguration.ToLower().StartsWith("uniflux", true,
+            if (systemType.ToLower().StartsWith("uniflux", true,
                     CultureInfo.InvariantCulture))
                 return "Uniflux";
-            if (instrumentConfiguration.ToLower().StartsWith("readyflux", true,
+            if (systemType.ToLower().StartsWith("readyflux", true,
                     CultureInfo.InvariantCulture))
                 return "Readyflux";
 
-            return instrumentConfiguration;
+            return systemType;
         }
         private static List<int> GetListOfCurves(string curvesToUse)
         {
