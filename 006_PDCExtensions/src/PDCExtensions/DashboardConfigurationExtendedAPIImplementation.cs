@@ -194,9 +194,9 @@ namespace DashboardConfigurationExtended
 					//Get the curve data definitions based on the strategy name provided			
 					using (ITransaction tx = dmcSession.GetTransaction())
 					{
-						CurveDataDefinition[] curureveDataDefinitions =
+						CurveDataDefinition[] curveDataDefinitions =
 						  curveDataInfoDataAccessor.GetForStrategy(tx, strategyName).GetCurveDataDefinitions(new System.Collections.Specialized.StringCollection());
-						curveIds = GetAvailableCurves(curureveDataDefinitions, true);
+						curveIds = GetAvailableCurves(curveDataDefinitions, true);
 					}
 				}
 			}
