@@ -96,13 +96,13 @@ namespace UNICORNExtended
 
         protected TrendCurveData GetCurrentCurve(IRunService service, int sacId, int externalId)
         {
-            service.GetCurrentAccumulatedCurve(sacId, out float amplitude, out float dataStep, out float[] timeValues, out float[] accVolume);
+            service.GetCurrentAccumulatedCurve(sacId, out float deltaTime, out float timeFirstPoint, out float[] values, out float[] accVolume);
 
             TrendCurveData retTrendCurve = null;
 
-            if (timeValues != null)
+            if (values != null)
             {
-                retTrendCurve = new TrendCurveData(amplitude, dataStep, timeValues, accVolume, externalId);
+                retTrendCurve = new TrendCurveData(deltaTime, timeFirstPoint, values, accVolume, externalId);
             }
 
             return retTrendCurve;
