@@ -614,7 +614,7 @@ namespace UNICORNExtended
                     {
                         if (statusData.ValueFloat.HasValue)
                         {
-                            value = (float?)statusData.ValueFloat;
+                            value = statusData.ValueFloat;
                         }
                         else if (statusData.ValueInt.HasValue)
                         {
@@ -622,7 +622,7 @@ namespace UNICORNExtended
                         }
                         else if (statusData.ValueString != null)
                         {
-                            value = (string)statusData.ValueString;
+                            value = statusData.ValueString;
                         }
                         else
                         {
