@@ -475,14 +475,14 @@ namespace UNICORNExtended
                 string methodName = this.Session.GetRunService().GetCurrentMethodName();
 
                 // Enumeration check
-                UNICORNExtendedAPI.SystemRunState scaleState;
-                bool success = Enum.TryParse(state.ToString(), true, out scaleState);
+                UNICORNExtendedAPI.SystemRunState runState;
+                bool success = Enum.TryParse(state.ToString(), true, out runState);
                 InstrumentStatus status = new InstrumentStatus();
 
                 // If enumeration is succesful set the system state, otherwise leave it to unknown state
                 if (success)
                 {
-                    status.SystemState = scaleState;
+                    status.SystemState = runState;
                 }
 
                 // Sets the rest of the object
