@@ -300,7 +300,7 @@ namespace UNICORNExtended
                     }
                 }
 
-                var info = new UNICORNExtendedAPI.InstrumentInformation
+                return new UNICORNExtendedAPI.InstrumentInformation
                 {
                     SystemName = systemInfo.SystemName,
                     HostName = systemInfo.ComputerName,
@@ -308,8 +308,6 @@ namespace UNICORNExtended
                     SerialNumber = systemInfo.ICUSerialNumber,
                     InstrumentConfiguration = instrumentConfigurationName
                 };
-                
-                return info;
             }
             catch (Exception exc)
             {
