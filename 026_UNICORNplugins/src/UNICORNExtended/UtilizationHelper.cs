@@ -499,7 +499,7 @@ namespace UNICORNExtended
                 if( xPathStateNameValue == "SystemSessionEnded" || safeStartSession )
                 {
                     thePattern.EndSession = GetTimeStamp( entry );
-                    FindEarliestKnownTimestamp( thePattern.EndSession );
+                    FindLastKnownTimestamp( thePattern.EndSession );
                     safeStartSession = false;
                 }
 
@@ -508,14 +508,14 @@ namespace UNICORNExtended
                 {
                     subBatchRun = true;
                     subRun.RunStop = GetTimeStamp( entry );
-                    FindEarliestKnownTimestamp( subRun.RunStop );
+                    FindLastKnownTimestamp( subRun.RunStop );
                 }
 
                 if( xPathStateNameValue == "StartedMethodRun" || xPathStateNameValue == "StartedManualRun" )
                 {
                     subBatchRun = false;
                     subRun.RunStart = GetTimeStamp( entry );
-                    FindEarliestKnownTimestamp( subRun.RunStart );
+                    FindLastKnownTimestamp( subRun.RunStart );
                     thePattern.RunStatePairs.Add( subRun );
                     subRun = new RunningDuration();
                 }
@@ -523,7 +523,7 @@ namespace UNICORNExtended
                 if( xPathStateNameValue == "SystemSessionStarted" )
                 {
                     thePattern.StartSession = GetTimeStamp( entry );
-                    FindEarliestKnownTimestamp( thePattern.StartSession );
+                    FindLastKnownTimestamp( thePattern.StartSession );
 
                     DateTime timeStamp = Convert.ToDateTime( thePattern.StartSession );
                     if( mLastKnownSessionStart < timeStamp )
@@ -639,7 +639,7 @@ namespace UNICORNExtended
         }
 
 
-        void FindEarliestKnownTimestamp( string timestamp )
+        void FindLastKnownTimestamp( string timestamp )
         {
             if( mLastKnownTimeStamp < Convert.ToDateTime( timestamp ) )
                 mLastKnownTimeStamp = Convert.ToDateTime( timestamp );
