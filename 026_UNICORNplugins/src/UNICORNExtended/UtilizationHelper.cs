@@ -325,9 +325,7 @@ namespace UNICORNExtended
 
         public static bool IsIntradayRun( DateTime dtstart, DateTime dtend )
         {
-            var dtStart = Convert.ToDateTime( dtstart );
-            var dtStop = Convert.ToDateTime( dtend );
-            return dtStop.Date == dtStart.Date;
+            return dtend.Date == dtstart.Date;
         }
     }
 
