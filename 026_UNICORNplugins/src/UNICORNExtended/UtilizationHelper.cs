@@ -542,11 +542,11 @@ namespace UNICORNExtended
             inspectionBlockList.Reverse();
             foreach( var utilPattern in inspectionBlockList )
             {
-                var testi = utilPattern.UtilizationForPattern();
-                if( testi == null )
+                var patternUtilization = utilPattern.UtilizationForPattern();
+                if( patternUtilization == null )
                     continue;
 
-                foreach( KeyValuePair<DateTime, IInstrumentUtilization> sl in testi )
+                foreach( KeyValuePair<DateTime, IInstrumentUtilization> sl in patternUtilization )
                 {
 
                     if(utilizationForStat.ContainsKey(sl.Key))
