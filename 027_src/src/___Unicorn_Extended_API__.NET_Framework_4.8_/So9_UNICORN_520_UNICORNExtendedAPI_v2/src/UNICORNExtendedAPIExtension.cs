@@ -68,10 +68,10 @@ namespace Mimera.UNICORN.Extensions.UNICORNExtendedAPIExtension
         {
             try
             {
-                int verMajor = int.Parse(FileVersionInfo.GetVersionInfo(theFile.FullName).FileMajorPart.ToString());
-                int verMinor = int.Parse(FileVersionInfo.GetVersionInfo(theFile.FullName).FileMinorPart.ToString());
-                int verBuild = int.Parse(FileVersionInfo.GetVersionInfo(theFile.FullName).FileBuildPart.ToString());
-                int verRevision = int.Parse(FileVersionInfo.GetVersionInfo(theFile.FullName).FilePrivatePart.ToString());
+                int verMajor = FileVersionInfo.GetVersionInfo(theFile.FullName).FileMajorPart;
+                int verMinor = FileVersionInfo.GetVersionInfo(theFile.FullName).FileMinorPart;
+                int verBuild = FileVersionInfo.GetVersionInfo(theFile.FullName).FileBuildPart;
+                int verRevision = FileVersionInfo.GetVersionInfo(theFile.FullName).FilePrivatePart;
                 return new Version(verMajor, verMinor, verBuild, verRevision);
             }
             catch { return null; }
