@@ -1,4 +1,4 @@
-// Stand-in for Windows' cmd.exe, only "cmd.exe /c <command line>" as 009 runs it: runs the .NET program the command line
+// Stand-in for Windows' cmd.exe, only "cmd.exe /c <command line>" as DataLinkAdapter runs it: runs the .NET program the command line
 // names (found on PATH as named, else with ".exe" as cmd finds "netsh" as netsh.exe) inside its own process, with the rest
 // of the line as its arguments, so the program writes to cmd's own output and its exit code is cmd's (no child process
 // to wait for).

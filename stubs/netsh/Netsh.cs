@@ -1,4 +1,4 @@
-// Stand-in for Windows' netsh.exe, only the "http" commands the adapters (004, 009) run:
+// Stand-in for Windows' netsh.exe, only the "http" commands the adapters (CADashboard, DataLinkAdapter) run:
 //   netsh http add urlacl url=U user=X         succeeds (nothing to reserve: HttpListener needs no URL reservation here)
 //   netsh http delete urlacl url=U             succeeds
 //   netsh http add sslcert ipport=A:PORT certhash=H [appid=G]

@@ -5,7 +5,7 @@ using Org.BouncyCastle.Asn1.X509;
 
 namespace Certificate.Tests
 {
-    /// <summary>The inputs the library reads (the callers in 004 fill such a class).</summary>
+    /// <summary>The inputs the library reads (the callers in CADashboard fill such a class).</summary>
     public class CertificateInput : ICertificateInput
     {
         public X509KeyStorageFlags KeyStorageFlags { get; set; }

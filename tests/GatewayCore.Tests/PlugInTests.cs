@@ -26,7 +26,7 @@ namespace GatewayCore.Tests
         {
             State = AdapterState.INITIALIZING;
             Api = parentFactory.GetApiImplementation<IGatewayDataSource>();
-            FactoryName = Api.GetPublishedApiFactory(GatewayItem.DataSourceAdapter, Name); // as 009 asks
+            FactoryName = Api.GetPublishedApiFactory(GatewayItem.DataSourceAdapter, Name); // as DataLinkAdapter asks
             Api.Notification += OnNotification;
             return true;
         }

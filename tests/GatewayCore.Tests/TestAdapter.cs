@@ -9,7 +9,7 @@ using Mimera.GatewayCore.GatewayCoreAbstractApi;
 namespace GatewayCore.Tests
 {
     /// <summary>
-    /// A plug-in of the tests' own that goes through its life cycle as 004 and 009 do and records what reaches it: broadcasts,
+    /// A plug-in of the tests' own that goes through its life cycle as CADashboard and DataLinkAdapter do and records what reaches it: broadcasts,
     /// notifications and what is posted to its published API (IGatewayAccess, as the DataLinkAdapter posts to the dashboards).
     /// Linked into the adapter tests.
     /// </summary>
@@ -66,7 +66,7 @@ namespace GatewayCore.Tests
         public override bool Initialize(IGatewayCoreApiFactory parentFactory)
         {
             Api = parentFactory.GetApiImplementation<IGatewayClient>();
-            FactoryName = Api.GetPublishedApiFactory(GatewayItem.Adapter, Name); // as 004 asks
+            FactoryName = Api.GetPublishedApiFactory(GatewayItem.Adapter, Name); // as CADashboard asks
             State = AdapterState.ServiceInitialized;
             return true;
         }

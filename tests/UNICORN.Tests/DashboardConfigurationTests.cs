@@ -16,7 +16,7 @@ using Xunit;
 namespace UNICORN.Tests
 {
     /// <summary>
-    /// The dashboard configuration API (006) and its Administration menu item and dialog (007) as UNICORN composes them,
+    /// The dashboard configuration API (DashboardConfigurationExtended) and its Administration menu item and dialog (DashboardConfigurationExtension) as UNICORN composes them,
     /// over two simulated systems of different strategies.
     /// </summary>
     public class DashboardConfigurationTests
@@ -102,7 +102,7 @@ namespace UNICORN.Tests
             Assert.Contains("database connection failure", Assert.Throws<ConfigurationException>(() => api.GetAvailableRunData("Reg_AKTA_Avant")).Message);
         }
 
-        /// <summary>The API as 006 registers it for other plug-ins.</summary>
+        /// <summary>The API as DashboardConfigurationExtended registers it for other plug-ins.</summary>
         private static IDashboardConfigurationExtendedAPI StartApi()
         {
             var extension = new DashboardConfigurationExtendedAPIExtension();
@@ -111,7 +111,7 @@ namespace UNICORN.Tests
             return factory.GetAPIImplementation<IDashboardConfigurationExtendedAPI>(extension);
         }
 
-        /// <summary>006 and 007 composed and initialized as the host does; returns 007's Administration plug-in.</summary>
+        /// <summary>DashboardConfigurationExtended and DashboardConfigurationExtension composed and initialized as the host does; returns the latter's Administration plug-in.</summary>
         private IPluginWithCustomItem<ToolStripMenuItem> StartPlugins()
         {
             var administration = new DashboardConfigurationExtension.DashboardConfigurationExtension();

@@ -16,7 +16,7 @@ using static Adapters.Tests.Deployment;
 namespace UNICORN.Tests
 {
     /// <summary>
-    /// The dashboard extension (008) beside the Extended API extension (027) on a simulated instrument, posting to the real
+    /// The dashboard extension beside the Extended API extension (027) on a simulated instrument, posting to the real
     /// DataLinkAdapter in the real gateway behind the plug-in check (as the adapter tests start it); what it posts is read back
     /// from CADashboard. The adapters' certificate is issued by the adapter tests' test CA, which Mono trusts for the run.
     /// </summary>
@@ -120,7 +120,7 @@ namespace UNICORN.Tests
 
         #region Helpers
 
-        /// <summary>The dashboard settings as 007's dialog stores them, for one system.</summary>
+        /// <summary>The dashboard settings as DashboardConfigurationExtension's dialog stores them, for one system.</summary>
         private void WriteSettings(string systemName, bool enabled)
         {
             mServer.SetUserSetting("LSDashboard", "LSDashboardAdministrator", JsonConvert.SerializeObject(new
