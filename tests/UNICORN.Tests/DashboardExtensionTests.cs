@@ -16,7 +16,7 @@ using static Adapters.Tests.Deployment;
 namespace UNICORN.Tests
 {
     /// <summary>
-    /// The dashboard extension beside the Extended API extension (027) on a simulated instrument, posting to the real
+    /// The dashboard extension beside the Extended API extension (UNICORNExtendedAPIExtension) on a simulated instrument, posting to the real
     /// DataLinkAdapter in the real gateway behind the plug-in check (as the adapter tests start it); what it posts is read back
     /// from CADashboard. The adapters' certificate is issued by the adapter tests' test CA, which Mono trusts for the run.
     /// </summary>

@@ -12,7 +12,7 @@ using Xunit;
 namespace UNICORN.Tests
 {
     /// <summary>
-    /// The Extended API as UNICORN gets it: the extension (027) picks the build for the version of
+    /// The Extended API as UNICORN gets it: the extension (UNICORNExtendedAPIExtension) picks the build for the version of
     /// "UNICORN Instrument Server.exe" beside the host, registers its factory, and the API answers from the simulated instrument.
     /// </summary>
     public class ExtendedApiTests
