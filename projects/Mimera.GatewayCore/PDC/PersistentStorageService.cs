@@ -17,7 +17,7 @@ namespace Mimera.GatewayCore.PDC
     {
         private IServicesHandler? mServicesHandler = null;
         private static readonly ILogger mCoreLog = GatewayLogger.Logger.CreateCoreLogger(typeof(PersistentStorageService));
-        private IGatewayStorage mMGatewayDbInstance;
+        private IGatewayStorage mGatewayDbInstance;
         /// <summary>
         /// Initialize method for persistent storage service.
         /// </summary>
@@ -46,7 +46,7 @@ namespace Mimera.GatewayCore.PDC
             try
             {
                 GatewayStorage.DataDirectoryPath = ConfigurationManagerService.DataDirectoryPath;
-                mMGatewayDbInstance = new GatewayStorage(persistentStoragePath);
+                mGatewayDbInstance = new GatewayStorage(persistentStoragePath);
             }
             catch (GatewayStorageException e)
             {
@@ -104,7 +104,7 @@ namespace Mimera.GatewayCore.PDC
                     return false;
                 }
 
-                GatewayPersistentModule moduleEntry = mMGatewayDbInstance.FindModuleByName(moduleName);
+                GatewayPersistentModule moduleEntry = mGatewayDbInstance.FindModuleByName(moduleName);
                 if (moduleEntry != null)
                 {
                     moduleEntry.LastWorkingData = moduleEntry.CurrentData;
@@ -118,10 +118,10 @@ namespace Mimera.GatewayCore.PDC
                         CurrentData = GetSerializedData(node)
                     };
                     moduleEntry.LastWorkingData = moduleEntry.CurrentData;
-                    mMGatewayDbInstance.AddNewEntry(moduleEntry);
+                    mGatewayDbInstance.AddNewEntry(moduleEntry);
                 }
 
-                mMGatewayDbInstance.SaveChanges();
+                mGatewayDbInstance.SaveChanges();
                 return true;
             }
             catch (Exception e)
@@ -138,7 +138,7 @@ namespace Mimera.GatewayCore.PDC
         /// <returns>XmlElement containing requested data.</returns>
         public IXPathNavigable? GetModuleData(string moduleName)
         {
-            GatewayPersistentModule data = mMGatewayDbInstance.FindModuleByName(moduleName);
+            GatewayPersistentModule data = mGatewayDbInstance.FindModuleByName(moduleName);
             if (data != null)
             {
                 return GetDeSerializedData(data.CurrentData);
@@ -154,7 +154,7 @@ namespace Mimera.GatewayCore.PDC
         /// <returns>XmlElement containing requested data.</returns>
         public IXPathNavigable? GetModuleLastWorkingData(string moduleName)
         {
-            GatewayPersistentModule data = mMGatewayDbInstance.FindModuleByName(moduleName);
+            GatewayPersistentModule data = mGatewayDbInstance.FindModuleByName(moduleName);
             if (data != null)
             {
                 return GetDeSerializedData(data.LastWorkingData);
