@@ -233,7 +233,7 @@ namespace Mimera.GatewayCore.PDC
             IList<IDeploymentItem> deploymentItems = mComponentServiceAPI.GetDeploymentItemByItem(itemType);
             if (deploymentItems == null || deploymentItems.Count == 0)
             {
-                mCoreLog.LogWarning(Invariant($"{nameof(LoadComponents)}(): {"deploymentItems"} list is empty. No components to load."));
+                mCoreLog.LogWarning(Invariant($"{nameof(LoadComponents)}(): {nameof(deploymentItems)} list is empty. No components to load."));
                 return;
             }
 

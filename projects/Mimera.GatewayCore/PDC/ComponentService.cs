@@ -114,7 +114,7 @@ namespace Mimera.GatewayCore.PDC
             {
                 if (component == null)
                 {
-                    throw new ArgumentNullException(FormattableString.Invariant($"Argument \"{"component"}\" is null for method {nameof(RemoveComponent)}."));
+                    throw new ArgumentNullException(FormattableString.Invariant($"Argument \"{nameof(component)}\" is null for method {nameof(RemoveComponent)}."));
                 }
 
                 lock (mDataIntegrityLock)
@@ -149,7 +149,7 @@ namespace Mimera.GatewayCore.PDC
             {
                 if (component == null)
                 {
-                    throw new ArgumentNullException(FormattableString.Invariant($"Argument \"{"component"}\" is null for method {nameof(AddComponentData)}."));
+                    throw new ArgumentNullException(FormattableString.Invariant($"Argument \"{nameof(component)}\" is null for method {nameof(AddComponentData)}."));
                 }
 
                 lock (mDataIntegrityLock)
