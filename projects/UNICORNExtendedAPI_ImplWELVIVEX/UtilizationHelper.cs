@@ -203,9 +203,9 @@ namespace UNICORNExtended
 
                 // Can also be done using dtStartTime.DayOfYear, but the other seems to safer for years switch
                 int diffInDay = ( dtEndTime.Date - dtStartTime.Date ).Days;
-                for( int therang = 0 ; therang <= diffInDay ; therang++ )
+                for( int dayOffset = 0 ; dayOffset <= diffInDay ; dayOffset++ )
                 {
-                    dictWithCleanDt.Add( dtStartTime.Date.AddDays( therang ), new InstrumentUtilization( 0.0, UtilHelper.OneDaySec, 0.0, false ) );
+                    dictWithCleanDt.Add( dtStartTime.Date.AddDays( dayOffset ), new InstrumentUtilization( 0.0, UtilHelper.OneDaySec, 0.0, false ) );
                 }
 
                 double secFromStartDtToStartDay = dtStartTime.Subtract( dtStartTime.Date ).TotalSeconds;
@@ -234,26 +234,26 @@ namespace UNICORNExtended
             else
             {
                 int diffInDay = ( end.Date - start.Date ).Days;
-                for( int therang = 0 ; therang <= diffInDay ; therang++ )
+                for( int dayOffset = 0 ; dayOffset <= diffInDay ; dayOffset++ )
                 {
-                    if( start.Date.AddDays( therang ) == start.Date )
+                    if( start.Date.AddDays( dayOffset ) == start.Date )
                     {
                         // one time first
                         double sec = ( start.Date.AddDays( 1 ) ).Subtract( start ).TotalSeconds;
                         uthDict[ start.Date ].Running += sec;
                         uthDict[ start.Date ].Idle -= sec;
                     }
-                    else if( start.Date.AddDays( therang ) == end.Date )
+                    else if( start.Date.AddDays( dayOffset ) == end.Date )
                     {
                         // one time last
-                        double sec = end.Subtract( ( start.Date ).AddDays( therang ) ).TotalSeconds;
-                        uthDict[ ( start.Date ).AddDays( therang ) ].Running += sec;
-                        uthDict[ ( start.Date ).AddDays( therang ) ].Idle -= sec;
+                        double sec = end.Subtract( ( start.Date ).AddDays( dayOffset ) ).TotalSeconds;
+                        uthDict[ ( start.Date ).AddDays( dayOffset ) ].Running += sec;
+                        uthDict[ ( start.Date ).AddDays( dayOffset ) ].Idle -= sec;
                     }
                     else // mid ones
                     {
-                        uthDict[ ( start.Date ).AddDays( therang ) ].Running += UtilHelper.OneDaySec;
-                        uthDict[ ( start.Date ).AddDays( therang ) ].Idle -= UtilHelper.OneDaySec;
+                        uthDict[ ( start.Date ).AddDays( dayOffset ) ].Running += UtilHelper.OneDaySec;
+                        uthDict[ ( start.Date ).AddDays( dayOffset ) ].Idle -= UtilHelper.OneDaySec;
                     }
                 }
             }
@@ -278,25 +278,25 @@ namespace UNICORNExtended
             else
             {
                 int diffInDay = ( end.Date - start.Date ).Days;
-                for( int therang = 0 ; therang <= diffInDay ; therang++ )
+                for( int dayOffset = 0 ; dayOffset <= diffInDay ; dayOffset++ )
                 {
-                    if( start.Date.AddDays( therang ) == start.Date )
+                    if( start.Date.AddDays( dayOffset ) == start.Date )
                     {
                         // one time first
                         double sec = ( start.Date.AddDays( 1 ) ).Subtract( start ).TotalSeconds;
                         uthDict.Last().Value.Valid = true;
                         AddTime( start, utilType, sec, ref uthDict );
                     }
-                    else if( start.Date.AddDays( therang ) == end.Date )
+                    else if( start.Date.AddDays( dayOffset ) == end.Date )
                     {
                         // one time last
-                        double sec = end.Subtract( ( start.Date ).AddDays( therang ) ).TotalSeconds;
-                        AddTime( ( start.Date ).AddDays( therang ), utilType, sec, ref uthDict );
+                        double sec = end.Subtract( ( start.Date ).AddDays( dayOffset ) ).TotalSeconds;
+                        AddTime( ( start.Date ).AddDays( dayOffset ), utilType, sec, ref uthDict );
                     }
                     else // mid ones
                     {
                         uthDict.Last().Value.Valid = true;
-                        AddTime( (start.Date).AddDays(therang), utilType, UtilHelper.OneDaySec, ref uthDict);
+                        AddTime( (start.Date).AddDays(dayOffset), utilType, UtilHelper.OneDaySec, ref uthDict);
                     }
                 }
             }
